@@ -1,5 +1,4 @@
 using System.Windows.Forms;
-using Logger;
 using System.Runtime.CompilerServices;
 
 namespace GalneVan.Tools.SysButton

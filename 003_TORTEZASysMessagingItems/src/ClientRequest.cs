@@ -1,6 +1,4 @@
 using System.Data.SqlClient;
-using TORTEZA.Logger.DataObjects;
-using TORTEZA.Logger;
 using System.Xml.Serialization;
 using System.Drawing.Design;
 using System.Xml.Schema;

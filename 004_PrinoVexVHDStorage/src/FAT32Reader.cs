@@ -2,9 +2,9 @@
 
 using TORTEZA.FileSystemItems;
 using TORTEZA.FileSystemReader;
-using PrinoVex.Deleted_File_Recovery;
 using PrinoVex.IO;
 using PrinoVex.Storage.IO;
+using PrinoVex.FileSignatures;
 using PrinoVex.VHDStorage.Core;
 using System;
 using System.Collections.Generic;

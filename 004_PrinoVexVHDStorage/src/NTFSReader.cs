@@ -9,6 +9,7 @@ using TORTEZA.FileSystemItems;
 using TORTEZA.FileSystemReader;
 
 using PrinoVex.Storage.IO;
+using PrinoVex.FileSignatures;
 using PrinoVex.IO;
 using log4net;
 using System.IO;

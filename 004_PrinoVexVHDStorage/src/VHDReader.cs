@@ -908,7 +908,7 @@ namespace PrinoVex.VHDStorage
 
                         partitionInfo.PartitionID = new PartitionId();
                         partitionInfo.PartitionID.PartitionIdOrOffset = partitionInfo.Offset;
-                        partitionInfo.TotalSpace = (BitConverter.ToInt64(dataBuffer, startIndex) * 512) - partitionInfo.Offset;
+                        partitionInfo.TotalSpace = ((BitConverter.ToInt64(dataBuffer, startIndex) + 1) * 512) - partitionInfo.Offset;
                         startIndex += 8;
                         startIndex += 8;
 
@@ -940,6 +940,7 @@ namespace PrinoVex.VHDStorage
                         currentGPTEntry.FileSystemType == (FileSystemType)FileSystemConstants.exFAT_NTFS)
                     {
                         removeInvalidTypesGpt.Add(currentGPTEntry);
+                        _partitionOffsets.Add(currentGPTEntry.Offset);
                     }
                 }
 
@@ -1315,17 +1316,9 @@ namespace PrinoVex.VHDStorage
                 {
                     while (currDiskBlockSize < size)
                     {
-                        //allocate the buffer of _blocksize
-                        if (size > _blockSize)
-                        {
-                            tempDiskBuffer = new byte[_blockSize];
-                            blockSize = (int)_blockSize;
-                        }
-                        else
-                            tempDiskBuffer = new byte[size];
-
-                        if ((currDiskBlockSize + blockSize) > size)
-                            blockSize = (int)(size - currDiskBlockSize);
+                        //allocate the buffer for what is left of this block
+                        blockSize = (int)Math.Min(size - currDiskBlockSize, _blockSize - diskOffset % _blockSize);
+                        tempDiskBuffer = new byte[blockSize];
 
                         int batIndex = GetBATIndex(diskOffset);
                         if (batIndex > (_blockAllocationTable.Length - 1) || batIndex < 0)

@@ -1,0 +1,7 @@
+namespace TORTEZA.FileSystemItems
+{
+    public enum SysFolderType
+    {
+        NA = 0
+    }
+}
