@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using System.Windows.Forms;
@@ -7,6 +8,7 @@ using GalneVan.Widgets.BriroNex.Contacts;
 using PrinoVex.VHDStorage;
 using PrinoVex.VHDStorage.Core;
 using TORTEZA.FileSystemItems;
+using TORTEZA.FileSystemReader;
 using TORTEZA.Storage;
 
 namespace Example
@@ -16,7 +18,8 @@ namespace Example
     /// </summary>
     public static class Program
     {
-        const string Usage = "usage: Example partitions IMAGE | controls";
+        const string Usage = "usage: Example partitions IMAGE | scan IMAGE [--formatted] [--deleted-partitions] | " +
+                             "ls IMAGE FOLDERPATH | export IMAGE FILEPATH OUTFILE | controls";
 
         public static int Main(string[] args)
         {
@@ -27,6 +30,12 @@ namespace Example
                 {
                     case "partitions":
                         return Partitions(args);
+                    case "scan":
+                        return Scan(args);
+                    case "ls":
+                        return List(args);
+                    case "export":
+                        return Export(args);
                     case "controls":
                         return Controls();
                     default:
@@ -80,6 +89,92 @@ namespace Example
                         partition.PartitionLabelWMI == FileSystemConstants.LPARTITION ? " (lost partition)" : ""));
                 }
                 Console.WriteLine(partitions.Length + " partition(s)");
+            }
+            return 0;
+        }
+
+        /// <summary>
+        /// Scans every partition of the image as the options ask; folders and files are handed to the callbacks as found.
+        /// </summary>
+        static void ScanImage(VHDReader reader, string[] args, FolderFound onFolder, FileFound onFile)
+        {
+            FSReaderScanParams scanParams = new FSReaderScanParams();
+            scanParams.ScanType = Array.IndexOf(args, "--formatted") > 0 ? ScanType.Formatted : ScanType.Normal;
+            scanParams.isDeletedPartitionScan = Array.IndexOf(args, "--deleted-partitions") > 0;
+            scanParams.TmpStoragePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Common.TempStorageFolderName);
+            reader.eFolderFound += onFolder;
+            reader.eFileFound += onFile;
+            bool scanned = reader.Scan(scanParams);
+            reader.eFolderFound -= onFolder;
+            reader.eFileFound -= onFile;
+            if (!scanned)
+                throw new InvalidOperationException("the scan failed");
+        }
+
+        static void PrintFile(SysFile file)
+        {
+            Console.WriteLine(string.Format("file   {0} {1} {2:yyyy-MM-dd HH:mm:ss}{3}", file.FolderPath, file.ActualSize,
+                                            file.Modified, file.Deleted ? " D" : ""));
+        }
+
+        static int Scan(string[] args)
+        {
+            using (VHDReader reader = OpenImage(Argument(args, 1)))
+                ScanImage(reader, args,
+                          folder => Console.WriteLine("folder " + folder.FolderPath + (folder.Deleted ? " D" : "")),
+                          PrintFile);
+            return 0;
+        }
+
+        /// <summary>
+        /// Scans, then lists the files of one folder as the scan database holds them.
+        /// </summary>
+        static int List(string[] args)
+        {
+            string folderPath = Argument(args, 2);
+            using (VHDReader reader = OpenImage(Argument(args, 1)))
+            {
+                SysFolder found = null;
+                ScanImage(reader, args, folder => { if (folder.FolderPath == folderPath) found = folder; }, file => { });
+                if (found == null)
+                    throw new ArgumentException("no such folder: " + folderPath);
+                reader.eFileFound += PrintFile;
+                reader.GetFolderFiles(found.FolderID, found.FolderPath);
+            }
+            return 0;
+        }
+
+        /// <summary>
+        /// Scans, then reads one file's bytes until the whole file is read, as a host does.
+        /// </summary>
+        static int Export(string[] args)
+        {
+            string filePath = Argument(args, 2);
+            string outFile = Argument(args, 3);
+            using (VHDReader reader = OpenImage(Argument(args, 1)))
+            {
+                SysFile found = null;
+                ScanImage(reader, args, folder => { }, file => { if (file.FolderPath == filePath) found = file; });
+                if (found == null)
+                    throw new ArgumentException("no such file: " + filePath);
+
+                long written = 0;
+                using (FileStream output = File.Create(outFile))
+                {
+                    while (written < found.ActualSize)
+                    {
+                        byte[] buffer;
+                        int read = reader.Read(found.FileID, out buffer, written, Common.ExportBufferSize, found.FolderPath);
+                        if (read <= 0)
+                            break;
+                        read = (int)Math.Min(read, found.ActualSize - written);
+                        output.Write(buffer, 0, read);
+                        written += read;
+                    }
+                }
+                Console.WriteLine(string.Format("exported {0} of {1} bytes to {2}", written, found.ActualSize, outFile));
+                if (written != found.ActualSize)
+                    throw new InvalidOperationException("the file could not be read whole");
             }
             return 0;
         }

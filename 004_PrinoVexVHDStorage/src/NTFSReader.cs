@@ -462,7 +462,7 @@ namespace PrinoVex.VHDStorage
                                     if (percent > 0 && percent <= 100)
                                         _storageReaderInstance.RaisePercentageEvent(percent / 2);
 
-                                    status = GetMFTFile(localTotalBytesRead, index, ref p_byteDataBuffer, out node, currentOffsetToRead);
+                                    status = GetMFTFile(currentOffsetToRead, index, ref p_byteDataBuffer, out node, currentOffsetToRead);
 
                                     if (node is ArrayList)
                                     {

@@ -25,25 +25,29 @@ path = sys.argv[2].encode('utf-16-le').ljust(520, b'\0')
 open(sys.argv[1], 'wb').write(struct.pack('<qqq', 1, 5000, 0) + path)
 PY
 
-fill_mounted() { # $1: mount point
+fill_mounted() { # $1: mount point. The volume is filled, then the gap and 160 KiB at the fill's end are freed,
+                 # so that big.bin must take both: it is fragmented. The deleted file comes last, so nothing reuses it.
     mkdir -p "$1/docs/nested" "$1/empty" "$1/\$RECYCLE.BIN/S-1-5-21-1"
     cp content/small.txt "content/A long file name.txt" "$1/docs/"
-    cp content/first.bin content/gap.bin content/after.bin "$1/docs/nested/"; sync
-    rm "$1/docs/nested/gap.bin"; sync
-    cp content/big.bin "$1/docs/nested/"
-    cp content/deleted.txt "$1/docs/"; sync; rm "$1/docs/deleted.txt"
+    cp content/first.bin content/gap.bin content/after.bin "$1/docs/nested/"
     cp content/'$I1A2B3C.txt' content/'$R1A2B3C.txt' "$1/\$RECYCLE.BIN/S-1-5-21-1/"; sync
+    dd if=/dev/zero of="$1/fill.bin" bs=64k status=none 2>/dev/null || true; sync
+    rm "$1/docs/nested/gap.bin"; truncate -s -160K "$1/fill.bin"; sync
+    cp content/big.bin "$1/docs/nested/"; sync
+    cp content/deleted.txt "$1/docs/"; sync; rm "$1/docs/deleted.txt"
 }
 
-fill_fat() { # $1: image
+fill_fat() { # $1: image; as fill_mounted, with mtools
     mmd -i "$1" ::docs ::docs/nested ::empty '::$RECYCLE.BIN' '::$RECYCLE.BIN/S-1-5-21-1'
     mcopy -i "$1" content/small.txt "content/A long file name.txt" ::docs/
     mcopy -i "$1" content/first.bin content/gap.bin content/after.bin ::docs/nested/
+    mcopy -i "$1" content/'$I1A2B3C.txt' content/'$R1A2B3C.txt' '::$RECYCLE.BIN/S-1-5-21-1/'
+    truncate -s $(( $(mdir -i "$1" :: | grep "bytes free" | tr -dc 0-9) - 163840 - 2048 )) fill.bin
+    mcopy -i "$1" fill.bin ::; rm fill.bin
     mdel -i "$1" ::docs/nested/gap.bin
     mcopy -i "$1" content/big.bin ::docs/nested/
     mcopy -i "$1" content/deleted.txt ::docs/
     mdel -i "$1" ::docs/deleted.txt
-    mcopy -i "$1" content/'$I1A2B3C.txt' content/'$R1A2B3C.txt' '::$RECYCLE.BIN/S-1-5-21-1/'
 }
 
 make_ntfs() { # $1: image, $2: size in MiB
