@@ -1,90 +1,137 @@
-using System.Collections.Generic;
+using System;
+using System.Runtime.CompilerServices;
 using TORTEZA.FileSystemItems;
-using TORTEZA.FileSystemReader;
 using PrinoVex.IO;
 
 namespace PrinoVex.VHDStorage
 {
-    public class FAT16Reader : IFileSystemReader
+    #region FAT16Reader
+
+    /// <summary>
+    /// Reads FAT16 as FAT32Reader reads FAT32, where the formats differ: the root directory is a fixed region after the
+    /// FATs and the clusters follow it, FAT entries are 16 bits and a chain ends at 0xFFF8 and above, and the BPB has no
+    /// FAT32 fields.
+    /// </summary>
+    public class FAT16Reader : FAT32Reader
     {
-        VHDReader _storageReaderInstance = null;
-        PartitionInfo _currentPartitionInfo = null;
-        SysReader _sysStorageReaderInstance = null;
-        public static string AllCSVReportDirectoryPath = ("Reports\\");
+        #region Constants
 
-        public event DelFileFound eFileFoundEvent;
-        public event DelFolderFound eFolderFoundEvent;
-        public event UpdatePercent eUpdatePercent;
+        public const uint EndOfClusterChainFAT16 = 0xFFF8;
 
+        public const int DirectoryEntrySize = 32;
+
+        public const int SerialNumberOffset = 0x27;
+
+        #endregion
+
+        #region Constructor
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public FAT16Reader(VHDReader storageReaderInstance, PartitionInfo currentPartitionInfo, SysReader sysStorageReaderInstance)
+            : base(storageReaderInstance, currentPartitionInfo, sysStorageReaderInstance)
         {
-            _storageReaderInstance = storageReaderInstance;
-            _currentPartitionInfo = currentPartitionInfo;
-            _sysStorageReaderInstance = sysStorageReaderInstance;
         }
 
-        public string ReaderID
+        #endregion
+
+        #region Properties
+
+        protected override string PartitionFolderName
         {
-            get { return _currentPartitionInfo.PartitionID.ReaderId; }
-            set { _currentPartitionInfo.PartitionID.ReaderId = value; }
+            get { return "Partition(FAT16)"; }
         }
 
-        public long PartitionOffset
+        #endregion
+
+        #region Methods
+
+        /// <summary>
+        /// As FAT32Reader's, with the serial number where the FAT16 BPB keeps it.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public new bool GetPartitionInformation(ref PartitionInfo currentPartitionInfo)
         {
-            get { return _currentPartitionInfo.Offset; }
+            bool boolReturn = base.GetPartitionInformation(ref currentPartitionInfo);
+            if (boolReturn)
+                currentPartitionInfo.PartitionID.ReaderId = BitConverter.ToUInt32(currentPartitionInfo.BootSector, SerialNumberOffset).ToString("X8");
+            return boolReturn;
         }
 
-        public SysReader CurrentSysStorageReaderInstance
+        /// <summary>
+        /// The root directory fills its whole region; cluster 0 is passed on, whose FAT entry always ends a chain.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        protected override bool ReadRootDirectory()
         {
-            get { return _sysStorageReaderInstance; }
+            long rootDirectoryDiskOffset;
+            bool boolReturn = GetRootDirectoryDiskOffset(out rootDirectoryDiskOffset);
+            if (boolReturn)
+            {
+                byte[] buffer = null;
+                boolReturn = _storageReaderInstance.GetDataBufferFromDiskOffset(rootDirectoryDiskOffset, out buffer, RootDirectorySize());
+                if (boolReturn)
+                    boolReturn = ReadAllEntries(ref buffer, RootFolderNodeNumberInFAT32, 0, false, false, false);
+            }
+            return boolReturn;
         }
 
-        public bool GetPartitionInformation(ref PartitionInfo currentPartitionInfo)
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        protected override byte[] GetFileAllocationTable()
         {
-            return false;
+            if (_fileAllocationTable == null)
+            {
+                long fatTableOffset = _currentPartitionInfo.Offset + (_bootSector.Value.CountOfReservedLogicalSectors * _currentPartitionInfo.BytesPerSectors);
+                _storageReaderInstance.GetDataBufferFromDiskOffset(fatTableOffset, out _fileAllocationTable, _bootSector.Value.SectorsPerFAT * _bootSector.Value.BytesPerLogicalSector);
+            }
+            return _fileAllocationTable;
         }
 
-        public bool NormalScan(FSReaderScanParams p_objScanParams)
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        protected override bool GetRootDirectoryDiskOffset(out long rootDirectoryOffset)
         {
-            return false;
+            rootDirectoryOffset = _currentPartitionInfo.Offset + (_bootSector.Value.CountOfReservedLogicalSectors + (long)_bootSector.Value.NumberOfCopiesOfFileAllocationTables * _bootSector.Value.SectorsPerFAT) * _bootSector.Value.BytesPerLogicalSector;
+            return true;
         }
 
-        public bool FormattedScan(FSReaderScanParams p_objScanParams)
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        protected override bool GetDiskOffsetFrom(uint startClusterNumber, out long diskOffset)
         {
-            return false;
+            GetRootDirectoryDiskOffset(out diskOffset);
+            diskOffset += RootDirectorySize() + ((long)startClusterNumber - 2) * _currentPartitionInfo.BytesPerCluster;
+            return true;
         }
 
-        public object[] GetFolderObjects(FolderID p_objFolderID)
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        protected override bool ReadNextClusterFromFAT(uint startClusterNumber, out uint nextClusterNumber)
         {
-            return null;
+            bool boolReturn = false;
+            nextClusterNumber = uint.MaxValue;
+            byte[] buffer = GetFileAllocationTable();
+            long startIndex = (long)startClusterNumber * 2;
+            if (buffer != null && buffer.Length >= startIndex + 2)
+            {
+                nextClusterNumber = BitConverter.ToUInt16(buffer, (int)startIndex);
+                boolReturn = true;
+            }
+            return boolReturn;
         }
 
-        public SysFile GetFile(FileID fileID)
+        /// <summary>
+        /// Free (0) and reserved (1) entries end a chain too, as in FAT32Reader.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        protected override bool IsClusterChainEnd(uint nextClusterNumber)
         {
-            return null;
+            return nextClusterNumber < 2 || nextClusterNumber >= EndOfClusterChainFAT16;
         }
 
-        public bool Remove(FileID fileID)
+        private int RootDirectorySize()
         {
-            return false;
+            return _bootSector.Value.MaximumRootEntries * DirectoryEntrySize;
         }
 
-        public bool ObtainStrayFileOffset(out List<long> p_lstStrayFilesOffset)
-        {
-            p_lstStrayFilesOffset = null;
-            return false;
-        }
-
-        internal bool CloneReader(out VHDReader p_objStorageReader, out PartitionInfo p_objPartitionInfo, out SysReader p_objSysStorageReader)
-        {
-            p_objStorageReader = null;
-            p_objPartitionInfo = null;
-            p_objSysStorageReader = null;
-            return false;
-        }
-
-        public void StopScan()
-        {
-        }
+        #endregion
     }
+
+    #endregion
 }

@@ -51,11 +51,11 @@ namespace PrinoVex.VHDStorage
 
         #region Fields
 
-        VHDReader _storageReaderInstance = null;
-        PartitionInfo _currentPartitionInfo = null;
+        protected VHDReader _storageReaderInstance = null;
+        protected PartitionInfo _currentPartitionInfo = null;
         SysReader _sysStorageReaderInstance = null;
 
-        d.BootSectorOrVBR? _bootSector = null;
+        protected d.BootSectorOrVBR? _bootSector = null;
 
         HashSet<long> _allFiles = null;
         HashSet<long> _allProcessedDiskOffsets = null;
@@ -75,7 +75,7 @@ namespace PrinoVex.VHDStorage
         List<long> m_VHDInternalData = null;
 
         CSVWriter[] _csvWriter = new CSVWriter[1];
-        byte[] _fileAllocationTable = null;
+        protected byte[] _fileAllocationTable = null;
         Int32 _count = 1;
 
         Int32 _noNameFileIterator = 0;
@@ -141,6 +141,14 @@ namespace PrinoVex.VHDStorage
             {
                 return _sysStorageReaderInstance;
             }
+        }
+
+        /// <summary>
+        /// Name of the folder that stands for the partition's root.
+        /// </summary>
+        protected virtual string PartitionFolderName
+        {
+            get { return "Partition(FAT32)"; }
         }
 
         public PartitionInfo CurrentPartitionInfo
@@ -332,7 +340,7 @@ namespace PrinoVex.VHDStorage
             bool boolReturn = true;
             SysFolder rootFolder = new SysFolder();
             rootFolder.Name = "Partition";
-            rootFolder.FolderPath = @"\" + _currentPartitionInfo.PartitionLabel + @"\" + rootFolder.Name + "(FAT32)";
+            rootFolder.FolderPath = @"\" + _currentPartitionInfo.PartitionLabel + @"\" + PartitionFolderName;
             rootFolder.FolderType = 0;
             FolderID rootID = new FolderID(ReaderID, _currentPartitionInfo.PartitionID.PartitionIdOrOffset.ToString(), RootFolderNodeNumberInFAT32.ToString());
             rootID.FolderNodeNumber = RootFolderNodeNumberInFAT32;
@@ -479,11 +487,11 @@ namespace PrinoVex.VHDStorage
                 {
                     if (folder.FolderID.FolderNodeNumber == RootFolderNodeNumberInFAT32)
                     {
-                        folder.FolderPath = @"\" + _currentPartitionInfo.PartitionLabel + @"\Partition(FAT32)";
+                        folder.FolderPath = @"\" + _currentPartitionInfo.PartitionLabel + @"\" + PartitionFolderName;
                     }
                     else
                     {
-                        folder.FolderPath = @"\" + _currentPartitionInfo.PartitionLabel + @"\Partition(FAT32)\" + folder.Name;
+                        folder.FolderPath = @"\" + _currentPartitionInfo.PartitionLabel + @"\" + PartitionFolderName + @"\" + folder.Name;
                     }
                     folder.PathSequence.Add(folder.FolderID.FolderNodeNumber, folder.Name);
                     if (_allFolders.ContainsKey(folder.ParentFolderID))
@@ -509,7 +517,7 @@ namespace PrinoVex.VHDStorage
                         }
                         if (parentFolder.FolderID.FolderNodeNumber == RootFolderNodeNumberInFAT32)
                         {
-                            folder.FolderPath = @"\" + _currentPartitionInfo.PartitionLabel + @"\Partition(FAT32)" + _folderPath + @"\" + folder.Name;
+                            folder.FolderPath = @"\" + _currentPartitionInfo.PartitionLabel + @"\" + PartitionFolderName + _folderPath + @"\" + folder.Name;
                             folder.PathSequence.Add(parentFolder.FolderID.FolderNodeNumber, parentFolder.Name);
                             break;
                         }
@@ -540,11 +548,11 @@ namespace PrinoVex.VHDStorage
                 {
                     if (parentFolder.FolderID.FolderNodeNumber == RootFolderNodeNumberInFAT32)
                     {
-                        file.FolderPath = @"\" + _currentPartitionInfo.PartitionLabel + @"\Partition(FAT32)\" + file.Name;
+                        file.FolderPath = @"\" + _currentPartitionInfo.PartitionLabel + @"\" + PartitionFolderName + @"\" + file.Name;
                     }
                     else
                     {
-                        file.FolderPath = @"\" + _currentPartitionInfo.PartitionLabel + @"\Partition(FAT32)\" + parentFolder.Name + @"\" + file.Name;
+                        file.FolderPath = @"\" + _currentPartitionInfo.PartitionLabel + @"\" + PartitionFolderName + @"\" + parentFolder.Name + @"\" + file.Name;
                     }
                 }
                 else
@@ -563,7 +571,7 @@ namespace PrinoVex.VHDStorage
                         }
                         if (Folder.FolderID.FolderNodeNumber == RootFolderNodeNumberInFAT32)
                         {
-                            file.FolderPath = @"\" + _currentPartitionInfo.PartitionLabel + @"\Partition(FAT32)" + folderPath + @"\" + parentFolder.Name + @"\" + file.Name;
+                            file.FolderPath = @"\" + _currentPartitionInfo.PartitionLabel + @"\" + PartitionFolderName + folderPath + @"\" + parentFolder.Name + @"\" + file.Name;
                             break;
                         }
                         folderPath = @"\" + Folder.Name + folderPath;
@@ -593,7 +601,7 @@ namespace PrinoVex.VHDStorage
                 if (allFolders == null)
                     allFolders = new Dictionary<long, Dictionary<long, object>>();
                 if (folder.FolderID.FolderNodeNumber == RootFolderNodeNumberInFAT32)
-                    folder.Name = "Partition(FAT32)";
+                    folder.Name = PartitionFolderName;
                 ReadPath(folder);
                 while (allFolders.ContainsKey(folder.FolderID.FolderNodeNumber))
                 {
@@ -652,7 +660,7 @@ namespace PrinoVex.VHDStorage
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private bool ReadRootDirectory()
+        protected virtual bool ReadRootDirectory()
         {
             long rootDirectoryDiskOffset;
             bool boolReturn = false;
@@ -741,7 +749,7 @@ namespace PrinoVex.VHDStorage
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private bool ReadAllEntries(ref byte[] buffer, long parentNodeNumber, uint currentClusterNumber, bool isDeleted, bool isOtherCluster, bool isLongName)
+        protected bool ReadAllEntries(ref byte[] buffer, long parentNodeNumber, uint currentClusterNumber, bool isDeleted, bool isOtherCluster, bool isLongName)
         {
             bool boolReturn = true;
             if (buffer != null && buffer.Length > 0)
@@ -989,7 +997,7 @@ namespace PrinoVex.VHDStorage
             bool boolReturn = true;
             SysFolder rootFolder = new SysFolder();
             rootFolder.Name = "Partition";
-            rootFolder.FolderPath = @"\" + _currentPartitionInfo.PartitionLabel + @"\" + rootFolder.Name + "(FAT32)";
+            rootFolder.FolderPath = @"\" + _currentPartitionInfo.PartitionLabel + @"\" + PartitionFolderName;
             rootFolder.FolderType = 0;
             FolderID rootID = new FolderID(ReaderID, _currentPartitionInfo.PartitionID.PartitionIdOrOffset.ToString(), folderNodeNumber.ToString());
             rootID.FolderNodeNumber = folderNodeNumber;
@@ -1216,11 +1224,11 @@ namespace PrinoVex.VHDStorage
                 {
                     if (folder.FolderID.FolderNodeNumber == _rootDirectoryOffsetFormattedScan)
                     {
-                        folder.FolderPath = @"\" + _currentPartitionInfo.PartitionLabel + @"\Partition(FAT32)";
+                        folder.FolderPath = @"\" + _currentPartitionInfo.PartitionLabel + @"\" + PartitionFolderName;
                     }
                     else
                     {
-                        folder.FolderPath = @"\" + _currentPartitionInfo.PartitionLabel + @"\Partition(FAT32)\" + folder.Name;
+                        folder.FolderPath = @"\" + _currentPartitionInfo.PartitionLabel + @"\" + PartitionFolderName + @"\" + folder.Name;
                     }
                     folder.PathSequence.Add(folder.FolderID.FolderNodeNumber, folder.Name);
                     if (_allFolders.ContainsKey(folder.ParentFolderID))
@@ -1246,7 +1254,7 @@ namespace PrinoVex.VHDStorage
                         }
                         if (parentFolder.FolderID.FolderNodeNumber == _rootDirectoryOffsetFormattedScan)
                         {
-                            folder.FolderPath = @"\" + _currentPartitionInfo.PartitionLabel + @"\Partition(FAT32)" + _folderPath + @"\" + folder.Name;
+                            folder.FolderPath = @"\" + _currentPartitionInfo.PartitionLabel + @"\" + PartitionFolderName + _folderPath + @"\" + folder.Name;
                             folder.PathSequence.Add(parentFolder.FolderID.FolderNodeNumber, parentFolder.Name);
                             break;
                         }
@@ -1277,11 +1285,11 @@ namespace PrinoVex.VHDStorage
                 {
                     if (parentFolder.FolderID.FolderNodeNumber == _rootDirectoryOffsetFormattedScan)
                     {
-                        file.FolderPath = @"\" + _currentPartitionInfo.PartitionLabel + @"\Partition(FAT32)\" + file.Name;
+                        file.FolderPath = @"\" + _currentPartitionInfo.PartitionLabel + @"\" + PartitionFolderName + @"\" + file.Name;
                     }
                     else
                     {
-                        file.FolderPath = @"\" + _currentPartitionInfo.PartitionLabel + @"\Partition(FAT32)\" + parentFolder.Name + @"\" + file.Name;
+                        file.FolderPath = @"\" + _currentPartitionInfo.PartitionLabel + @"\" + PartitionFolderName + @"\" + parentFolder.Name + @"\" + file.Name;
                     }
                 }
                 else
@@ -1300,7 +1308,7 @@ namespace PrinoVex.VHDStorage
                         }
                         if (Folder.FolderID.FolderNodeNumber == _rootDirectoryOffsetFormattedScan)
                         {
-                            file.FolderPath = @"\" + _currentPartitionInfo.PartitionLabel + @"\Partition(FAT32)" + folderPath + @"\" + parentFolder.Name + @"\" + file.Name;
+                            file.FolderPath = @"\" + _currentPartitionInfo.PartitionLabel + @"\" + PartitionFolderName + folderPath + @"\" + parentFolder.Name + @"\" + file.Name;
                             break;
                         }
                         folderPath = @"\" + Folder.Name + folderPath;
@@ -1330,7 +1338,7 @@ namespace PrinoVex.VHDStorage
                 if (allFolders == null)
                     allFolders = new Dictionary<long, Dictionary<long, object>>();
                 if (folder.FolderID.FolderNodeNumber == _rootDirectoryOffsetFormattedScan)
-                    folder.Name = "Partition(FAT32)";
+                    folder.Name = PartitionFolderName;
                 ReadPathFormattedScan(folder);
                 if (RegisteredPath != null && RegisteredPath.Count > 0)
                 {
@@ -2023,7 +2031,7 @@ namespace PrinoVex.VHDStorage
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private byte[] GetFileAllocationTable()
+        protected virtual byte[] GetFileAllocationTable()
         {
             bool boolBytesRead = true;
             byte[] boolData = null;
@@ -2148,7 +2156,7 @@ namespace PrinoVex.VHDStorage
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private bool GetRootDirectoryDiskOffset(out long rootDirectoryOffset)
+        protected virtual bool GetRootDirectoryDiskOffset(out long rootDirectoryOffset)
         {
             bool boolReturn = true;
             rootDirectoryOffset = -1;
@@ -2158,7 +2166,7 @@ namespace PrinoVex.VHDStorage
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private bool GetDiskOffsetFrom(uint startClusterNumber, out long diskOffset)
+        protected virtual bool GetDiskOffsetFrom(uint startClusterNumber, out long diskOffset)
         {
             bool boolReturn = true;
             diskOffset = -1;
@@ -2213,7 +2221,7 @@ namespace PrinoVex.VHDStorage
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private bool ReadNextClusterFromFAT(uint startClusterNumber, out uint nextClusterNumber)
+        protected virtual bool ReadNextClusterFromFAT(uint startClusterNumber, out uint nextClusterNumber)
         {
             bool boolReturn = false;
             nextClusterNumber = uint.MaxValue;
@@ -2231,7 +2239,7 @@ namespace PrinoVex.VHDStorage
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private bool IsClusterChainEnd(uint nextClusterNumber)
+        protected virtual bool IsClusterChainEnd(uint nextClusterNumber)
         {
             bool boolReturn = false;
             if (!(nextClusterNumber != EndOfClusterChain1 && nextClusterNumber != EndOfClusterChain2 && nextClusterNumber <= EndOfClusterChain3 && nextClusterNumber != EndOfClusterChain4))

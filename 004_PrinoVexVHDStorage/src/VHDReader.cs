@@ -2286,7 +2286,8 @@ namespace PrinoVex.VHDStorage
                         _allRNodeNumbers.Add(p_objFolder.FolderID.FolderNodeNumber);
                 }
 
-                result = true;
+                // A folder of another partition may hold the same node number: that one is not held back.
+                result = _allRecycleBinFolders[p_objFolder.FolderID.FolderNodeNumber] == p_objFolder;
             }
 
             return result;
