@@ -2818,6 +2818,9 @@ namespace PrinoVex.VHDStorage
             p_btBuffer = null;
             try
             {
+                // A read from offset 0 starts the file anew, whatever file was read before.
+                if (p_lngOffset == 0)
+                    m_objActiveTransferFile = new SysFile();
 
                 TORTEZA.FileSystemReader.IFileSystemReader currentFileSystemReader = _fileSystemReaders[p_objFileID.ParentFolderID.PartitionID.ReaderId];
                 if (currentFileSystemReader is NTFSReader)
