@@ -1802,7 +1802,7 @@ namespace PrinoVex.VHDStorage
             int percentage = 0;
             if (this.eUpdatePercent != null)
                 this.eUpdatePercent(percentage);
-            while (!(currentOffset + 0x02000000 > TotalPartitionSpace))
+            while (currentOffset < TotalPartitionSpace)
             {
                 if (_isStopScan)
                 {
@@ -1811,7 +1811,7 @@ namespace PrinoVex.VHDStorage
                 byte[] buffer = null;
                 try
                 {
-                    boolReturn = _storageReaderInstance.GetDataBufferFromDiskOffset(currentOffset, out buffer, (int)0x02000000);
+                    boolReturn = _storageReaderInstance.GetDataBufferFromDiskOffset(currentOffset, out buffer, (int)Math.Min(0x02000000, TotalPartitionSpace - currentOffset));
                     if (buffer == null)
                     {
                         currentOffset += 0x02000000;

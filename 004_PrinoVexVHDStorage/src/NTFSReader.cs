@@ -590,7 +590,7 @@ namespace PrinoVex.VHDStorage
                     byteDataBuffer = null;
                     try
                     {
-                        status = _storageReaderInstance.GetDataBufferFromDiskOffset(PartitionStartOffset, out byteDataBuffer, 33554432);
+                        status = _storageReaderInstance.GetDataBufferFromDiskOffset(PartitionStartOffset, out byteDataBuffer, (int)Math.Min(33554432L, partitionEndOffset - PartitionStartOffset));
                         if (byteDataBuffer == null)
                         {
                             PartitionStartOffset += 33554432L;

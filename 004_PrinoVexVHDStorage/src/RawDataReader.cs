@@ -375,8 +375,8 @@ namespace PrinoVex.VHDStorage
                 if (isSignatureFound)
                 {
                     int frameSize = 0;
-                    if (p_intSignatureOffset < p_byteDataBuffer.Length - 2)
-                        return false; //previous part of the signature is in Cluster N -1
+                    if (p_intSignatureOffset >= p_byteDataBuffer.Length - 2)
+                        return false; //the rest of the signature is in Cluster N + 1
 
                     // Header fields: byte 1 holds the version bit and the layer bits. Byte 2 holds
                     // bitrate index (high nibble), sample-rate index (bits 2-3) and the padding
@@ -421,7 +421,8 @@ namespace PrinoVex.VHDStorage
                         p_intSignatureOffset = p_intSignatureOffset + frameSize;
                     }
 
-                    p_longRawDataEndOffset = p_longRawDataEndOffset + frameSize;
+                    // The length starts at -1, which means no frame was measured yet.
+                    p_longRawDataEndOffset = Math.Max(p_longRawDataEndOffset, 0) + frameSize;
                     isSignatureFound = true;
                 }
                 else
@@ -543,6 +544,8 @@ namespace PrinoVex.VHDStorage
             f_longRawDataEnd = -1;
 
             result = ReadRawOffice97_2003Files(p_sysStorageReaderInstance, p_longOffset, p_longClusterSize, out f_longRawDataEnd, out fileAuthor, out officeApp);
+            if (result)
+                result = ConvertRawDataClusterToDataRuns(p_objFileFromRaw, p_longOffset, f_longRawDataEnd, p_longClusterSize, ref p_hashAllProcessedDiskOffsets);
 
             if (officeApp.Contains("Word"))
                 p_intFileTypeID = (int)FileTypeIDEnum.FileType.DOC;
@@ -594,6 +597,7 @@ namespace PrinoVex.VHDStorage
                     long propertySetOffset = (intPropertySetOffset + 1) * 512;
                     propertySetOffset += p_intOffset;
                     ParsePropertySetStream(p_sysStorageReaderInstance, propertySetOffset, longCompoundFileDirectoryOffset, out p_strFileAuthor, out p_strOfficeApp);
+                    p_longRawDataEndOffset = p_intOffset + ObtainCompoundFileSize(p_sysStorageReaderInstance, p_intOffset, buffer);
                     result = true;
                 }
             }
@@ -603,6 +607,28 @@ namespace PrinoVex.VHDStorage
             }
 
             return result;
+        }
+
+        /// <summary>
+        /// Size of a compound file of 512-byte sectors: up to the last sector that its FAT marks as used. The header
+        /// holds the number of FAT sectors at byte 44 and the first 109 of their sector numbers from byte 76.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static long ObtainCompoundFileSize(VHDReader p_sysStorageReaderInstance, long p_longOffset, byte[] p_byteHeader)
+        {
+            long lastUsedSector = -1;
+            int fatSectorCount = BitConverter.ToInt32(p_byteHeader, 44);
+            for (int index = 0; index < fatSectorCount && index < 109; index++)
+            {
+                byte[] fatSector = null;
+                int fatSectorNumber = BitConverter.ToInt32(p_byteHeader, 76 + index * 4);
+                if (fatSectorNumber < 0 || !p_sysStorageReaderInstance.GetDataBufferFromDiskOffset(p_longOffset + (fatSectorNumber + 1) * 512L, out fatSector, 512) || fatSector == null)
+                    break;
+                for (int entry = 0; entry + 4 <= fatSector.Length; entry += 4)
+                    if (BitConverter.ToUInt32(fatSector, entry) != 0xFFFFFFFF)
+                        lastUsedSector = index * 128 + entry / 4;
+            }
+            return (lastUsedSector + 2) * 512;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -783,7 +809,8 @@ namespace PrinoVex.VHDStorage
                         p_hashAllProcessedDiskOffsets.Add(p_intOffset);
                     }
 
-                    result = p_sysStorageReaderInstance.GetDataBufferFromDiskOffset(p_intOffset, out buffer, (int)p_intClusterSize);
+                    // 21 bytes more, so that a trailer (22 bytes at most) that begins in this cluster is found whole.
+                    result = p_sysStorageReaderInstance.GetDataBufferFromDiskOffset(p_intOffset, out buffer, (int)p_intClusterSize + 21);
                     // A cluster that fails to read is stepped over, not treated as the end.
                     if (result)
                     {

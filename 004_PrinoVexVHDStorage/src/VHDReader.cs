@@ -1675,7 +1675,7 @@ namespace PrinoVex.VHDStorage
 
                                     if (!_DALInstance.m_isDataBaseExists)
                                     {
-                                        RawDataReader.m_IsFirstSweepThroughVolumeComplete = true;
+                                        RawDataReader.m_IsFirstSweepThroughVolumeComplete = false;
                                         if (p_objScanParams.ScanType == ScanType.Normal)
                                             currentFileSystemReader.NormalScan(p_objScanParams);
                                         else if (p_objScanParams.ScanType == ScanType.Formatted)
@@ -2464,7 +2464,8 @@ namespace PrinoVex.VHDStorage
 
         public bool Scan_old(FSReaderScanParams p_objScanParams)
         {
-            _scanningModeOn = true;
+            // This scan keeps no database, so nothing it finds is inserted in one.
+            _scanningModeOn = false;
             StopScan();
             CurrentPercentage = 0;
 
@@ -2488,6 +2489,7 @@ namespace PrinoVex.VHDStorage
                     currentFileSystemReader.eFolderFoundEvent += new DelFolderFound(FileSystemReader_eFolderFoundEvent);
                     currentFileSystemReader.eUpdatePercent += new UpdatePercent(FileSystemReader_eUpdatePercent);
 
+                    RawDataReader.m_IsFirstSweepThroughVolumeComplete = false;
                     currentFileSystemReader.FormattedScan(p_objScanParams);
                     if (eUpdatePercent != null)
                         eUpdatePercent(100);

@@ -3,6 +3,7 @@
 using TORTEZA.FileSystemItems;
 using TORTEZA.FileSystemReader;
 using PrinoVex.IO;
+using PrinoVex.FileSignatures;
 using PrinoVex.Storage.IO;
 using PrinoVex.VHDXStorage.Core.exFATStructure;
 using System;
@@ -247,17 +248,49 @@ namespace PrinoVex.VHDStorage
                 if (!_storageReaderInstance.GetDataBufferFromDiskOffset(diskOffset, out clusterBuffer, (int)_currentPartitionInfo.BytesPerCluster) || clusterBuffer == null)
                     continue;
 
+                int fileTypeID;
                 ExamineClusterForNTFSFiles(ref clusterBuffer, diskOffset);
                 if (IsEntrySetFound(clusterBuffer, 0))
                 {
                     SysFolder genericFolder = CreateFolder("DIR" + (GenericDirectoryIterator % 10000), GenericDirectoryIterator++, (SysFolder)_allFolders[RootFolderNodeNumberInexFAT][RootFolderNodeNumberInexFAT], true);
                     ReadDirectory(clusterNumber, _currentPartitionInfo.BytesPerCluster, true, genericFolder, true);
                 }
+                else if (FileTypeSignatures.IsRawDataFound(ref clusterBuffer, out fileTypeID) && RawDataReader.CheckDuplication(diskOffset))
+                    CarveRawFile(diskOffset, fileTypeID);
                 RaisePercentageEvent((int)((clusterNumber * 100L) / (clusterCount + 2)));
             }
             RawDataReader.m_IsFirstSweepThroughVolumeComplete = true;
             RaisePercentageEvent(100);
             return boolReturn;
+        }
+
+        /// <summary>
+        /// A raw file carved from its signature goes into Raw Files, in the folder of its extension.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void CarveRawFile(long diskOffset, int fileTypeID)
+        {
+            SysFile rawFile = null;
+            if (!RawDataReader.GenerateFileFromRawData(_storageReaderInstance, _currentPartitionInfo.BytesPerCluster, diskOffset, out rawFile, ref fileTypeID, ref _allProcessedDiskOffsets))
+                return;
+
+            SysFolder rootFolder = (SysFolder)_allFolders[RootFolderNodeNumberInexFAT][RootFolderNodeNumberInexFAT];
+            if (!_allFolders.ContainsKey(Common.RawFilesParentFolderID))
+                CreateFolder(Common.RawFilesParentFolderName, Common.RawFilesParentFolderID, rootFolder, true);
+            long extensionFolderNodeNumber = RawDataReader.InverseID(fileTypeID);
+            if (!RawDataReader.CheckIfFolderForExtensionIsCreated(fileTypeID, ref _allFolders))
+                CreateFolder(rawFile.Name.Substring(rawFile.Name.LastIndexOf(".") + 1).ToUpper(), extensionFolderNodeNumber,
+                             (SysFolder)_allFolders[Common.RawFilesParentFolderID][Common.RawFilesParentFolderID], true);
+
+            SysFolder extensionFolder = (SysFolder)_allFolders[extensionFolderNodeNumber][extensionFolderNodeNumber];
+            rawFile.Deleted = true;
+            rawFile.FileID = new FileID();
+            rawFile.FileID.FileNodeNumber = _nodeIterator++;
+            rawFile.FileID.ParentFolderID = new FolderID(ReaderID, _currentPartitionInfo.PartitionID.PartitionIdOrOffset.ToString(), extensionFolderNodeNumber.ToString());
+            rawFile.FolderPath = extensionFolder.FolderPath + @"\" + rawFile.Name;
+            AddItem(extensionFolderNodeNumber, rawFile.FileID.FileNodeNumber, rawFile);
+            if (eFileFoundEvent != null)
+                eFileFoundEvent(rawFile);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

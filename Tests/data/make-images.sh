@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Makes the test disk images (gzipped .vhd files beside this script). Needs root, fuse and a loop device, and
-# Debian's fdisk, dosfstools, mtools, ntfs-3g, exfat-fuse, exfatprogs and qemu-utils.
+# Debian's fdisk, dosfstools, mtools, ntfs-3g, exfat-fuse, exfatprogs, imagemagick and qemu-utils.
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
 work=$(mktemp -d)
@@ -110,5 +110,110 @@ put lost.raw ntfs.img 2048; put lost.raw fat32.img 18432
 dd if=/dev/zero of=lost.raw bs=1 seek=$((0x1CE)) count=16 conv=notrunc status=none
 vhd lost.raw lost fixed
 
+# Formatted: the same four file systems, each filled with folders and sample files of the kinds that carving knows,
+# then formatted again.
+mkdir samples
+convert -size 64x48 gradient:red-blue -strip samples/photo.jpg
+python3 - samples <<'PY'
+import io, struct, sys, wave, zipfile
+out = sys.argv[1] + '/'
+
+def ooxml(name, part, content_type):
+    with zipfile.ZipFile(out + name, 'w', zipfile.ZIP_DEFLATED) as z:
+        z.writestr('[Content_Types].xml', '<?xml version="1.0" encoding="UTF-8"?><Types xmlns="http://schemas.openxmlformats.org/package/2006/content-types">'
+                   '<Default Extension="xml" ContentType="application/xml"/><Override PartName="/' + part + '" ContentType="' + content_type + '"/></Types>')
+        z.writestr(part, '<?xml version="1.0" encoding="UTF-8"?><root>' + 'recovered ' * 300 + '</root>')
+ooxml('report.docx', 'word/document.xml', 'application/vnd.openxmlformats-officedocument.wordprocessingml.document.main+xml')
+ooxml('sheet.xlsx', 'xl/workbook.xml', 'application/vnd.openxmlformats-officedocument.spreadsheetml.sheet.main+xml')
+
+# A compound file of 512-byte sectors: FAT (0), directory (1), SummaryInformation (2-9), WordDocument (10-17).
+def entry(name, kind, left, right, child, start, size):
+    raw = name.encode('utf-16-le') + b'\0\0'
+    return raw.ljust(64, b'\0') + struct.pack('<HBBIII', len(raw), kind, 1, left, right, child) + b'\0' * 36 + struct.pack('<IQ', start, size)
+def prop_string(text):
+    raw = text.encode('ascii') + b'\0'
+    return struct.pack('<II', 0x1E, len(raw)) + raw.ljust((len(raw) + 3) // 4 * 4, b'\0')
+values = [(4, prop_string('Tester')), (1, struct.pack('<IHH', 2, 1252, 0)), (0x12, prop_string('Microsoft Office Word'))]
+offset, pairs, data = 8 + 8 * len(values), b'', b''
+for pid, value in values:
+    pairs += struct.pack('<II', pid, offset + len(data)); data += value
+section = struct.pack('<II', 8 + len(pairs) + len(data), len(values)) + pairs + data
+fmtid = bytes.fromhex('E0859FF2F94F6810AB9108002B27B3D9')
+summary = (struct.pack('<HHI', 0xFFFE, 0, 0x00020006) + b'\0' * 16 + struct.pack('<I', 1) + fmtid + struct.pack('<I', 48) + section).ljust(4096, b'\0')
+word = (struct.pack('<HH', 0xA5EC, 0xC1) + b'recovered text ' * 200).ljust(4096, b'\0')
+NONE, END, FREE = 0xFFFFFFFF, 0xFFFFFFFE, 0xFFFFFFFF
+header = bytes.fromhex('D0CF11E0A1B11AE1') + b'\0' * 16 + struct.pack('<HHHHH', 0x3E, 3, 0xFFFE, 9, 6) + b'\0' * 6
+header += struct.pack('<IIIIIIIII', 0, 1, 1, 0, 4096, END, 0, END, 0) + struct.pack('<I', 0) + struct.pack('<I', FREE) * 108
+fat = [0xFFFFFFFD, END] + list(range(3, 10)) + [END] + list(range(11, 18)) + [END]
+fat = struct.pack('<128I', *(fat + [FREE] * (128 - len(fat))))
+directory = entry('Root Entry', 5, NONE, NONE, 1, END, 0) + entry('\x05SummaryInformation', 2, 2, NONE, NONE, 2, 4096)
+directory += entry('WordDocument', 2, NONE, NONE, NONE, 10, 4096) + b'\0' * 128
+open(out + 'letter.doc', 'wb').write(header + fat + directory + summary + word)
+
+# MPEG-1 Layer III frames, 128 kbit/s at 44.1 kHz: 417 bytes each.
+open(out + 'song.mp3', 'wb').write((bytes.fromhex('FFFB9000') + b'\x55' * 413) * 24)
+
+buffer = io.BytesIO()
+with wave.open(buffer, 'wb') as w:
+    w.setnchannels(1); w.setsampwidth(1); w.setframerate(8000); w.writeframes(bytes((i * 7) % 256 for i in range(8000)))
+open(out + 'tone.wav', 'wb').write(buffer.getvalue())
+
+pixels = b''.join(bytes((x * 16, y * 16, 128)) * 1 for y in range(16) for x in range(16))
+open(out + 'picture.bmp', 'wb').write(b'BM' + struct.pack('<IHHI', 54 + len(pixels), 0, 0, 54) +
+    struct.pack('<IiiHHIIiiII', 40, 16, 16, 1, 24, 0, len(pixels), 2835, 2835, 0, 0) + pixels)
+
+objects = [b'<< /Type /Catalog /Pages 2 0 R >>', b'<< /Type /Pages /Kids [3 0 R] /Count 1 >>',
+           b'<< /Type /Page /Parent 2 0 R /MediaBox [0 0 200 200] >>']
+pdf = b'%PDF-1.4\n'
+offsets = []
+for number, body in enumerate(objects, 1):
+    offsets.append(len(pdf)); pdf += b'%d 0 obj\n' % number + body + b'\nendobj\n'
+xref = len(pdf)
+pdf += b'xref\n0 4\n0000000000 65535 f \n' + b''.join(b'%010d 00000 n \n' % o for o in offsets)
+pdf += b'trailer\n<< /Size 4 /Root 1 0 R >>\nstartxref\n%d\n%%%%EOF' % xref
+open(out + 'paper.pdf', 'wb').write(pdf)
+PY
+
+# The samples lie in the root directory, which the new format overwrites: only carving finds them again.
+fill_samples_mounted() { # $1: mount point
+    mkdir -p "$1/keep/inner"; cp content/small.txt content/first.bin "$1/keep/"; cp content/big.bin "$1/keep/inner/"
+    cp samples/* "$1/"; sync
+}
+fill_samples_fat() { # $1: image
+    mmd -i "$1" ::keep ::keep/inner
+    mcopy -i "$1" content/small.txt content/first.bin ::keep/; mcopy -i "$1" content/big.bin ::keep/inner/
+    mcopy -i "$1" samples/* ::
+}
+truncate -s 8M fntfs.img; mkntfs -F -Q -q fntfs.img 2>/dev/null; ntfs-3g fntfs.img mnt; fill_samples_mounted mnt; fusermount -u mnt
+cp fntfs.img cross.img; mkntfs -F -Q -q fntfs.img 2>/dev/null
+mkfs.fat -F 32 -s 8 cross.img >/dev/null 2>&1                                    # NTFS formatted again as FAT32
+truncate -s 34M ffat32.img; mkfs.fat -F 32 -s 1 ffat32.img >/dev/null 2>&1; fill_samples_fat ffat32.img
+mkfs.fat -F 32 -s 1 ffat32.img >/dev/null 2>&1
+truncate -s 8M ffat16.img; mkfs.fat -F 16 -s 1 ffat16.img >/dev/null 2>&1; fill_samples_fat ffat16.img
+mkfs.fat -F 16 -s 1 ffat16.img >/dev/null 2>&1
+truncate -s 8M fexfat.img; mkfs.exfat fexfat.img >/dev/null
+loop=$(losetup -f --show fexfat.img); mount.exfat-fuse "$loop" mnt >/dev/null; fill_samples_mounted mnt
+fusermount -u mnt; losetup -d "$loop"; mkfs.exfat fexfat.img >/dev/null
+
+truncate -s 62M formatted.raw
+sfdisk -q formatted.raw <<'SF'
+label: dos
+start=2048, size=16384, type=7
+start=18432, size=69632, type=c
+start=88064, size=16384, type=7
+start=104448, size=20480, type=5
+start=106496, size=16384, type=e
+SF
+put formatted.raw fntfs.img 2048; put formatted.raw ffat32.img 18432; put formatted.raw fexfat.img 88064; put formatted.raw ffat16.img 106496
+vhd formatted.raw formatted fixed
+
+truncate -s 10M cross.raw
+sfdisk -q cross.raw <<'SF'
+label: dos
+start=2048, size=16384, type=c
+SF
+put cross.raw cross.img 2048
+vhd cross.raw cross fixed
+
 # The files the images hold, to compare exports with.
-cp content/small.txt content/big.bin content/first.bin "content/A long file name.txt" "$here/"
+cp content/small.txt content/big.bin content/first.bin "content/A long file name.txt" samples/* "$here/"

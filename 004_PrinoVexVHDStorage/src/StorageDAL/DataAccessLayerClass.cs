@@ -3,13 +3,12 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using Mono.Data.Sqlite;
-using PrinoVex.VHDStorage;
 using TORTEZA.FileSystemItems;
 
 namespace StorageDAL
 {
     /// <summary>
-    /// The scan database: one SQLite file for each reader and scan type, in the temporary storage folder. What a scan
+    /// The scan database: one SQLite file for each reader and scan type, in the system's temporary folder. What a scan
     /// inserts is kept in a transaction until commitTransaction; a scan that ended sends folder item -100 last, and a
     /// database that holds it holds a whole scan.
     /// </summary>
@@ -69,7 +68,8 @@ CREATE TABLE IF NOT EXISTS FolderItem (FolderNodeNumber INTEGER);";
             if (_connection != null)
                 _connection.Dispose();
 
-            string folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Common.TempStorageFolderName);
+            // Not the program's Temp folder: carving empties that one.
+            string folder = Path.Combine(Path.GetTempPath(), "Security");
             Directory.CreateDirectory(folder);
             string filePath = Path.Combine(folder, readerId + "_" + scanType + ".db");
 
