@@ -19,7 +19,8 @@ namespace Example
     public static class Program
     {
         const string Usage = "usage: Example partitions IMAGE | scan IMAGE [--formatted] [--deleted-partitions] | " +
-                             "ls IMAGE FOLDERPATH | export IMAGE FILEPATH OUTFILE | controls";
+                             "ls IMAGE FOLDERPATH | export IMAGE FILEPATH OUTFILE | " +
+                             "search IMAGE TEXT [--created|--modified|--accessed FROM TO] | controls";
 
         public static int Main(string[] args)
         {
@@ -36,6 +37,8 @@ namespace Example
                         return List(args);
                     case "export":
                         return Export(args);
+                    case "search":
+                        return Search(args);
                     case "controls":
                         return Controls();
                     default:
@@ -95,6 +98,7 @@ namespace Example
 
         /// <summary>
         /// Scans every partition of the image as the options ask; folders and files are handed to the callbacks as found.
+        /// Ctrl+C stops the scan, which then ends with what it found so far.
         /// </summary>
         static void ScanImage(VHDReader reader, string[] args, FolderFound onFolder, FileFound onFile)
         {
@@ -102,9 +106,12 @@ namespace Example
             scanParams.ScanType = Array.IndexOf(args, "--formatted") > 0 ? ScanType.Formatted : ScanType.Normal;
             scanParams.isDeletedPartitionScan = Array.IndexOf(args, "--deleted-partitions") > 0;
             scanParams.TmpStoragePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Common.TempStorageFolderName);
+            ConsoleCancelEventHandler onCancel = (sender, e) => { e.Cancel = true; reader.StopScan(); Console.Error.WriteLine("scan stopped"); };
             reader.eFolderFound += onFolder;
             reader.eFileFound += onFile;
+            Console.CancelKeyPress += onCancel;
             bool scanned = reader.Scan(scanParams);
+            Console.CancelKeyPress -= onCancel;
             reader.eFolderFound -= onFolder;
             reader.eFileFound -= onFile;
             if (!scanned)
@@ -177,6 +184,46 @@ namespace Example
                     throw new InvalidOperationException("the file could not be read whole");
             }
             return 0;
+        }
+
+        /// <summary>
+        /// Scans, then searches every folder found for files whose name holds the text; a date option and its range
+        /// (yyyy-MM-dd) keep only files whose date of that kind falls in it. Without one, any date will do.
+        /// </summary>
+        static int Search(string[] args)
+        {
+            SearchReaderParams searchParams = new SearchReaderParams();
+            searchParams.TextToSearch = Argument(args, 2);
+            searchParams.FilterType = SearchFilterType.All;
+            searchParams.From = new DateTime(1, 1, 2);
+            searchParams.To = DateTime.MaxValue;
+            if (args.Length > 3)
+            {
+                string[] filters = { "--created", "--modified", "--accessed" };
+                int filter = Array.IndexOf(filters, args[3]);
+                if (filter < 0)
+                    throw new ArgumentException(Usage);
+                searchParams.FilterType = new[] { SearchFilterType.DateCreated, SearchFilterType.DateModified, SearchFilterType.DateAccessed }[filter];
+                searchParams.From = ParseDate(Argument(args, 4));
+                searchParams.To = ParseDate(Argument(args, 5));
+            }
+
+            using (VHDReader reader = OpenImage(Argument(args, 1)))
+            {
+                searchParams.FoldersToSearch = new List<object>();
+                ScanImage(reader, args, folder => searchParams.FoldersToSearch.Add(folder), file => { });
+                reader.eFileFound += PrintFile;
+                reader.Search(searchParams);
+            }
+            return 0;
+        }
+
+        static DateTime ParseDate(string text)
+        {
+            DateTime date;
+            if (!DateTime.TryParseExact(text, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out date))
+                throw new ArgumentException("not a date (yyyy-MM-dd): " + text);
+            return date;
         }
 
         /// <summary>

@@ -318,6 +318,7 @@ namespace PrinoVex.VHDStorage
         public bool NormalScan(FSReaderScanParams p_objScanParams)
         {
             _isStopScan = false;
+            CreateCSVReports();
             bool boolReturn = false;
             Reset();
             boolReturn = CreateRootFolder();
@@ -901,6 +902,8 @@ namespace PrinoVex.VHDStorage
             catch (Exception ex)
             {
                 LoggerInstance.Error(ex.Message);
+                if (ConfigurationSettings.IsErrorReportsGenerated)
+                    _csvWriter[0].AddRow(file, ex.Message);
             }
             uint startClusterNumber = (uint)(BitConverter.ToUInt16(buffer, startIndex + 0x14) << 16);
             startClusterNumber += BitConverter.ToUInt16(buffer, startIndex + 0x1A);
@@ -951,6 +954,8 @@ namespace PrinoVex.VHDStorage
             catch (Exception ex)
             {
                 LoggerInstance.Error(ex.Message);
+                if (ConfigurationSettings.IsErrorReportsGenerated)
+                    _csvWriter[0].AddRow(folder, ex.Message);
             }
             long startClusterNumber = (BitConverter.ToUInt16(buffer, startIndex + 0x14) << 16);
             startClusterNumber += BitConverter.ToUInt16(buffer, startIndex + 0x1A);
@@ -975,6 +980,7 @@ namespace PrinoVex.VHDStorage
         public bool FormattedScan(FSReaderScanParams p_objScanParams)
         {
             _isStopScan = false;
+            CreateCSVReports();
             bool boolReturn = false;
             Reset();
             boolReturn = ReadRootDirectoryFormattedScan();
@@ -1888,7 +1894,8 @@ namespace PrinoVex.VHDStorage
                 }
                 currentOffset += buffer.Length;
             }
-            boolReturn = ReadLastChunk(TotalPartitionSpace, currentOffset);
+            if (!_isStopScan)
+                boolReturn = ReadLastChunk(TotalPartitionSpace, currentOffset);
             return boolReturn;
         }
 

@@ -2583,7 +2583,7 @@ namespace PrinoVex.VHDStorage
                     {
                         TORTEZA.FileSystemReader.IFileSystemReader currentFileSystemReader = GetFileSystemReaderFrom(objFolder.FolderID.ReaderID);
                         if (null != currentFileSystemReader)
-                            objArray = currentFileSystemReader.GetFolderObjects(objFolder.FolderID);
+                            objArray = GetFolderObjectsUnreported(currentFileSystemReader, objFolder.FolderID);
                         else
                         {
                             if (_fileSystemReaders != null && _fileSystemReaders.Count > 0)
@@ -2598,7 +2598,7 @@ namespace PrinoVex.VHDStorage
                                     }
                                     index++;
                                 }
-                                objArray = currentFileSystemReader.GetFolderObjects(objFolder.FolderID);
+                                objArray = GetFolderObjectsUnreported(currentFileSystemReader, objFolder.FolderID);
                             }
                         }
 
@@ -2612,13 +2612,13 @@ namespace PrinoVex.VHDStorage
                                     if (obj != null && obj.GetType() == typeof(SysFile))
                                     {
                                         objFile = (SysFile)obj;
-                                        if (!p_objSearchReaderParams.FilterType.ToString().ToLower().Equals(Enum.GetName(typeof(SearchFilterType), SearchFilterType.All)))
+                                        if (!p_objSearchReaderParams.FilterType.ToString().ToLower().Equals(Enum.GetName(typeof(SearchFilterType), SearchFilterType.All).ToLower()))
                                         {
-                                            if (p_objSearchReaderParams.FilterType.ToString().ToLower().Equals(Enum.GetName(typeof(SearchFilterType), SearchFilterType.DateCreated)))
+                                            if (p_objSearchReaderParams.FilterType.ToString().ToLower().Equals(Enum.GetName(typeof(SearchFilterType), SearchFilterType.DateCreated).ToLower()))
                                                 searchComparedDate = objFile.Created;
-                                            else if (p_objSearchReaderParams.FilterType.ToString().ToLower().Equals(Enum.GetName(typeof(SearchFilterType), SearchFilterType.DateModified)))
+                                            else if (p_objSearchReaderParams.FilterType.ToString().ToLower().Equals(Enum.GetName(typeof(SearchFilterType), SearchFilterType.DateModified).ToLower()))
                                                 searchComparedDate = objFile.Modified;
-                                            else if (p_objSearchReaderParams.FilterType.ToString().ToLower().Equals(Enum.GetName(typeof(SearchFilterType), SearchFilterType.DateAccessed)))
+                                            else if (p_objSearchReaderParams.FilterType.ToString().ToLower().Equals(Enum.GetName(typeof(SearchFilterType), SearchFilterType.DateAccessed).ToLower()))
                                                 searchComparedDate = objFile.LastAccess;
 
                                             if (searchComparedDate >= p_objSearchReaderParams.From && searchComparedDate <= p_objSearchReaderParams.To)
@@ -2649,13 +2649,13 @@ namespace PrinoVex.VHDStorage
                                     else if (obj != null && obj.GetType() == typeof(EDBFile))
                                     {
                                         objEDBFile = (EDBFile)obj;
-                                        if (!p_objSearchReaderParams.FilterType.ToString().ToLower().Equals(Enum.GetName(typeof(SearchFilterType), SearchFilterType.All)))
+                                        if (!p_objSearchReaderParams.FilterType.ToString().ToLower().Equals(Enum.GetName(typeof(SearchFilterType), SearchFilterType.All).ToLower()))
                                         {
-                                            if (p_objSearchReaderParams.FilterType.ToString().ToLower().Equals(Enum.GetName(typeof(SearchFilterType), SearchFilterType.DateCreated)))
+                                            if (p_objSearchReaderParams.FilterType.ToString().ToLower().Equals(Enum.GetName(typeof(SearchFilterType), SearchFilterType.DateCreated).ToLower()))
                                                 searchComparedDate = objEDBFile.Created;
-                                            else if (p_objSearchReaderParams.FilterType.ToString().ToLower().Equals(Enum.GetName(typeof(SearchFilterType), SearchFilterType.DateModified)))
+                                            else if (p_objSearchReaderParams.FilterType.ToString().ToLower().Equals(Enum.GetName(typeof(SearchFilterType), SearchFilterType.DateModified).ToLower()))
                                                 searchComparedDate = objEDBFile.Modified;
-                                            else if (p_objSearchReaderParams.FilterType.ToString().ToLower().Equals(Enum.GetName(typeof(SearchFilterType), SearchFilterType.DateAccessed)))
+                                            else if (p_objSearchReaderParams.FilterType.ToString().ToLower().Equals(Enum.GetName(typeof(SearchFilterType), SearchFilterType.DateAccessed).ToLower()))
                                                 searchComparedDate = objEDBFile.LastAccess;
 
                                             if (searchComparedDate >= p_objSearchReaderParams.From && searchComparedDate <= p_objSearchReaderParams.To)
@@ -2708,6 +2708,23 @@ namespace PrinoVex.VHDStorage
                 Logger.Error(ex.StackTrace);
             }
 
+        }
+
+        /// <summary>
+        /// A folder's items; the readers raise each file of it too, which a search must not report.
+        /// </summary>
+        private object[] GetFolderObjectsUnreported(TORTEZA.FileSystemReader.IFileSystemReader fileSystemReader, FolderID folderID)
+        {
+            FileFound fileFound = eFileFound;
+            eFileFound = null;
+            try
+            {
+                return fileSystemReader.GetFolderObjects(folderID);
+            }
+            finally
+            {
+                eFileFound = fileFound;
+            }
         }
 
         private List<DataRunAttribute> getAllDataRunsAttributes(DataSet dt_AllDataRunAttributes)

@@ -215,5 +215,23 @@ SF
 put cross.raw cross.img 2048
 vhd cross.raw cross fixed
 
+# Baddate: a FAT16 partition whose entry BAD.TXT has an impossible created date (month 15).
+truncate -s 8M bad.img; mkfs.fat -F 16 -s 1 bad.img >/dev/null 2>&1
+mmd -i bad.img ::docs; mcopy -i bad.img content/small.txt ::docs/good.txt; mcopy -i bad.img content/deleted.txt ::docs/bad.txt
+python3 - bad.img <<'PY'
+import struct, sys
+data = bytearray(open(sys.argv[1], 'rb').read())
+at = data.index(b'BAD     TXT')
+data[at + 0x10:at + 0x12] = struct.pack('<H', (46 << 9) | (15 << 5) | 1)
+open(sys.argv[1], 'wb').write(data)
+PY
+truncate -s 10M baddate.raw
+sfdisk -q baddate.raw <<'SF'
+label: dos
+start=2048, size=16384, type=e
+SF
+put baddate.raw bad.img 2048
+vhd baddate.raw baddate fixed
+
 # The files the images hold, to compare exports with.
 cp content/small.txt content/big.bin content/first.bin "content/A long file name.txt" samples/* "$here/"
