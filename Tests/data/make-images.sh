@@ -50,16 +50,16 @@ fill_fat() { # $1: image; as fill_mounted, with mtools
     mdel -i "$1" ::docs/deleted.txt
 }
 
-make_ntfs() { # $1: image, $2: size in MiB
+make_ntfs() { # $1: image, $2: size in MiB, $3: fill function
     truncate -s "$2M" "$1"; mkntfs -F -Q -q -L NTFSVOL "$1" 2>/dev/null
-    ntfs-3g "$1" mnt; fill_mounted mnt; fusermount -u mnt
+    ntfs-3g "$1" mnt; "$3" mnt; fusermount -u mnt
 }
-make_fat() { # $1: image, $2: size in MiB, $3: 16 or 32
-    truncate -s "$2M" "$1"; mkfs.fat -F "$3" -s 1 -n "FAT$3VOL" "$1" >/dev/null 2>&1; fill_fat "$1"
+make_fat() { # $1: image, $2: size in MiB, $3: 16 or 32, $4: fill function
+    truncate -s "$2M" "$1"; mkfs.fat -F "$3" -s 1 -n "FAT$3VOL" "$1" >/dev/null 2>&1; "$4" "$1"
 }
-make_exfat() { # $1: image, $2: size in MiB
+make_exfat() { # $1: image, $2: size in MiB, $3: fill function
     truncate -s "$2M" "$1"; mkfs.exfat -L EXFATVOL "$1" >/dev/null
-    loop=$(losetup -f --show "$1"); mount.exfat-fuse "$loop" mnt >/dev/null; fill_mounted mnt
+    loop=$(losetup -f --show "$1"); mount.exfat-fuse "$loop" mnt >/dev/null; "$3" mnt
     fusermount -u mnt; losetup -d "$loop"
 }
 
@@ -72,11 +72,10 @@ vhd() { # $1: raw disk, $2: name, $3: fixed or dynamic
     gzip -9 -n -c "$2.vhd" > "$here/$2.vhd.gz"
 }
 
-make_ntfs ntfs.img 8; make_fat fat32.img 34 32; make_exfat exfat.img 8; make_fat fat16.img 8 16
-
-# MBR: NTFS, FAT32, exFAT primaries, and an extended partition holding a FAT16 logical one.
-truncate -s 62M mbr.raw
-sfdisk -q mbr.raw <<'SF'
+mbr_disk() { # $1: raw disk, $2-$5: NTFS, FAT32, exFAT and FAT16 images: three primaries and an extended partition
+             # holding the FAT16 logical one
+    truncate -s 62M "$1"
+    sfdisk -q "$1" <<'SF'
 label: dos
 start=2048, size=16384, type=7
 start=18432, size=69632, type=c
@@ -84,7 +83,11 @@ start=88064, size=16384, type=7
 start=104448, size=20480, type=5
 start=106496, size=16384, type=e
 SF
-put mbr.raw ntfs.img 2048; put mbr.raw fat32.img 18432; put mbr.raw exfat.img 88064; put mbr.raw fat16.img 106496
+    put "$1" "$2" 2048; put "$1" "$3" 18432; put "$1" "$4" 88064; put "$1" "$5" 106496
+}
+
+make_ntfs ntfs.img 8 fill_mounted; make_fat fat32.img 34 32 fill_fat; make_exfat exfat.img 8 fill_mounted; make_fat fat16.img 8 16 fill_fat
+mbr_disk mbr.raw ntfs.img fat32.img exfat.img fat16.img
 vhd mbr.raw mbr fixed
 vhd mbr.raw mbr-dynamic dynamic
 
@@ -184,27 +187,12 @@ fill_samples_fat() { # $1: image
     mcopy -i "$1" content/small.txt content/first.bin ::keep/; mcopy -i "$1" content/big.bin ::keep/inner/
     mcopy -i "$1" samples/* ::
 }
-truncate -s 8M fntfs.img; mkntfs -F -Q -q fntfs.img 2>/dev/null; ntfs-3g fntfs.img mnt; fill_samples_mounted mnt; fusermount -u mnt
-cp fntfs.img cross.img; mkntfs -F -Q -q fntfs.img 2>/dev/null
+make_ntfs fntfs.img 8 fill_samples_mounted; cp fntfs.img cross.img; mkntfs -F -Q -q fntfs.img 2>/dev/null
 mkfs.fat -F 32 -s 8 cross.img >/dev/null 2>&1                                    # NTFS formatted again as FAT32
-truncate -s 34M ffat32.img; mkfs.fat -F 32 -s 1 ffat32.img >/dev/null 2>&1; fill_samples_fat ffat32.img
-mkfs.fat -F 32 -s 1 ffat32.img >/dev/null 2>&1
-truncate -s 8M ffat16.img; mkfs.fat -F 16 -s 1 ffat16.img >/dev/null 2>&1; fill_samples_fat ffat16.img
-mkfs.fat -F 16 -s 1 ffat16.img >/dev/null 2>&1
-truncate -s 8M fexfat.img; mkfs.exfat fexfat.img >/dev/null
-loop=$(losetup -f --show fexfat.img); mount.exfat-fuse "$loop" mnt >/dev/null; fill_samples_mounted mnt
-fusermount -u mnt; losetup -d "$loop"; mkfs.exfat fexfat.img >/dev/null
-
-truncate -s 62M formatted.raw
-sfdisk -q formatted.raw <<'SF'
-label: dos
-start=2048, size=16384, type=7
-start=18432, size=69632, type=c
-start=88064, size=16384, type=7
-start=104448, size=20480, type=5
-start=106496, size=16384, type=e
-SF
-put formatted.raw fntfs.img 2048; put formatted.raw ffat32.img 18432; put formatted.raw fexfat.img 88064; put formatted.raw ffat16.img 106496
+make_fat ffat32.img 34 32 fill_samples_fat; mkfs.fat -F 32 -s 1 ffat32.img >/dev/null 2>&1
+make_fat ffat16.img 8 16 fill_samples_fat; mkfs.fat -F 16 -s 1 ffat16.img >/dev/null 2>&1
+make_exfat fexfat.img 8 fill_samples_mounted; mkfs.exfat fexfat.img >/dev/null
+mbr_disk formatted.raw fntfs.img ffat32.img fexfat.img ffat16.img
 vhd formatted.raw formatted fixed
 
 truncate -s 10M cross.raw
@@ -216,8 +204,10 @@ put cross.raw cross.img 2048
 vhd cross.raw cross fixed
 
 # Baddate: a FAT16 partition whose entry BAD.TXT has an impossible created date (month 15).
-truncate -s 8M bad.img; mkfs.fat -F 16 -s 1 bad.img >/dev/null 2>&1
-mmd -i bad.img ::docs; mcopy -i bad.img content/small.txt ::docs/good.txt; mcopy -i bad.img content/deleted.txt ::docs/bad.txt
+fill_bad_date() { # $1: image
+    mmd -i "$1" ::docs; mcopy -i "$1" content/small.txt ::docs/good.txt; mcopy -i "$1" content/deleted.txt ::docs/bad.txt
+}
+make_fat bad.img 8 16 fill_bad_date
 python3 - bad.img <<'PY'
 import struct, sys
 data = bytearray(open(sys.argv[1], 'rb').read())
