@@ -23,7 +23,7 @@ namespace Security.Tests
             using (VHDReader reader = TestImages.Open(TestImages.ImagePath("mbr.vhd")))
             {
                 Assert.Equal(VHDTypeEnum.Fixed, reader.CurrentVHDType);
-                Assert.Equal(new[] { "07@1+8", "0C@9+34", "07@43+8", "0E@52+8" }, reader.GetPartitions().Select(Describe));
+                Assert.Equal(new[] { "07@1+8", "0C@9+34", "07@43+8", "06@52+8" }, reader.GetPartitions().Select(Describe));
                 Assert.All(reader.GetPartitions(), p => Assert.Equal("mbr.vhd", Path.GetFileName(p.PartitionLabel)));
             }
         }

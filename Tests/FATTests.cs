@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -21,6 +22,7 @@ namespace Security.Tests
                 foreach (string folder in new[] { root, root + @"\DOCS", root + @"\DOCS\NESTED", root + @"\EMPTY" })
                     Assert.False(scan.Folder(folder).Deleted);
                 Assert.Equal(406, scan.File(root + @"\DOCS\SMALL.TXT").ActualSize);
+                Assert.Equal(new DateTime(2024, 5, 6, 7, 8, 54), scan.File(root + @"\DOCS\SMALL.TXT").Modified);
                 Assert.Equal(31, scan.File(root + @"\DOCS\A long file name.txt").ActualSize);
                 SysFile big = scan.File(root + @"\DOCS\NESTED\BIG.BIN");
                 Assert.Equal(200000, big.ActualSize);

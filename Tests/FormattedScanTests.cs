@@ -26,6 +26,8 @@ namespace Security.Tests
             {
                 ScanResult scan = ScanResult.Of(reader, ScanType.Formatted);
                 Assert.Equal(File.ReadAllBytes(TestImages.DataPath("big.bin")), ScanResult.Export(reader, scan.File(root + bigFile)));
+                Assert.Equal(new System.DateTime(2024, 5, 6, 7, 8, 54),
+                             scan.Files.Single(f => f.FolderPath.ToUpper().EndsWith(root.ToUpper() + @"\DIR0\SMALL.TXT")).Modified);
                 foreach (KeyValuePair<string, string> sample in Samples)
                 {
                     SysFile carved = scan.Files.Single(f => f.FolderPath.Contains(root + @"\Raw Files\" + sample.Key + @"\"));

@@ -45,7 +45,7 @@ namespace Security.Tests
             try
             {
                 using (VHDReader reader = TestImages.Open(TestImages.ImagePath("baddate.vhd")))
-                    Assert.Equal(21, ScanResult.Of(reader).File(@"\DOCS\BAD.TXT").ActualSize);
+                    Assert.Equal(21, ScanResult.Of(reader).File(@"\Partition(FAT16)\DOCS\BAD.TXT").ActualSize);
             }
             finally
             {

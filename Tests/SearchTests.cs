@@ -43,7 +43,7 @@ namespace Security.Tests
         [InlineData(SearchFilterType.DateAccessed)]
         public void DateFilterKeepsOnlyFilesWhoseDateFallsInTheRange(SearchFilterType filterType)
         {
-            Assert.Equal(4, Search("small", filterType, DateTime.Today.AddDays(-30), DateTime.Today.AddDays(1)).Length);
+            Assert.Equal(4, Search("small", filterType, new DateTime(2020, 1, 1), new DateTime(2100, 1, 1)).Length);
             Assert.Empty(Search("small", filterType, new DateTime(2000, 1, 1), new DateTime(2001, 1, 1)));
         }
 

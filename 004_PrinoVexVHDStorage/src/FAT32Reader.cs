@@ -892,12 +892,12 @@ namespace PrinoVex.VHDStorage
             {
                 createdTimeInBytes = BitConverter.ToUInt16(buffer, startIndex + 0x0E);
                 createdDateInBytes = BitConverter.ToUInt16(buffer, startIndex + 0x10);
-                file.Created = new DateTime(((createdDateInBytes >> 9) + 1980), ((createdDateInBytes & 0x01E0) >> 5), ((createdDateInBytes & 0x001F)), (createdTimeInBytes >> 11), ((createdTimeInBytes & 0x07e0) >> 5), (createdTimeInBytes & 0x001F));
+                file.Created = new DateTime(((createdDateInBytes >> 9) + 1980), ((createdDateInBytes & 0x01E0) >> 5), ((createdDateInBytes & 0x001F)), (createdTimeInBytes >> 11), ((createdTimeInBytes & 0x07e0) >> 5), (createdTimeInBytes & 0x001F) * 2);
                 LastAccessDateInBytes = BitConverter.ToUInt16(buffer, startIndex + 0x12);
                 file.LastAccess = new DateTime(((LastAccessDateInBytes >> 9) + 1980), ((LastAccessDateInBytes & 0x01E0) >> 5), ((LastAccessDateInBytes & 0x001F)), 0x0000, 0x0000, 0x0000);
                 ModifiedTimeInBytes = BitConverter.ToUInt16(buffer, startIndex + 0x16);
                 ModifiedDateInBytes = BitConverter.ToUInt16(buffer, startIndex + 0x18);
-                file.Modified = new DateTime(((ModifiedDateInBytes >> 9) + 1980), ((ModifiedDateInBytes & 0x01E0) >> 5), ((ModifiedDateInBytes & 0x001F)), (ModifiedTimeInBytes >> 11), ((ModifiedTimeInBytes & 0x07e0) >> 5), (ModifiedTimeInBytes & 0x001F));
+                file.Modified = new DateTime(((ModifiedDateInBytes >> 9) + 1980), ((ModifiedDateInBytes & 0x01E0) >> 5), ((ModifiedDateInBytes & 0x001F)), (ModifiedTimeInBytes >> 11), ((ModifiedTimeInBytes & 0x07e0) >> 5), (ModifiedTimeInBytes & 0x001F) * 2);
             }
             catch (Exception ex)
             {
@@ -944,12 +944,12 @@ namespace PrinoVex.VHDStorage
                 folder.Attributes = buffer[startIndex + 0x0B]; //attribute byte
                 createdTimeInBytes = BitConverter.ToUInt16(buffer, startIndex + 0x0E);
                 createdDateInBytes = BitConverter.ToUInt16(buffer, startIndex + 0x10);
-                folder.Created = new DateTime(((createdDateInBytes >> 9) + 1980), ((createdDateInBytes & 0x01E0) >> 5), ((createdDateInBytes & 0x001F)), (createdTimeInBytes >> 11), ((createdTimeInBytes & 0x07e0) >> 5), (createdTimeInBytes & 0x001F));
+                folder.Created = new DateTime(((createdDateInBytes >> 9) + 1980), ((createdDateInBytes & 0x01E0) >> 5), ((createdDateInBytes & 0x001F)), (createdTimeInBytes >> 11), ((createdTimeInBytes & 0x07e0) >> 5), (createdTimeInBytes & 0x001F) * 2);
                 LastAccessDateInBytes = BitConverter.ToUInt16(buffer, startIndex + 0x12);
                 folder.LastAccess = new DateTime(((LastAccessDateInBytes >> 9) + 1980), ((LastAccessDateInBytes & 0x01E0) >> 5), ((LastAccessDateInBytes & 0x001F)), 0x0000, 0x0000, 0x0000);
                 ModifiedTimeInBytes = BitConverter.ToUInt16(buffer, startIndex + 0x16);
                 ModifiedDateInBytes = BitConverter.ToUInt16(buffer, startIndex + 0x18);
-                folder.Modified = new DateTime(((ModifiedDateInBytes >> 9) + 1980), ((ModifiedDateInBytes & 0x01E0) >> 5), ((ModifiedDateInBytes & 0x001F)), (ModifiedTimeInBytes >> 11), ((ModifiedTimeInBytes & 0x07e0) >> 5), (ModifiedTimeInBytes & 0x001F));
+                folder.Modified = new DateTime(((ModifiedDateInBytes >> 9) + 1980), ((ModifiedDateInBytes & 0x01E0) >> 5), ((ModifiedDateInBytes & 0x001F)), (ModifiedTimeInBytes >> 11), ((ModifiedTimeInBytes & 0x07e0) >> 5), (ModifiedTimeInBytes & 0x001F) * 2);
             }
             catch (Exception ex)
             {
@@ -1686,12 +1686,12 @@ namespace PrinoVex.VHDStorage
                 ushort createdTimeInBytes, createdDateInBytes, LastAccessDateInBytes, ModifiedTimeInBytes, ModifiedDateInBytes;
                 createdTimeInBytes = BitConverter.ToUInt16(buffer, startIndex + 0x0E);
                 createdDateInBytes = BitConverter.ToUInt16(buffer, startIndex + 0x10);
-                file.Created = new DateTime(((createdDateInBytes >> 9) + 1980), ((createdDateInBytes & 0x01E0) >> 5), ((createdDateInBytes & 0x001F)), (createdTimeInBytes >> 11), ((createdTimeInBytes & 0x07e0) >> 5), (createdTimeInBytes & 0x001F));
+                file.Created = new DateTime(((createdDateInBytes >> 9) + 1980), ((createdDateInBytes & 0x01E0) >> 5), ((createdDateInBytes & 0x001F)), (createdTimeInBytes >> 11), ((createdTimeInBytes & 0x07e0) >> 5), (createdTimeInBytes & 0x001F) * 2);
                 LastAccessDateInBytes = BitConverter.ToUInt16(buffer, startIndex + 0x12);
                 file.LastAccess = new DateTime(((LastAccessDateInBytes >> 9) + 1980), ((LastAccessDateInBytes & 0x01E0) >> 5), ((LastAccessDateInBytes & 0x001F)), 0x0000, 0x0000, 0x0000);
                 ModifiedTimeInBytes = BitConverter.ToUInt16(buffer, startIndex + 0x16);
                 ModifiedDateInBytes = BitConverter.ToUInt16(buffer, startIndex + 0x18);
-                file.Modified = new DateTime(((ModifiedDateInBytes >> 9) + 1980), ((ModifiedDateInBytes & 0x01E0) >> 5), ((ModifiedDateInBytes & 0x001F)), (ModifiedTimeInBytes >> 11), ((ModifiedTimeInBytes & 0x07e0) >> 5), (ModifiedTimeInBytes & 0x001F));
+                file.Modified = new DateTime(((ModifiedDateInBytes >> 9) + 1980), ((ModifiedDateInBytes & 0x01E0) >> 5), ((ModifiedDateInBytes & 0x001F)), (ModifiedTimeInBytes >> 11), ((ModifiedTimeInBytes & 0x07e0) >> 5), (ModifiedTimeInBytes & 0x001F) * 2);
             }
             catch (Exception ex)
             {
@@ -1756,12 +1756,12 @@ namespace PrinoVex.VHDStorage
             ushort createdDateInBytes = BitConverter.ToUInt16(buffer, startIndex + 0x10);
             try
             {
-                folder.Created = new DateTime(((createdDateInBytes >> 9) + 1980), ((createdDateInBytes & 0x01E0) >> 5), ((createdDateInBytes & 0x001F)), (createdTimeInBytes >> 11), ((createdTimeInBytes & 0x07e0) >> 5), (createdTimeInBytes & 0x001F));
+                folder.Created = new DateTime(((createdDateInBytes >> 9) + 1980), ((createdDateInBytes & 0x01E0) >> 5), ((createdDateInBytes & 0x001F)), (createdTimeInBytes >> 11), ((createdTimeInBytes & 0x07e0) >> 5), (createdTimeInBytes & 0x001F) * 2);
                 ushort LastAccessDateInBytes = BitConverter.ToUInt16(buffer, startIndex + 0x12);
                 folder.LastAccess = new DateTime(((LastAccessDateInBytes >> 9) + 1980), ((LastAccessDateInBytes & 0x01E0) >> 5), ((LastAccessDateInBytes & 0x001F)), 0x0000, 0x0000, 0x0000);
                 ushort ModifiedTimeInBytes = BitConverter.ToUInt16(buffer, startIndex + 0x16);
                 ushort ModifiedDateInBytes = BitConverter.ToUInt16(buffer, startIndex + 0x18);
-                folder.Modified = new DateTime(((ModifiedDateInBytes >> 9) + 1980), ((ModifiedDateInBytes & 0x01E0) >> 5), ((ModifiedDateInBytes & 0x001F)), (ModifiedTimeInBytes >> 11), ((ModifiedTimeInBytes & 0x07e0) >> 5), (ModifiedTimeInBytes & 0x001F));
+                folder.Modified = new DateTime(((ModifiedDateInBytes >> 9) + 1980), ((ModifiedDateInBytes & 0x01E0) >> 5), ((ModifiedDateInBytes & 0x001F)), (ModifiedTimeInBytes >> 11), ((ModifiedTimeInBytes & 0x07e0) >> 5), (ModifiedTimeInBytes & 0x001F) * 2);
             }
             catch (Exception ex)
             {

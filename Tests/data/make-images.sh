@@ -7,7 +7,7 @@ work=$(mktemp -d)
 trap 'fusermount -u "$work/mnt" 2>/dev/null || true; rm -rf "$work"' EXIT
 cd "$work"
 mkdir mnt content
-export MTOOLS_SKIP_CHECK=1
+export MTOOLS_SKIP_CHECK=1 TZ=UTC
 
 # The files every partition holds. FAT32 needs 65525 clusters at least, so its partitions are 34 MiB.
 head -c 300 /dev/urandom | base64 > content/small.txt                    # resident in an NTFS record
@@ -24,11 +24,12 @@ import struct, sys
 path = sys.argv[2].encode('utf-16-le').ljust(520, b'\0')
 open(sys.argv[1], 'wb').write(struct.pack('<qqq', 1, 5000, 0) + path)
 PY
+touch -d '2024-05-06 07:08:54' content/small.txt                          # kept by every copy: FAT holds 27 for 54 s
 
 fill_mounted() { # $1: mount point. The volume is filled, then the gap and 160 KiB at the fill's end are freed,
                  # so that big.bin must take both: it is fragmented. The deleted file comes last, so nothing reuses it.
     mkdir -p "$1/docs/nested" "$1/empty" "$1/\$RECYCLE.BIN/S-1-5-21-1"
-    cp content/small.txt "content/A long file name.txt" "$1/docs/"
+    cp -p content/small.txt "content/A long file name.txt" "$1/docs/"
     cp content/first.bin content/gap.bin content/after.bin "$1/docs/nested/"
     cp content/'$I1A2B3C.txt' content/'$R1A2B3C.txt' "$1/\$RECYCLE.BIN/S-1-5-21-1/"; sync
     dd if=/dev/zero of="$1/fill.bin" bs=64k status=none 2>/dev/null || true; sync
@@ -39,7 +40,7 @@ fill_mounted() { # $1: mount point. The volume is filled, then the gap and 160 K
 
 fill_fat() { # $1: image; as fill_mounted, with mtools
     mmd -i "$1" ::docs ::docs/nested ::empty '::$RECYCLE.BIN' '::$RECYCLE.BIN/S-1-5-21-1'
-    mcopy -i "$1" content/small.txt "content/A long file name.txt" ::docs/
+    mcopy -m -i "$1" content/small.txt "content/A long file name.txt" ::docs/
     mcopy -i "$1" content/first.bin content/gap.bin content/after.bin ::docs/nested/
     mcopy -i "$1" content/'$I1A2B3C.txt' content/'$R1A2B3C.txt' '::$RECYCLE.BIN/S-1-5-21-1/'
     truncate -s $(( $(mdir -i "$1" :: | grep "bytes free" | tr -dc 0-9) - 163840 - 2048 )) fill.bin
@@ -73,7 +74,7 @@ vhd() { # $1: raw disk, $2: name, $3: fixed or dynamic
 }
 
 mbr_disk() { # $1: raw disk, $2-$5: NTFS, FAT32, exFAT and FAT16 images: three primaries and an extended partition
-             # holding the FAT16 logical one
+             # holding the FAT16 logical one (type 06)
     truncate -s 62M "$1"
     sfdisk -q "$1" <<'SF'
 label: dos
@@ -81,7 +82,7 @@ start=2048, size=16384, type=7
 start=18432, size=69632, type=c
 start=88064, size=16384, type=7
 start=104448, size=20480, type=5
-start=106496, size=16384, type=e
+start=106496, size=16384, type=6
 SF
     put "$1" "$2" 2048; put "$1" "$3" 18432; put "$1" "$4" 88064; put "$1" "$5" 106496
 }
@@ -179,12 +180,12 @@ PY
 
 # The samples lie in the root directory, which the new format overwrites: only carving finds them again.
 fill_samples_mounted() { # $1: mount point
-    mkdir -p "$1/keep/inner"; cp content/small.txt content/first.bin "$1/keep/"; cp content/big.bin "$1/keep/inner/"
+    mkdir -p "$1/keep/inner"; cp -p content/small.txt content/first.bin "$1/keep/"; cp content/big.bin "$1/keep/inner/"
     cp samples/* "$1/"; sync
 }
 fill_samples_fat() { # $1: image
     mmd -i "$1" ::keep ::keep/inner
-    mcopy -i "$1" content/small.txt content/first.bin ::keep/; mcopy -i "$1" content/big.bin ::keep/inner/
+    mcopy -m -i "$1" content/small.txt content/first.bin ::keep/; mcopy -i "$1" content/big.bin ::keep/inner/
     mcopy -i "$1" samples/* ::
 }
 make_ntfs fntfs.img 8 fill_samples_mounted; cp fntfs.img cross.img; mkntfs -F -Q -q fntfs.img 2>/dev/null
@@ -203,24 +204,26 @@ SF
 put cross.raw cross.img 2048
 vhd cross.raw cross fixed
 
-# Baddate: a FAT16 partition whose entry BAD.TXT has an impossible created date (month 15).
+# Baddate: a FAT32 (0C) and a FAT16 (0E) partition, each with an entry BAD.TXT whose created date is impossible (month 15).
 fill_bad_date() { # $1: image
     mmd -i "$1" ::docs; mcopy -i "$1" content/small.txt ::docs/good.txt; mcopy -i "$1" content/deleted.txt ::docs/bad.txt
 }
-make_fat bad.img 8 16 fill_bad_date
-python3 - bad.img <<'PY'
+make_fat bad32.img 34 32 fill_bad_date; make_fat bad16.img 8 16 fill_bad_date
+python3 - bad32.img bad16.img <<'PY'
 import struct, sys
-data = bytearray(open(sys.argv[1], 'rb').read())
-at = data.index(b'BAD     TXT')
-data[at + 0x10:at + 0x12] = struct.pack('<H', (46 << 9) | (15 << 5) | 1)
-open(sys.argv[1], 'wb').write(data)
+for path in sys.argv[1:]:
+    data = bytearray(open(path, 'rb').read())
+    at = data.index(b'BAD     TXT')
+    data[at + 0x10:at + 0x12] = struct.pack('<H', (46 << 9) | (15 << 5) | 1)
+    open(path, 'wb').write(data)
 PY
-truncate -s 10M baddate.raw
+truncate -s 44M baddate.raw
 sfdisk -q baddate.raw <<'SF'
 label: dos
-start=2048, size=16384, type=e
+start=2048, size=69632, type=c
+start=71680, size=16384, type=e
 SF
-put baddate.raw bad.img 2048
+put baddate.raw bad32.img 2048; put baddate.raw bad16.img 71680
 vhd baddate.raw baddate fixed
 
 # The files the images hold, to compare exports with.

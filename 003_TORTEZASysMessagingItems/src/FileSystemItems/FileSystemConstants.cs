@@ -6,9 +6,9 @@ namespace TORTEZA.FileSystemItems
     public static class FileSystemConstants
     {
         public const int EmptyPartition = 0x00;
-        public const int FAT_16 = 0x04;
+        public const int FAT_16 = 0x06;
         public const int Extended = 0x05;
-        public const int FAT_16_WITHOUT_CHS = 0x06;
+        public const int FAT_16_WITHOUT_CHS = 0x04;
         public const int NTFS = 0x07;
         /// <summary>
         /// exFAT partitions carry the NTFS type byte; their boot sector tells them apart.
