@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using PrinoVex.Storage.IO;
 using PrinoVex.VHDStorage;
 using TORTEZA.FileSystemItems;
 using TORTEZA.FileSystemReader;
@@ -45,17 +46,21 @@ namespace Security.Tests
             try
             {
                 using (VHDReader reader = TestImages.Open(TestImages.ImagePath("baddate.vhd")))
-                    Assert.Equal(21, ScanResult.Of(reader).File(@"\Partition(FAT16)\DOCS\BAD.TXT").ActualSize);
+                {
+                    ScanResult scan = ScanResult.Of(reader);
+                    Assert.Equal(21, scan.File(@"\Partition(FAT32)\DOCS\BAD.TXT").ActualSize);
+                    Assert.Equal(21, scan.File(@"\Partition(FAT16)\DOCS\BAD.TXT").ActualSize);
+                }
             }
             finally
             {
                 ConfigurationSettings.IsErrorReportsGenerated = false;
             }
-            string report = Directory.GetFiles("Reports", "*baddate.vhd - Scan Report(Failed Items).csv", SearchOption.AllDirectories)
-                                     .Single(path => File.GetLastWriteTime(path) >= start);
-            string[] rows = File.ReadAllLines(report);
-            Assert.Equal(2, rows.Length);
-            Assert.StartsWith("\"File\",\"BAD.TXT\"", rows[1]);
+            // One report a second: a scan that crosses a second's end writes two.
+            string[][] reports = Directory.GetFiles("Reports", "*baddate.vhd - Scan Report(Failed Items).csv", SearchOption.AllDirectories)
+                                          .Where(path => File.GetLastWriteTime(path) >= start).Select(File.ReadAllLines).ToArray();
+            Assert.All(reports, rows => Assert.Equal(CSVWriter.Header, rows[0]));
+            Assert.Equal(2, reports.Sum(rows => rows.Count(row => row.StartsWith("\"File\",\"BAD.TXT\""))));
         }
 
         [Fact]

@@ -13,7 +13,7 @@ namespace PrinoVex.Storage.IO
         private readonly string _filePath;
 
         /// <summary>
-        /// Creates the file, and its folder, with the header row.
+        /// Creates the file, and its folder, with the header row; a report that exists already keeps its rows.
         /// </summary>
         public CSVWriter(string filePath)
         {
@@ -21,7 +21,9 @@ namespace PrinoVex.Storage.IO
             string directory = Path.GetDirectoryName(Path.GetFullPath(filePath));
             if (!string.IsNullOrEmpty(directory))
                 Directory.CreateDirectory(directory);
-            File.WriteAllText(_filePath, Header + Environment.NewLine);
+            using (StreamWriter writer = File.AppendText(_filePath))
+                if (writer.BaseStream.Length == 0)
+                    writer.WriteLine(Header);
         }
 
         public void AddRow(object item)
