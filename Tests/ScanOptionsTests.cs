@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -7,6 +8,7 @@ using PrinoVex.Storage.IO;
 using PrinoVex.VHDStorage;
 using TORTEZA.FileSystemItems;
 using TORTEZA.FileSystemReader;
+using TORTEZA.Storage;
 using Xunit;
 
 namespace Security.Tests
@@ -64,24 +66,50 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void StopScanFromAnotherThreadEndsTheScanEarly()
+        public void StopScanEndsTheWholeScanAndTheReaderWorksOn()
         {
-            int allFiles;
-            using (VHDReader reader = TestImages.Open(TestImages.ImagePath("lost.vhd")))
-                allFiles = ScanResult.Of(reader).Files.Count;
-
-            using (VHDReader reader = TestImages.Open(TestImages.ImagePath("lost.vhd")))
-            using (ManualResetEventSlim firstFile = new ManualResetEventSlim())
-            using (ManualResetEventSlim stopped = new ManualResetEventSlim())
+            using (VHDReader reader = TestImages.Open(TestImages.ImagePath("mbr.vhd")))
             {
-                int files = 0;
-                reader.eFileFound += file => { if (Interlocked.Increment(ref files) == 1) { firstFile.Set(); stopped.Wait(); } };
-                Task<bool> scan = Task.Run(() => reader.Scan(new FSReaderScanParams()));
-                Assert.True(firstFile.Wait(30000));
-                reader.StopScan();
-                stopped.Set();
-                Assert.True(scan.Wait(30000));
-                Assert.InRange(files, 1, allFiles / 2);
+                List<string> found = new List<string>();
+                FolderFound onFolder = folder => found.Add(folder.FolderPath);
+                using (ManualResetEventSlim firstFile = new ManualResetEventSlim())
+                using (ManualResetEventSlim stopped = new ManualResetEventSlim())
+                {
+                    FileFound onFile = file => { found.Add(file.FolderPath); if (!firstFile.IsSet) { firstFile.Set(); stopped.Wait(); } };
+                    reader.eFolderFound += onFolder;
+                    reader.eFileFound += onFile;
+                    Task<bool> scan = Task.Run(() => reader.Scan(new FSReaderScanParams()));
+                    Assert.True(firstFile.Wait(30000));
+                    reader.StopScan();
+                    stopped.Set();
+                    Assert.True(scan.Wait(30000));
+                    reader.eFolderFound -= onFolder;
+                    reader.eFileFound -= onFile;
+                }
+                Assert.All(found, path => Assert.Contains(@"\Partition(NTFS)", path));
+
+                // What the stopped scan found is read back, browsed and searched; Scan_old reads every partition.
+                ScanResult again = ScanResult.Of(reader);
+                Assert.Equal(found.Count - 1, again.Folders.Count);
+                SysFolder docs = again.Folder(@"\Partition(NTFS)\docs");
+                found.Clear();
+                FileFound onFound = file => found.Add(file.Name);
+                reader.eFileFound += onFound;
+                Assert.True(reader.GetFolderFiles(docs.FolderID, docs.FolderPath));
+                SearchReaderParams searchParams = new SearchReaderParams();
+                searchParams.FoldersToSearch = again.Folders.Cast<object>().ToList();
+                searchParams.TextToSearch = "SMALL";
+                searchParams.From = new DateTime(1, 1, 2);
+                searchParams.To = DateTime.MaxValue;
+                reader.Search(searchParams);
+                Assert.Equal(new[] { "small.txt", "small.txt" }, found);
+                found.Clear();
+                reader.eFolderFound += onFolder;
+                FSReaderScanParams scanParams = new FSReaderScanParams();
+                scanParams.TmpStoragePath = Path.GetTempPath();
+                Assert.True(reader.Scan_old(scanParams));
+                foreach (string root in new[] { "NTFS", "FAT32", "exFAT", "FAT16" })
+                    Assert.Contains(found, path => path.EndsWith(@"\Partition(" + root + ")"));
             }
         }
 

@@ -1610,6 +1610,10 @@ namespace PrinoVex.VHDStorage
 
             foreach (PartitionInfo currentPartitionInfo in _patitionTable)
             {
+                if (_isStopGetFolderObjects)
+                {
+                    break;
+                }
 
                 if (!p_objScanParams.isDeletedPartitionScan)
                     if (currentPartitionInfo.PartitionLabelWMI != null && currentPartitionInfo.PartitionLabelWMI.Contains(FileSystemConstants.LPARTITION))
@@ -2468,6 +2472,7 @@ namespace PrinoVex.VHDStorage
             _scanningModeOn = false;
             StopScan();
             CurrentPercentage = 0;
+            _isStopGetFolderObjects = false;
 
             bool returnValue = true;
             _stopWatch.Reset();
@@ -2998,6 +3003,7 @@ namespace PrinoVex.VHDStorage
 
         public void StopScan()
         {
+            _isStopGetFolderObjects = true;
             if (_fileSystemReaders != null && _fileSystemReaders.Count > 0)
             {
                 foreach (string partitionId in _fileSystemReaders.Keys)
