@@ -20,7 +20,8 @@ namespace Example
     {
         const string Usage = "usage: Example partitions IMAGE | scan IMAGE [--formatted] [--deleted-partitions] | " +
                              "ls IMAGE FOLDERPATH | export IMAGE FILEPATH OUTFILE | " +
-                             "search IMAGE TEXT [--created|--modified|--accessed FROM TO] | controls";
+                             "search IMAGE TEXT [--created|--modified|--accessed FROM TO] | controls; " +
+                             "ls, export and search (after a date option) take scan's options, which a path that such a scan printed needs";
 
         public static int Main(string[] args)
         {
