@@ -71,11 +71,12 @@ namespace Security.Tests
             using (VHDReader reader = TestImages.Open(TestImages.ImagePath("mbr.vhd")))
             {
                 List<string> found = new List<string>();
+                SysFile first = null;
                 FolderFound onFolder = folder => found.Add(folder.FolderPath);
                 using (ManualResetEventSlim firstFile = new ManualResetEventSlim())
                 using (ManualResetEventSlim stopped = new ManualResetEventSlim())
                 {
-                    FileFound onFile = file => { found.Add(file.FolderPath); if (!firstFile.IsSet) { firstFile.Set(); stopped.Wait(); } };
+                    FileFound onFile = file => { found.Add(file.FolderPath); if (!firstFile.IsSet) { first = file; firstFile.Set(); stopped.Wait(); } };
                     reader.eFolderFound += onFolder;
                     reader.eFileFound += onFile;
                     Task<bool> scan = Task.Run(() => reader.Scan(new FSReaderScanParams()));
@@ -87,6 +88,7 @@ namespace Security.Tests
                     reader.eFileFound -= onFile;
                 }
                 Assert.All(found, path => Assert.Contains(@"\Partition(NTFS)", path));
+                Assert.Equal(File.ReadAllBytes(TestImages.DataPath(first.Name)), ScanResult.Export(reader, first));
 
                 // What the stopped scan found is read back, browsed and searched; Scan_old reads every partition.
                 ScanResult again = ScanResult.Of(reader);

@@ -2838,6 +2838,7 @@ namespace PrinoVex.VHDStorage
 
         public int Read(FileID p_objFileID, out byte[] p_btBuffer, long p_lngOffset, int p_intSize, string FilePath)
         {
+            _isStopGetFolderObjects = false;
             int returnValue = -1;
             p_btBuffer = null;
             try
