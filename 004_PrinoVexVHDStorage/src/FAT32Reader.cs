@@ -41,7 +41,7 @@ namespace PrinoVex.VHDStorage
 
         public const uint EndOfClusterChain2 = 1;
 
-        public const uint EndOfClusterChain3 = 0xFFFFFFEF;
+        public const uint EndOfClusterChain3 = 0x0FFFFFF7;
 
         public const uint EndOfClusterChain4 = 0xFFFFFFF;
 
@@ -74,7 +74,7 @@ namespace PrinoVex.VHDStorage
         List<string> RegisteredPath = null;
         List<long> m_VHDInternalData = null;
 
-        CSVWriter[] _csvWriter = new CSVWriter[1];
+        CSVWriter[] _csvWriter = new CSVWriter[7];
         protected byte[] _fileAllocationTable = null;
         Int32 _count = 1;
 
@@ -116,7 +116,7 @@ namespace PrinoVex.VHDStorage
             {
                 if (_currentPartitionInfo == null)
                     _currentPartitionInfo = new PartitionInfo();
-                else _currentPartitionInfo.Offset = value;
+                _currentPartitionInfo.Offset = value;
             }
         }
 
@@ -788,7 +788,7 @@ namespace PrinoVex.VHDStorage
                     else
                     {
                         index = index + 11;
-                        if (buffer[index] == 0x00) //Not used entry or deleted entry
+                        if (buffer[index - 11] == 0x00) //Entry never used: the end of the directory
                         {
                             break;
                         }
@@ -1558,7 +1558,7 @@ namespace PrinoVex.VHDStorage
                     else
                     {
                         index = index + 11;
-                        if (buffer[index] == 0x00) //Not used entry or deleted entry
+                        if (buffer[index - 11] == 0x00) //Entry never used: the end of the directory
                         {
                             break;
                         }
@@ -1603,15 +1603,15 @@ namespace PrinoVex.VHDStorage
                             try
                             {
                                 boolReturn = ReadDirectoryFromFATEntryFormattedScan(index, parentNodeNumber, buffer, isLongName, name, isDeleted);
-                                isLongName = false;
-                                name = null;
-                                index = index - 11;
-                                index = index + 32;
                             }
                             catch (Exception ex)
                             {
-                                return true;
+                                LoggerInstance.Error(ex.Message);
                             }
+                            isLongName = false;
+                            name = null;
+                            index = index - 11;
+                            index = index + 32;
 
                         }
                         else //File
@@ -1622,7 +1622,7 @@ namespace PrinoVex.VHDStorage
                             }
                             catch (Exception ex)
                             {
-                                return true;
+                                LoggerInstance.Error(ex.Message);
                             }
                             isLongName = false;
                             name = null;
@@ -1939,7 +1939,7 @@ namespace PrinoVex.VHDStorage
                             boolReturn = CreateGenericDirectory(out NewParentFolderNodeNumber);
                         if (boolReturn)
                         {
-                            boolReturn = ReadAllEntriesFormattedScan(ref clusterBuffer, -1, 2, true, false, false);
+                            boolReturn = ReadAllEntriesFormattedScan(ref clusterBuffer, NewParentFolderNodeNumber, 2, true, false, false);
                             if (boolReturn)
                             {
                                 boolReturn = ProcessPendingFoldersFormattedScan(_allPendingFolders, _allPendingFolderClusters);
@@ -2062,6 +2062,14 @@ namespace PrinoVex.VHDStorage
             {
                 _csvWriter[0] = new CSVWriter(FAT16Reader.AllCSVReportDirectoryPath + ConfigurationSettings.GetDateTimeForReports() + " " + CurrentPartitionInfo.PartitionLabel.ToString() + " - Scan Report(Failed Items).csv");
                 _count++;
+                boolReturn = true;
+            }
+            if (ConfigurationSettings.IsCSVReportGeneratedForFAT32)
+            {
+                //Slots 1 to 6: files and folders found, duplicate files and folders, pending files and folders
+                string[] reportNames = { AllFilesCSVReportFileName, "AllFolders", "AllDuplicateFiles", "AllDuplicateFolders", AllPendingFilesCSVReportFileName, AllPendingFoldersCSVReportFileName };
+                for (int index = 0; index < reportNames.Length; index++)
+                    _csvWriter[index + 1] = new CSVWriter(AllCSVReportDirectoryPath + ConfigurationSettings.GetDateTimeForReports() + " " + CurrentPartitionInfo.PartitionLabel.ToString() + " - " + reportNames[index] + ".csv");
                 boolReturn = true;
             }
             return boolReturn;
@@ -2362,6 +2370,8 @@ namespace PrinoVex.VHDStorage
             if (_allPendingFolderClusters != null && _allPendingFolderClusters.Count > 0) _allPendingFolderClusters.Clear();
             if (_allProcessedFolderNumbers != null && _allProcessedFolderNumbers.Count > 0) _allProcessedFolderNumbers.Clear();
             if (RegisteredPath != null && RegisteredPath.Count > 0) RegisteredPath.Clear();
+            if (_allProcessedDiskOffsets != null && _allProcessedDiskOffsets.Count > 0) _allProcessedDiskOffsets.Clear();
+            m_boolIsRawFilesNodeCreated = false;
             _currentReadBytes = 0;
             _count = 1;
             _noNameFileIterator = 0;

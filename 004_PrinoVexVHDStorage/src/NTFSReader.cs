@@ -44,7 +44,7 @@ namespace PrinoVex.VHDStorage
 
         private SysReader _sysStorageReaderInstance;
 
-        private CSVWriter[] _csvWriter = new CSVWriter[1];
+        private CSVWriter[] _csvWriter = new CSVWriter[8];
 
         private HashSet<long> _allFiles;
 
@@ -197,7 +197,7 @@ namespace PrinoVex.VHDStorage
         public bool NormalScan(FSReaderScanParams p_objScanParams)
         {
             _isStopScan = false;
-            if (ConfigurationSettings.IsErrorReportsGenerated)
+            if (ConfigurationSettings.IsErrorReportsGenerated || ConfigurationSettings.IsCSVReportGeneratedForNTFS || ConfigurationSettings.IsReportGeneratedForOrphans)
             {
                 CreateCSVReports();
             }
@@ -601,6 +601,7 @@ namespace PrinoVex.VHDStorage
                     {
                         LoggerInstance.Error("Error in reading Dynamic Offset : " + Exx.StackTrace);
                         PartitionStartOffset += 33554432L;
+                        continue;
                     }
                     currentOffsetInPartition = PartitionStartOffset;
                     if (status)
@@ -1172,6 +1173,7 @@ namespace PrinoVex.VHDStorage
             int progressCount = 0;
             int TotalCount = 0;
             int percentageValue = 0;
+            HashSet<long> walkedFolders = new HashSet<long>();
 
             if (_allPendingFolders != null)
                 TotalCount = _allPendingFolders.Count;
@@ -1199,6 +1201,7 @@ namespace PrinoVex.VHDStorage
                     long LastKey = _allPendingFolders.Keys.ElementAt(_allPendingFolders.Keys.Count - 1);
                     currentFolder = _allPendingFolders[LastKey];
                     status = _allPendingFolders.Remove(currentFolder.FolderID.FolderNodeNumber);
+                    walkedFolders.Clear();
                 }
 
                 #region - Add Folder to Empty Dictionary -
@@ -1206,8 +1209,10 @@ namespace PrinoVex.VHDStorage
                 {
                     if (currentFolder != null)
                     {
-                        if (IsParentPending(_allPendingFolders, currentFolder))
+                        //A parent already walked through on this way up closes a loop: the folder is then an orphan
+                        if (IsParentPending(_allPendingFolders, currentFolder) && !walkedFolders.Contains(currentFolder.ParentFolderID))
                         {
+                            walkedFolders.Add(currentFolder.FolderID.FolderNodeNumber);
                             _allPendingFolders.Add(currentFolder.FolderID.FolderNodeNumber, currentFolder);
                             long PrentFolderId = currentFolder.ParentFolderID;
                             currentFolder = _allPendingFolders[PrentFolderId];
@@ -1234,7 +1239,10 @@ namespace PrinoVex.VHDStorage
                                 exist = true;
                         }
                         if (!AddFolder(currentFolder, ref _allFolders))
-                            return false;
+                        {
+                            currentFolder = null;
+                            continue;
+                        }
 
                         if (eFolderFoundEvent != null)
                         {
@@ -1313,7 +1321,10 @@ namespace PrinoVex.VHDStorage
                     if (IsParentAlreadyFoundIn(_allFolders, currentFile))
                     {
                         if (!AddFile(currentFile, ref _allFiles))
-                            return false;
+                        {
+                            currentFile = null;
+                            continue;
+                        }
                         if (eFileFoundEvent != null)
                         {
                             eFileFoundEvent(currentFile as SysFile);
@@ -1334,7 +1345,10 @@ namespace PrinoVex.VHDStorage
                         }
                         currentFile.FileID.ParentFolderID.FolderNodeNumber = -1;
                         if (!AddFile(currentFile, ref _allFiles))
-                            return false;
+                        {
+                            currentFile = null;
+                            continue;
+                        }
                         if (eFileFoundEvent != null)
                         {
                             eFileFoundEvent(currentFile as SysFile);
@@ -1587,7 +1601,7 @@ namespace PrinoVex.VHDStorage
                         (mftNode as SysFile).Name = fileName;
                 }
 
-                status = true;
+                status = isDirectoryFlag == isDirectory;
             }
             return status;
         }
@@ -2149,6 +2163,17 @@ namespace PrinoVex.VHDStorage
                 _count++;
                 status = true;
             }
+            if (ConfigurationSettings.IsCSVReportGeneratedForNTFS)
+            {
+                _csvWriter[1] = new CSVWriter(AllCSVReportDirectoryPath + ConfigurationSettings.GetDateTimeForReports() + " " + CurrentPartitionInfo.PartitionLabel.ToString() + " - " + FAT32Reader.AllFilesCSVReportFileName + ".csv");
+                _csvWriter[2] = new CSVWriter(AllCSVReportDirectoryPath + ConfigurationSettings.GetDateTimeForReports() + " " + CurrentPartitionInfo.PartitionLabel.ToString() + " - AllFolders.csv");
+                status = true;
+            }
+            if (ConfigurationSettings.IsReportGeneratedForOrphans)
+            {
+                _csvWriter[7] = new CSVWriter(AllCSVReportDirectoryPath + ConfigurationSettings.GetDateTimeForReports() + " " + CurrentPartitionInfo.PartitionLabel.ToString() + " - Orphans.csv");
+                status = true;
+            }
             return status;
         }
         #endregion
@@ -2459,6 +2484,7 @@ namespace PrinoVex.VHDStorage
             _count = 0;
             _currentBytesRead = 0;
             _mftNodeNumber = 4294967295;
+            m_boolIsRawFilesNodeCreated = false;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -347,6 +347,7 @@ namespace PrinoVex.VHDStorage
                     // Fragmented files are not followed.
                     p_longOffset += p_longClusterSize;
                     result = p_sysStorageInstance.GetDataBufferFromDiskOffset(p_longOffset, out deviceDataReadBuffer, (int)p_longClusterSize);
+                    isReadNextCluster = false;
 
                     if (p_hashAllProcessedDiskOffsets == null)
                         p_hashAllProcessedDiskOffsets = new HashSet<long>();
@@ -675,6 +676,7 @@ namespace PrinoVex.VHDStorage
                             p_PropertyStreamLenght = BitConverter.ToInt64(buffer, ClusterOffset);
                             break;
                         }
+                        ClusterOffset += 128;
                     }
                 }
             }
@@ -734,9 +736,9 @@ namespace PrinoVex.VHDStorage
                         int propertyOffset = BitConverter.ToInt32(buffer, offset);
                         ReadPropertyValue(ref buffer, propertySetOffset, propertyOffset, out  p_strAuthor);
                         offset += 4;
+                        continue;
                     }
-                    // Each pair is 8 bytes. A matched pair has already moved 8 bytes, so the step
-                    // here also moves past the following pair.
+                    // Each pair is 8 bytes; a matched pair has already moved past its own.
                     offset += 8;
                 }
                 result = true;

@@ -60,9 +60,9 @@ namespace PrinoVex.VHDStorage
                 {
                     List<DataRunAttribute> items = currentFile.VMReaderStream as List<DataRunAttribute>;
 
-                    // The caller's run count is cut from the front of the shared run list, so the
-                    // list shrinks across calls and index 0 is always the first unread run.
-                    items.RemoveRange(0, (int)NumberOfRunsRead); 
+                    // The caller's run count is skipped from the front of the run list, which stays
+                    // whole; index 0 of what is left is the first unread run.
+                    items = items.GetRange((int)NumberOfRunsRead, items.Count - (int)NumberOfRunsRead);
 
                     long RequireLength = 0;
                     long VCNOffset = items[0].VCNOffset;
@@ -86,7 +86,7 @@ namespace PrinoVex.VHDStorage
                             break;
                     }
 
-                    long LCN = (currentFile.VMReaderStream as List<DataRunAttribute>)[0].VCNOffset;
+                    long LCN = items[0].VCNOffset;
                     long actualRequireLength = RequireLength;
                     // The read is capped at the file's actual size so the last cluster's slack is
                     // not exported.
@@ -123,12 +123,14 @@ namespace PrinoVex.VHDStorage
                             }
                             else if (canStartReading)
                             {
-                                if (dataRunTotalLength == currentFile.ActualSize)
+                                if (dataRunTotalLength >= currentFile.ActualSize)
                                     CurrentSysFileOperation = SysFileOperation.None;
                                 else
                                     CurrentSysFileOperation = SysFileOperation.InProgress;
-                                ret = sysStorageReaderInstance.Read(out  dataBuffer, item.VCNOffset, (int)item.ClusterLength);
-                                TotalReadCount += item.ClusterLength;
+                                // The last run's slack beyond the file's size is not read.
+                                long length = Math.Min(item.ClusterLength, currentFile.ActualSize - TotalReadCount);
+                                ret = sysStorageReaderInstance.Read(out  dataBuffer, item.VCNOffset, (int)length);
+                                TotalReadCount += length;
                                 return ret;
                             }
                         }

@@ -517,7 +517,7 @@ namespace PrinoVex.VHDStorage
                 }
                 else
                     break;
-            } while (isFound);
+            } while (!isFound);
             
             if(isFound)
                 CheckForDeletedPartitions(sysReaderInstance, nextProbablePartitionOffsetInSector, ref partitionTable);
@@ -1402,6 +1402,10 @@ namespace PrinoVex.VHDStorage
                         {
                             objFilesCollection.Add((currentFileSystemReader as FAT16Reader).GetFile(objFileID));
                         }
+                        else if (currentFileSystemReader is exFATReader)
+                        {
+                            objFilesCollection.Add((currentFileSystemReader as exFATReader).GetFile(objFileID));
+                        }
                     }
 
                     if (objFilesCollection != null && objFilesCollection.Count > 0)
@@ -1571,7 +1575,7 @@ namespace PrinoVex.VHDStorage
 
             StopScan();
 
-            bool returnValue = true;
+            bool returnValue = _patitionTable != null;
 
             //Scanning process in progress...
             _scanningModeOn = true;
@@ -1608,7 +1612,7 @@ namespace PrinoVex.VHDStorage
 
 
 
-            foreach (PartitionInfo currentPartitionInfo in _patitionTable)
+            foreach (PartitionInfo currentPartitionInfo in _patitionTable ?? new PartitionInfo[0])
             {
                 if (_isStopGetFolderObjects)
                 {
@@ -1714,32 +1718,12 @@ namespace PrinoVex.VHDStorage
                 }
                 Logger.Error("Test-5");
 
-                if (eUpdatePercent != null)
-                {
-                    eUpdatePercent(99);
-                    Logger.Error("UpdatePercent(99)");
-                }
-
                 _DALInstance.commitTransaction();
 
                 if(ConfigurationSettings.IsRecycledBinFileNameShown)
                     ProcessIEntries();
 
                 _DALInstance.commitTransaction();
-
-                if (_scanningModeOn && !_DALInstance.m_isDataBaseExists)
-                    UpdateDatabaseForFolderID();
-
-
-                if (eUpdatePercent != null)
-                {
-                    eUpdatePercent(100);
-                    Logger.Error("UpdatePercent(100)");
-                }
-
-                CurrentPercentage = 0;
-
-                _stopWatch.Stop();
             }
             Logger.Error("Test-5");
 
@@ -2135,8 +2119,8 @@ namespace PrinoVex.VHDStorage
 
         private bool IsEqual(string rName, string iFileName)
         {
-            bool returnValue = true;
-            for (int index = 2; index < rName.Length; index++)
+            bool returnValue = rName.Length == iFileName.Length;
+            for (int index = 2; returnValue && index < rName.Length; index++)
             {
                 if (_isStopGetFolderObjects)
                 {
@@ -2426,8 +2410,8 @@ namespace PrinoVex.VHDStorage
                                 returnValue = objNTFSreader.ProcessStrayFiles(offset, out tempFolder);
                                 if (returnValue && tempFolder != null)
                                 {
-                                    if (((tempFolder as SysFile).Name != null) ||     //Files
-                                         ((tempFolder as SysFolder).Name != null))         //Folder
+                                    if ((tempFolder is SysFile && (tempFolder as SysFile).Name != null) ||     //Files
+                                         (tempFolder is SysFolder && (tempFolder as SysFolder).Name != null))         //Folder
                                         returnValue = objNTFSreader.CheckForMFTOffset(tempFolder);
                                 }
                                 else

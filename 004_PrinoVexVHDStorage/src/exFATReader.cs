@@ -294,6 +294,14 @@ namespace PrinoVex.VHDStorage
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
+        public SysFile GetFile(FileID fileID)
+        {
+            if (_allFolders != null && _allFolders.ContainsKey(fileID.ParentFolderID.FolderNodeNumber) && _allFolders[fileID.ParentFolderID.FolderNodeNumber].ContainsKey(fileID.FileNodeNumber))
+                return _allFolders[fileID.ParentFolderID.FolderNodeNumber][fileID.FileNodeNumber] as SysFile;
+            return null;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public object[] GetFolderObjects(FolderID p_objFolderID)
         {
             object[] returnValue = null;
