@@ -62,7 +62,7 @@ namespace Security.Tests
             using (VHDReader reader = TestImages.Open(TestImages.ImagePath("lost.vhd")))
             {
                 PartitionInfo[] partitions = reader.GetPartitions();
-                Assert.Equal(new[] { "07@1+8", "0B@9+34" }, partitions.Select(Describe));
+                Assert.Equal(new[] { "07@1+8", "0B@10+34" }, partitions.Select(Describe));
                 Assert.Null(partitions[0].PartitionLabelWMI);
                 Assert.Equal(FileSystemConstants.LPARTITION, partitions[1].PartitionLabelWMI);
             }
@@ -83,6 +83,7 @@ namespace Security.Tests
             {
                 Assert.Equal(VHDTypeEnum.None, reader.CurrentVHDType);
                 Assert.Null(reader.GetPartitions());
+                Assert.False(reader.Scan(new TORTEZA.FileSystemReader.FSReaderScanParams()));
             }
             Assert.Equal(1, Example.Program.Main(new[] { "partitions", path }));
         }

@@ -26,6 +26,18 @@ namespace Security.Tests
                 Assert.True(scan.File(Root + @"\docs\deleted.txt").Deleted);
                 Assert.True(scan.File(Root + @"\docs\nested\gap.bin").Deleted);
                 Assert.Equal(100, scan.Percents.Last());
+                Assert.Equal(new[] { 99, 100 }, scan.Percents.SkipWhile(p => p != 99));
+            }
+        }
+
+        [Fact]
+        public void FoldersHeldBackUntilTheirParentIsReadAreAllPlaced()
+        {
+            using (VHDReader reader = TestImages.Open(TestImages.ImagePath("pending.vhd")))
+            {
+                ScanResult scan = ScanResult.Of(reader);
+                Assert.False(scan.Folder(Root + @"\moved\kept").Deleted);
+                Assert.False(scan.Folder(Root + @"\moved\same").Deleted);
             }
         }
 

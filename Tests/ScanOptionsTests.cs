@@ -24,7 +24,7 @@ namespace Security.Tests
                 foreach (string root in new[] { "NTFS", "FAT32" })
                 {
                     Assert.Equal(5000, scan.File(@"\Partition(" + root + @")\$RECYCLE.BIN\S-1-5-21-1\report.txt").ActualSize);
-                    Assert.DoesNotContain(scan.Files, f => f.FolderPath.Contains(@"\Partition(" + root + @")\$RECYCLE.BIN\") && f.Name.StartsWith("$"));
+                    Assert.DoesNotContain(scan.Files, f => f.FolderPath.Contains(@"\Partition(" + root + @")\$RECYCLE.BIN\") && f.Name.EndsWith("1A2B3C.txt"));
                 }
             }
 
@@ -63,6 +63,41 @@ namespace Security.Tests
                                           .Where(path => File.GetLastWriteTime(path) >= start).Select(File.ReadAllLines).ToArray();
             Assert.All(reports, rows => Assert.Equal(CSVWriter.Header, rows[0]));
             Assert.Equal(2, reports.Sum(rows => rows.Count(row => row.StartsWith("\"File\",\"BAD.TXT\""))));
+
+            // A formatted scan leaves the entry out and reads on.
+            using (VHDReader reader = TestImages.Open(TestImages.ImagePath("baddate.vhd")))
+            {
+                ScanResult scan = ScanResult.Of(reader, ScanType.Formatted);
+                Assert.Equal(21, scan.File(@"\Partition(FAT32)\DOCS\LAST.TXT").ActualSize);
+                Assert.Equal(21, scan.File(@"\Partition(FAT16)\DOCS\LAST.TXT").ActualSize);
+            }
+        }
+
+        [Fact]
+        public void CSVReportsListTheFilesFoundAndTheOrphans()
+        {
+            DateTime start = DateTime.Now.AddSeconds(-1);
+            ConfigurationSettings.IsCSVReportGeneratedForNTFS = ConfigurationSettings.IsCSVReportGeneratedForFAT32 = ConfigurationSettings.IsReportGeneratedForOrphans = true;
+            try
+            {
+                using (VHDReader reader = TestImages.Open(TestImages.ImagePath("mbr.vhd")))
+                {
+                    ScanResult scan = ScanResult.Of(reader);
+                    Assert.Equal(200000, scan.File(@"\Partition(NTFS)\docs\nested\big.bin").ActualSize);
+                    Assert.Equal(200000, scan.File(@"\Partition(FAT32)\DOCS\NESTED\BIG.BIN").ActualSize);
+                }
+                using (VHDReader reader = TestImages.Open(TestImages.ImagePath("pending.vhd")))
+                    Assert.True(ScanResult.Of(reader).File(@"\Partition(NTFS)\Orphan-Folder\orphan.txt").Deleted);
+            }
+            finally
+            {
+                ConfigurationSettings.IsCSVReportGeneratedForNTFS = ConfigurationSettings.IsCSVReportGeneratedForFAT32 = ConfigurationSettings.IsReportGeneratedForOrphans = false;
+            }
+            Func<string, string[]> rows = name => Directory.GetFiles("Reports", name, SearchOption.AllDirectories)
+                .Where(path => File.GetLastWriteTime(path) >= start).SelectMany(File.ReadAllLines).ToArray();
+            Assert.Contains(rows("*mbr.vhd - AllFiles.csv"), row => row.StartsWith("\"File\",\"big.bin\""));
+            Assert.Contains(rows("*mbr.vhd - AllFiles.csv"), row => row.StartsWith("\"File\",\"BIG.BIN\""));
+            Assert.Contains(rows("*pending.vhd - Orphans.csv"), row => row.StartsWith("\"File\",\"orphan.txt\""));
         }
 
         [Fact]

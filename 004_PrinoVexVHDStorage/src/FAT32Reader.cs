@@ -2060,7 +2060,8 @@ namespace PrinoVex.VHDStorage
             bool boolReturn = false;
             if (ConfigurationSettings.IsErrorReportsGenerated)
             {
-                _csvWriter[0] = new CSVWriter(FAT16Reader.AllCSVReportDirectoryPath + ConfigurationSettings.GetDateTimeForReports() + " " + CurrentPartitionInfo.PartitionLabel.ToString() + " - Scan Report(Failed Items).csv");
+                //The constructor comes here before the partition's label is read: the label may be null
+                _csvWriter[0] = new CSVWriter(FAT16Reader.AllCSVReportDirectoryPath + ConfigurationSettings.GetDateTimeForReports() + " " + CurrentPartitionInfo.PartitionLabel + " - Scan Report(Failed Items).csv");
                 _count++;
                 boolReturn = true;
             }
@@ -2069,7 +2070,7 @@ namespace PrinoVex.VHDStorage
                 //Slots 1 to 6: files and folders found, duplicate files and folders, pending files and folders
                 string[] reportNames = { AllFilesCSVReportFileName, "AllFolders", "AllDuplicateFiles", "AllDuplicateFolders", AllPendingFilesCSVReportFileName, AllPendingFoldersCSVReportFileName };
                 for (int index = 0; index < reportNames.Length; index++)
-                    _csvWriter[index + 1] = new CSVWriter(AllCSVReportDirectoryPath + ConfigurationSettings.GetDateTimeForReports() + " " + CurrentPartitionInfo.PartitionLabel.ToString() + " - " + reportNames[index] + ".csv");
+                    _csvWriter[index + 1] = new CSVWriter(AllCSVReportDirectoryPath + ConfigurationSettings.GetDateTimeForReports() + " " + CurrentPartitionInfo.PartitionLabel + " - " + reportNames[index] + ".csv");
                 boolReturn = true;
             }
             return boolReturn;

@@ -19,6 +19,7 @@ printf 'this file is deleted\n' > content/deleted.txt
 printf 'a name over fifteen characters\n' > "content/A long file name.txt"
 # A recycle-bin pair: $I holds the original path from byte 24 on (UTF-16).
 head -c 5000 /dev/urandom > 'content/$R1A2B3C.txt'
+printf 'no pair\n' > 'content/$I1A2B3C'                                 # an $I whose $R is gone, shorter than $R1A2B3C.txt
 python3 - content/'$I1A2B3C.txt' 'C:\docs\report.txt' <<'PY'
 import struct, sys
 path = sys.argv[2].encode('utf-16-le').ljust(520, b'\0')
@@ -31,7 +32,7 @@ fill_mounted() { # $1: mount point. The volume is filled, then the gap and 160 K
     mkdir -p "$1/docs/nested" "$1/empty" "$1/\$RECYCLE.BIN/S-1-5-21-1"
     cp -p content/small.txt "content/A long file name.txt" "$1/docs/"
     cp content/first.bin content/gap.bin content/after.bin "$1/docs/nested/"
-    cp content/'$I1A2B3C.txt' content/'$R1A2B3C.txt' "$1/\$RECYCLE.BIN/S-1-5-21-1/"; sync
+    cp content/'$I1A2B3C.txt' content/'$R1A2B3C.txt' content/'$I1A2B3C' "$1/\$RECYCLE.BIN/S-1-5-21-1/"; sync
     dd if=/dev/zero of="$1/fill.bin" bs=64k status=none 2>/dev/null || true; sync
     rm "$1/docs/nested/gap.bin"; truncate -s -160K "$1/fill.bin"; sync
     cp content/big.bin "$1/docs/nested/"; sync
@@ -41,8 +42,9 @@ fill_mounted() { # $1: mount point. The volume is filled, then the gap and 160 K
 fill_fat() { # $1: image; as fill_mounted, with mtools
     mmd -i "$1" ::docs ::docs/nested ::empty '::$RECYCLE.BIN' '::$RECYCLE.BIN/S-1-5-21-1'
     mcopy -m -i "$1" content/small.txt "content/A long file name.txt" ::docs/
+    mattrib -a -i "$1" ::docs/small.txt                                   # attribute byte 0: entries after it are read
     mcopy -i "$1" content/first.bin content/gap.bin content/after.bin ::docs/nested/
-    mcopy -i "$1" content/'$I1A2B3C.txt' content/'$R1A2B3C.txt' '::$RECYCLE.BIN/S-1-5-21-1/'
+    mcopy -i "$1" content/'$I1A2B3C.txt' content/'$R1A2B3C.txt' content/'$I1A2B3C' '::$RECYCLE.BIN/S-1-5-21-1/'
     truncate -s $(( $(mdir -i "$1" :: | grep "bytes free" | tr -dc 0-9) - 163840 - 2048 )) fill.bin
     mcopy -i "$1" fill.bin ::; rm fill.bin
     mdel -i "$1" ::docs/nested/gap.bin
@@ -103,14 +105,16 @@ SF
 put gpt.raw ntfs.img 2048; put gpt.raw fat32.img 18432; put gpt.raw exfat.img 88064
 vhd gpt.raw gpt fixed
 
-# Lost: NTFS and FAT32 side by side, the FAT32 entry zeroed in the MBR.
-truncate -s 44M lost.raw
+# Lost: NTFS, then 1 MiB whose first sector has a boot signature and no file system, then FAT32, whose entry is
+# zeroed in the MBR.
+truncate -s 45M lost.raw
 sfdisk -q lost.raw <<'SF'
 label: dos
 start=2048, size=16384, type=7
-start=18432, size=69632, type=c
+start=20480, size=69632, type=c
 SF
-put lost.raw ntfs.img 2048; put lost.raw fat32.img 18432
+put lost.raw ntfs.img 2048; put lost.raw fat32.img 20480
+printf '\x55\xAA' | dd of=lost.raw bs=1 seek=$((18432 * 512 + 510)) conv=notrunc status=none
 dd if=/dev/zero of=lost.raw bs=1 seek=$((0x1CE)) count=16 conv=notrunc status=none
 vhd lost.raw lost fixed
 
@@ -130,7 +134,8 @@ def ooxml(name, part, content_type):
 ooxml('report.docx', 'word/document.xml', 'application/vnd.openxmlformats-officedocument.wordprocessingml.document.main+xml')
 ooxml('sheet.xlsx', 'xl/workbook.xml', 'application/vnd.openxmlformats-officedocument.spreadsheetml.sheet.main+xml')
 
-# A compound file of 512-byte sectors: FAT (0), directory (1), SummaryInformation (2-9), WordDocument (10-17).
+# A compound file of 512-byte sectors: FAT (0), directory (1), SummaryInformation (2-9), WordDocument (10-17); an empty
+# DocumentSummaryInformation stream's entry comes before SummaryInformation's.
 def entry(name, kind, left, right, child, start, size):
     raw = name.encode('utf-16-le') + b'\0\0'
     return raw.ljust(64, b'\0') + struct.pack('<HBBIII', len(raw), kind, 1, left, right, child) + b'\0' * 36 + struct.pack('<IQ', start, size)
@@ -150,8 +155,8 @@ header = bytes.fromhex('D0CF11E0A1B11AE1') + b'\0' * 16 + struct.pack('<HHHHH', 
 header += struct.pack('<IIIIIIIII', 0, 1, 1, 0, 4096, END, 0, END, 0) + struct.pack('<I', 0) + struct.pack('<I', FREE) * 108
 fat = [0xFFFFFFFD, END] + list(range(3, 10)) + [END] + list(range(11, 18)) + [END]
 fat = struct.pack('<128I', *(fat + [FREE] * (128 - len(fat))))
-directory = entry('Root Entry', 5, NONE, NONE, 1, END, 0) + entry('\x05SummaryInformation', 2, 2, NONE, NONE, 2, 4096)
-directory += entry('WordDocument', 2, NONE, NONE, NONE, 10, 4096) + b'\0' * 128
+directory = entry('Root Entry', 5, NONE, NONE, 2, END, 0) + entry('\x05DocumentSummaryInformation', 2, NONE, NONE, NONE, END, 0)
+directory += entry('\x05SummaryInformation', 2, 3, 1, NONE, 2, 4096) + entry('WordDocument', 2, NONE, NONE, NONE, 10, 4096)
 open(out + 'letter.doc', 'wb').write(header + fat + directory + summary + word)
 
 # MPEG-1 Layer III frames, 128 kbit/s at 44.1 kHz: 417 bytes each.
@@ -204,9 +209,27 @@ SF
 put cross.raw cross.img 2048
 vhd cross.raw cross fixed
 
-# Baddate: a FAT32 (0C) and a FAT16 (0E) partition, each with an entry BAD.TXT whose created date is impossible (month 15).
+# Pending: NTFS records that a scan holds back until their folder is read: a folder made after the folders moved into
+# it, one of which was deleted and made again; and a folder whose record the next mount gives to a file, which leaves
+# the folder's file an orphan.
+fill_pending() { # $1: mount point
+    mkdir "$1/gone" "$1/kept" "$1/same" "$1/moved"; echo orphan > "$1/gone/orphan.txt"; mv "$1/kept" "$1/same" "$1/moved/"
+    rm -r "$1/gone" "$1/moved/same"; mkdir "$1/moved/same"
+}
+make_ntfs pending.img 8 fill_pending; ntfs-3g pending.img mnt; echo reused > mnt/reused.txt; fusermount -u mnt
+truncate -s 10M pending.raw
+sfdisk -q pending.raw <<'SF'
+label: dos
+start=2048, size=16384, type=7
+SF
+put pending.raw pending.img 2048
+vhd pending.raw pending fixed
+
+# Baddate: a FAT32 (0C) and a FAT16 (0E) partition, each with an entry BAD.TXT whose created date is impossible (month 15),
+# and LAST.TXT after it.
 fill_bad_date() { # $1: image
     mmd -i "$1" ::docs; mcopy -i "$1" content/small.txt ::docs/good.txt; mcopy -i "$1" content/deleted.txt ::docs/bad.txt
+    mcopy -i "$1" content/deleted.txt ::docs/last.txt
 }
 make_fat bad32.img 34 32 fill_bad_date; make_fat bad16.img 8 16 fill_bad_date
 python3 - bad32.img bad16.img <<'PY'
