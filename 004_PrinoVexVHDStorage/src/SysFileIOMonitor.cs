@@ -79,7 +79,7 @@ namespace PrinoVex.VHDStorage
                             RequireLength += item.ClusterLength ;
                             VCNOffset = item.VCNOffset + item.ClusterLength;
                             // The caller keeps this count and passes it back, so the next call
-                            // removes exactly the runs consumed here.
+                            // skips every run read so far.
                             NumberOfRunsRead = NumberOfRunsRead + 1;
                         }
                         else
