@@ -907,11 +907,11 @@ namespace PrinoVex.VHDStorage
             }
             uint startClusterNumber = (uint)(BitConverter.ToUInt16(buffer, startIndex + 0x14) << 16);
             startClusterNumber += BitConverter.ToUInt16(buffer, startIndex + 0x1A);
-            file.ReaderStream = (object)startClusterNumber;
-            file.ActualSize = file.SizeOnDisk = (long)BitConverter.ToUInt32(buffer, startIndex + 0x1C);
+            file.ReaderStream = startClusterNumber;
+            file.ActualSize = file.SizeOnDisk = BitConverter.ToUInt32(buffer, startIndex + 0x1C);
             file.IsDataResident = false;
             boolReturn = ConvertFAT32FileClustersChainToDataRuns(file, out dataRuns);
-            file.VMReaderStream = (object)dataRuns;
+            file.VMReaderStream = dataRuns;
             if (IsShown(file))
                 RaiseFileFoundEvent(file);
             return boolReturn;
@@ -1708,8 +1708,8 @@ namespace PrinoVex.VHDStorage
             
             uint startClusterNumber = (uint)(BitConverter.ToUInt16(buffer, startIndex + 0x14) << 16);
             startClusterNumber += BitConverter.ToUInt16(buffer, startIndex + 0x1A);
-            file.ReaderStream = (object)startClusterNumber;
-            file.ActualSize = file.SizeOnDisk = (long)BitConverter.ToUInt32(buffer, startIndex + 0x1C);
+            file.ReaderStream = startClusterNumber;
+            file.ActualSize = file.SizeOnDisk = BitConverter.ToUInt32(buffer, startIndex + 0x1C);
             file.IsDataResident = false;
             boolReturn = ConvertFAT32FileClustersChainToDataRuns(file, out dataRuns);
             if (dataRuns != null && dataRuns.Count > 0)
@@ -1724,7 +1724,7 @@ namespace PrinoVex.VHDStorage
                 }
             }
 
-            file.VMReaderStream = (object)dataRuns;
+            file.VMReaderStream = dataRuns;
             FileCount++;
             if (IsShown(file))
                 RaiseFileFoundEventFormattedScan(file);
@@ -1804,7 +1804,7 @@ namespace PrinoVex.VHDStorage
             int iFileTypeID = 0;
             GetRootDirectoryDiskOffset(out rootDirectoryDiskOffset);
             long currentOffset = rootDirectoryDiskOffset;
-            long TotalPartitionSpace = (long)_currentPartitionInfo.Offset + (long)_currentPartitionInfo.TotalSpace - (long)_currentPartitionInfo.BytesPerSectors;
+            long TotalPartitionSpace = _currentPartitionInfo.Offset + _currentPartitionInfo.TotalSpace - _currentPartitionInfo.BytesPerSectors;
             int percentage = 0;
             if (this.eUpdatePercent != null)
                 this.eUpdatePercent(percentage);
@@ -1831,11 +1831,11 @@ namespace PrinoVex.VHDStorage
                     continue;
                 }
 
-                while (!((long)(blockByteLength + (long)_currentPartitionInfo.BytesPerCluster) > (long)buffer.Length))
+                while (!(blockByteLength + _currentPartitionInfo.BytesPerCluster > buffer.Length))
                 {
                     if (m_VHDInternalData != null && m_VHDInternalData.Count > 0)
                     {
-                        if (m_VHDInternalData.Contains(currentOffset + (long)blockByteLength))
+                        if (m_VHDInternalData.Contains(currentOffset + blockByteLength))
                         {
                             blockByteLength += (int)_currentPartitionInfo.BytesPerCluster;
                             continue;
@@ -1843,11 +1843,11 @@ namespace PrinoVex.VHDStorage
 
                     }
                     iFileTypeID = -1;
-                    byte[] clusterBuffer = new byte[(long)_currentPartitionInfo.BytesPerCluster];
-                    Array.Copy(buffer, (long)blockByteLength, clusterBuffer, 0, (long)_currentPartitionInfo.BytesPerCluster);
-                    if (!_allProcessedDiskOffsets.Contains(currentOffset + (long)blockByteLength))
+                    byte[] clusterBuffer = new byte[_currentPartitionInfo.BytesPerCluster];
+                    Array.Copy(buffer, blockByteLength, clusterBuffer, 0, _currentPartitionInfo.BytesPerCluster);
+                    if (!_allProcessedDiskOffsets.Contains(currentOffset + blockByteLength))
                     {
-                        boolReturn = ExamineClusterForNTFSFiles(ref clusterBuffer, currentOffset + (long)blockByteLength);
+                        boolReturn = ExamineClusterForNTFSFiles(ref clusterBuffer, currentOffset + blockByteLength);
 						boolReturn = IsDirectoryClusterFound(ref clusterBuffer);
                         if (boolReturn)
                             boolReturn = CreateGenericDirectory(out _newParentFolderNodeNumber);
@@ -1863,10 +1863,10 @@ namespace PrinoVex.VHDStorage
                             if (_allPendingFolders != null)
                                 _allPendingFolderClusters.Clear();
                         }
-                        else if (FileTypeSignatures.IsRawDataFound(ref clusterBuffer, out iFileTypeID) && RawDataReader.CheckDuplication((currentOffset + (long)blockByteLength)))
+                        else if (FileTypeSignatures.IsRawDataFound(ref clusterBuffer, out iFileTypeID) && RawDataReader.CheckDuplication((currentOffset + blockByteLength)))
                         {
                             SysFile currentRawFile = null;
-                            boolReturn = RawDataReader.GenerateFileFromRawData(_storageReaderInstance, (long)CurrentPartitionInfo.BytesPerCluster, (currentOffset + (long)blockByteLength), out currentRawFile, ref iFileTypeID, ref _allProcessedDiskOffsets);
+                            boolReturn = RawDataReader.GenerateFileFromRawData(_storageReaderInstance, CurrentPartitionInfo.BytesPerCluster, (currentOffset + blockByteLength), out currentRawFile, ref iFileTypeID, ref _allProcessedDiskOffsets);
                             if (boolReturn)
                                 if (!m_boolIsRawFilesNodeCreated)
                                     boolReturn = CreateRawFilesDirectory();
@@ -1918,10 +1918,10 @@ namespace PrinoVex.VHDStorage
 
             if (buffer != null && buffer.Length > 0)
             {
-                while (!((long)blockByteLength + (long)_currentPartitionInfo.BytesPerCluster > buffer.Length))
+                while (!(blockByteLength + _currentPartitionInfo.BytesPerCluster > buffer.Length))
                 {
-                    byte[] clusterBuffer = new byte[(long)_currentPartitionInfo.BytesPerCluster];
-                    Array.Copy(buffer, (long)blockByteLength, clusterBuffer, 0, (long)_currentPartitionInfo.BytesPerCluster);
+                    byte[] clusterBuffer = new byte[_currentPartitionInfo.BytesPerCluster];
+                    Array.Copy(buffer, blockByteLength, clusterBuffer, 0, _currentPartitionInfo.BytesPerCluster);
 
                     if (!_allProcessedDiskOffsets.Contains(p_longStartOffset + blockByteLength))
                     {
@@ -2176,7 +2176,7 @@ namespace PrinoVex.VHDStorage
         {
             bool boolReturn = true;
             rootDirectoryOffset = -1;
-            rootDirectoryOffset = (_currentPartitionInfo.Offset + (_bootSector.Value.CountOfReservedLogicalSectors + (long)_bootSector.Value.NumberOfCopiesOfFileAllocationTables * (long)_bootSector.Value.NumberOfSectorsPerFAT) * _bootSector.Value.BytesPerLogicalSector);
+            rootDirectoryOffset = (_currentPartitionInfo.Offset + (_bootSector.Value.CountOfReservedLogicalSectors + _bootSector.Value.NumberOfCopiesOfFileAllocationTables * (long)_bootSector.Value.NumberOfSectorsPerFAT) * _bootSector.Value.BytesPerLogicalSector);
 
             return boolReturn;
         }
@@ -2187,9 +2187,9 @@ namespace PrinoVex.VHDStorage
             bool boolReturn = true;
             diskOffset = -1;
             diskOffset = _currentPartitionInfo.Offset;
-            long RootDirectoryDiskOffset = (_bootSector.Value.CountOfReservedLogicalSectors + (long)_bootSector.Value.NumberOfCopiesOfFileAllocationTables * (long)_bootSector.Value.NumberOfSectorsPerFAT);
-            RootDirectoryDiskOffset += ((long)(startClusterNumber - 2) * (long)_bootSector.Value.LogicalSectorsPerCluster);
-            RootDirectoryDiskOffset *= (long)_bootSector.Value.BytesPerLogicalSector;
+            long RootDirectoryDiskOffset = (_bootSector.Value.CountOfReservedLogicalSectors + _bootSector.Value.NumberOfCopiesOfFileAllocationTables * (long)_bootSector.Value.NumberOfSectorsPerFAT);
+            RootDirectoryDiskOffset += ((startClusterNumber - 2) * (long)_bootSector.Value.LogicalSectorsPerCluster);
+            RootDirectoryDiskOffset *= _bootSector.Value.BytesPerLogicalSector;
             diskOffset += RootDirectoryDiskOffset;
             return boolReturn;
         }
@@ -2438,11 +2438,11 @@ namespace PrinoVex.VHDStorage
             long rootDirectoryDiskOffset;
             boolReturn = GetRootDirectoryDiskOffset(out rootDirectoryDiskOffset);
             long TempLength = rootDirectoryDiskOffset;
-            long TotalPartitionSpace = (long)_currentPartitionInfo.Offset + (long)_currentPartitionInfo.TotalSpace - (long)_currentPartitionInfo.BytesPerSectors;
+            long TotalPartitionSpace = _currentPartitionInfo.Offset + _currentPartitionInfo.TotalSpace - _currentPartitionInfo.BytesPerSectors;
             int percentage = 0;
             if (this.eUpdatePercent != null)
                 this.eUpdatePercent(percentage);
-            while ((long)TempLength < (long)TotalPartitionSpace)
+            while (TempLength < TotalPartitionSpace)
             {
                 if (_isStopScan)
                 {

@@ -1055,7 +1055,7 @@ namespace PrinoVex.VHDStorage
                         startIndex += 4;
                         attributeLength = BitConverter.ToUInt32(dataBuffer, startIndex);
                         startIndex += 4;
-                        if (attributeLength == 0 || (long)attributeStartIndex + attributeLength > (long)localStartIndex + 1024)
+                        if (attributeLength == 0 || attributeStartIndex + attributeLength > (long)localStartIndex + 1024)
                         {
                             break;
                         }
@@ -1246,8 +1246,8 @@ namespace PrinoVex.VHDStorage
 
                         if (eFolderFoundEvent != null)
                         {
-                            eFolderFoundEvent(currentFolder as SysFolder);
-                            Logging(currentFolder as object);
+                            eFolderFoundEvent(currentFolder);
+                            Logging(currentFolder);
                         }
                     }
                     if (ConfigurationSettings.IsCSVReportGeneratedForNTFS)
@@ -1327,8 +1327,8 @@ namespace PrinoVex.VHDStorage
                         }
                         if (eFileFoundEvent != null)
                         {
-                            eFileFoundEvent(currentFile as SysFile);
-                            Logging(currentFile as object);
+                            eFileFoundEvent(currentFile);
+                            Logging(currentFile);
                         }
                         exist = true;
                     }
@@ -1351,8 +1351,8 @@ namespace PrinoVex.VHDStorage
                         }
                         if (eFileFoundEvent != null)
                         {
-                            eFileFoundEvent(currentFile as SysFile);
-                            Logging(currentFile as object);
+                            eFileFoundEvent(currentFile);
+                            Logging(currentFile);
                         }
                     }
 
@@ -1522,7 +1522,7 @@ namespace PrinoVex.VHDStorage
                         index += 4;
                         uint contentOffset = BitConverter.ToUInt32(mftFileEntry, index);
                         index += 4;
-                        if ((long)attributeStartIndex + contentOffset + contentLength <= mftFileEntry.Length)
+                        if (attributeStartIndex + contentOffset + contentLength <= mftFileEntry.Length)
                             partitionLabel = Encoding.Unicode.GetString(mftFileEntry, (int)(attributeStartIndex + contentOffset), (int)contentLength);
                         if (string.IsNullOrEmpty(partitionLabel))
                             partitionLabel = Common.DefaultPartitionLabel;
@@ -1532,7 +1532,7 @@ namespace PrinoVex.VHDStorage
                 }
                 attributeLength = BitConverter.ToUInt32(mftFileEntry, index);
                 index -= 4;
-                if (attributeLength == 0 || (long)index + attributeLength > (long)mftFileEntry.Length - 4)
+                if (attributeLength == 0 || index + attributeLength > (long)mftFileEntry.Length - 4)
                 {
                     break;
                 }
@@ -2048,11 +2048,11 @@ namespace PrinoVex.VHDStorage
                 }
                 if (iter == 0 || iter % 2 == 0)
                 {
-                    data[index] &= (byte)0x0f;
+                    data[index] &= 0x0f;
                 }
                 else
                 {
-                    data[index] &= (byte)0xf0;
+                    data[index] &= 0xf0;
                     index--;
                 }
             }
@@ -2360,8 +2360,8 @@ namespace PrinoVex.VHDStorage
                     exist = true;
                     if (eFileFoundEvent != null)
                     {
-                        eFileFoundEvent(file as SysFile);
-                        Logging(file as object);
+                        eFileFoundEvent(file);
+                        Logging(file);
                     }
                 }
                 else
@@ -2414,8 +2414,8 @@ namespace PrinoVex.VHDStorage
                             return;
                         if (eFolderFoundEvent != null)
                         {
-                            eFolderFoundEvent(folder as SysFolder);
-                            Logging(folder as object);
+                            eFolderFoundEvent(folder);
+                            Logging(folder);
                         }
                         exist = true;
                     }

@@ -566,11 +566,11 @@ namespace PrinoVex.VHDStorage
             int fileSystemValue = 0;
 
             if (IsNTFS(p_byteDataBuffer) || IsexFAT(p_byteDataBuffer))
-                fileSystemValue = (int)FileSystemConstants.NTFS;
+                fileSystemValue = FileSystemConstants.NTFS;
             else if (IsFAT16SignatureFound(p_byteDataBuffer))
-                fileSystemValue = (int)FileSystemConstants.FAT_16_WITHOUT_CHS;
+                fileSystemValue = FileSystemConstants.FAT_16_WITHOUT_CHS;
             else if (IsFAT32SignatureFound(p_byteDataBuffer))
-                fileSystemValue = (int)FileSystemConstants.FAT_32;
+                fileSystemValue = FileSystemConstants.FAT_32;
 
             return fileSystemValue;
         }
@@ -633,7 +633,7 @@ namespace PrinoVex.VHDStorage
 
             for (int index = 0; index < partitionTable.Count; index++)
             {
-                if (IsPartitionTypeExtended((FileSystemType)partitionTable[index].FileSystemType))
+                if (IsPartitionTypeExtended(partitionTable[index].FileSystemType))
                     continue;
                 extendedRemovedTable.Add(partitionTable[index]);
             }
@@ -707,14 +707,14 @@ namespace PrinoVex.VHDStorage
                                 return false;
                             }
                         }
-                        else if (((dataBuffer[index] == (byte)FileSystemConstants.FAT_16 && ConfigurationSettings.IsFAT16Supported) ||
-                            (dataBuffer[index] == (byte)FileSystemConstants.FAT_16_WITHOUT_CHS) ||
-                            (dataBuffer[index] == (byte)FileSystemConstants.NTFS) ||
-                            (dataBuffer[index] == (byte)FileSystemConstants.Extended) ||
-                            (dataBuffer[index] == (byte)FileSystemConstants.Extended_13H) ||
-                            (dataBuffer[index] == (byte)FileSystemConstants.FAT_32) ||
-                            (dataBuffer[index] == (byte)FileSystemConstants.FAT_32X) ||
-                            (dataBuffer[index] == (byte)FileSystemConstants.FAT_16X)))
+                        else if (((dataBuffer[index] == FileSystemConstants.FAT_16 && ConfigurationSettings.IsFAT16Supported) ||
+                            (dataBuffer[index] == FileSystemConstants.FAT_16_WITHOUT_CHS) ||
+                            (dataBuffer[index] == FileSystemConstants.NTFS) ||
+                            (dataBuffer[index] == FileSystemConstants.Extended) ||
+                            (dataBuffer[index] == FileSystemConstants.Extended_13H) ||
+                            (dataBuffer[index] == FileSystemConstants.FAT_32) ||
+                            (dataBuffer[index] == FileSystemConstants.FAT_32X) ||
+                            (dataBuffer[index] == FileSystemConstants.FAT_16X)))
                         {
                             if (_partitionOffsets.Contains(partition.Offset))
                             {
@@ -853,13 +853,13 @@ namespace PrinoVex.VHDStorage
                             }
                         }
 
-                        if ((dataBuffer[index] == (byte)FileSystemConstants.FAT_16 && ConfigurationSettings.IsFAT16Supported) ||
-                            dataBuffer[index] == (byte)FileSystemConstants.NTFS ||
-                            dataBuffer[index] == (byte)FileSystemConstants.Extended ||
-                            dataBuffer[index] == (byte)FileSystemConstants.FAT_16X ||
-                            dataBuffer[index] == (byte)FileSystemConstants.Extended_13H ||
-                            dataBuffer[index] == (byte)FileSystemConstants.FAT_32 ||
-                            dataBuffer[index] == (byte)FileSystemConstants.FAT_32X)
+                        if ((dataBuffer[index] == FileSystemConstants.FAT_16 && ConfigurationSettings.IsFAT16Supported) ||
+                            dataBuffer[index] == FileSystemConstants.NTFS ||
+                            dataBuffer[index] == FileSystemConstants.Extended ||
+                            dataBuffer[index] == FileSystemConstants.FAT_16X ||
+                            dataBuffer[index] == FileSystemConstants.Extended_13H ||
+                            dataBuffer[index] == FileSystemConstants.FAT_32 ||
+                            dataBuffer[index] == FileSystemConstants.FAT_32X)
                         {
                             if (_partitionOffsets.Contains(partition.Offset))
                             {
@@ -1289,7 +1289,7 @@ namespace PrinoVex.VHDStorage
 
         public int GetBATIndex(long diskOffset)
         {
-            int batIndex = (int)Math.Floor((double)diskOffset / (double)_blockSize);
+            int batIndex = (int)Math.Floor(diskOffset / (double)_blockSize);
             return batIndex;
         }
         public int GetChunckRatio()
@@ -1960,7 +1960,7 @@ namespace PrinoVex.VHDStorage
             }
             catch (Exception ex)
             {
-                Logger.Error((Object)ex);
+                Logger.Error(ex);
             }
 
             return returnValue;

@@ -431,7 +431,7 @@ namespace PrinoVex.VHDStorage
             StringBuilder name = new StringBuilder();
             for (int nameIndex = index + 2 * DirectoryEntrySize; nameIndex <= index + buffer[index + 1] * DirectoryEntrySize; nameIndex += DirectoryEntrySize)
                 name.Append(Encoding.Unicode.GetString(buffer, nameIndex + 2, FileNameCharactersPerEntry * 2));
-            string itemName = name.ToString(0, Math.Min((int)stream.NameLength, name.Length));
+            string itemName = name.ToString(0, Math.Min(stream.NameLength, name.Length));
             bool deleted = isDeleted || (buffer[index] & InUseFlag) == 0;
             ushort attributes = BitConverter.ToUInt16(buffer, index + 4);
 
@@ -454,8 +454,8 @@ namespace PrinoVex.VHDStorage
             file.ActualSize = (long)stream.DataLength;
             file.SizeOnDisk = (file.ActualSize + _currentPartitionInfo.BytesPerCluster - 1) / _currentPartitionInfo.BytesPerCluster * _currentPartitionInfo.BytesPerCluster;
             file.IsDataResident = false;
-            file.ReaderStream = (object)stream.FirstCluster;
-            file.VMReaderStream = (object)ConvertClusterChainToDataRuns(stream.FirstCluster, file.ActualSize, (stream.GeneralSecondaryFlags & NoFatChainFlag) != 0 || deleted);
+            file.ReaderStream = stream.FirstCluster;
+            file.VMReaderStream = ConvertClusterChainToDataRuns(stream.FirstCluster, file.ActualSize, (stream.GeneralSecondaryFlags & NoFatChainFlag) != 0 || deleted);
             ReadTimestamps(buffer, index, null, file);
             AddItem(parentFolder.FolderID.FolderNodeNumber, file.FileID.FileNodeNumber, file);
             if (eFileFoundEvent != null)
