@@ -1673,10 +1673,6 @@ namespace PrinoVex.VHDStorage
             _nodeIterator++;
             if (isLongName)
                 file.Name = name.Trim();
-            else
-            {
-                String _name = Encoding.ASCII.GetString(buffer, startIndex, 8).Trim() + "." + Encoding.ASCII.GetString(buffer, startIndex + 8, 3).Trim();
-            }
             file.ShortName = Encoding.ASCII.GetString(buffer, startIndex, 8).Trim() + "." + Encoding.ASCII.GetString(buffer, startIndex + 8, 3).Trim();
             ValidateName(file);
 
@@ -1825,7 +1821,7 @@ namespace PrinoVex.VHDStorage
                     }
                     blockByteLength = 0;
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     currentOffset += 0x02000000;
                     continue;
@@ -1911,7 +1907,7 @@ namespace PrinoVex.VHDStorage
             {
                 boolReturn = _storageReaderInstance.GetDataBufferFromDiskOffset(p_longStartOffset, out buffer, (int)(p_longTotalPartitionSpace - p_longStartOffset));
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return false;
             }
@@ -2030,7 +2026,7 @@ namespace PrinoVex.VHDStorage
                 p_objSysStorageReader = _sysStorageReaderInstance;
                 boolReturn = true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 throw;
             }
@@ -2324,7 +2320,6 @@ namespace PrinoVex.VHDStorage
         private bool IsShown(object fileSystemItem)
         {
             bool boolReturn = false;
-            bool boolIsSystemfile = false;
             boolReturn = true;
             return boolReturn;
         }

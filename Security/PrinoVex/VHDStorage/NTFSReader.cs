@@ -425,7 +425,6 @@ namespace PrinoVex.VHDStorage
                     SysFile MFTFile = node as SysFile;
                     if (IsMFTEntryShown(node))
                         RaiseFileFoundEvent(node as SysFile);
-                    long fileSize = (node as SysFile).ActualSize;
                     int index = 1024;
                     long totalBytesRead = 0;
                     if (MFTFile.IsDataResident == false)
@@ -621,7 +620,6 @@ namespace PrinoVex.VHDStorage
                             {
                                 break;
                             }
-                            byte[] sectorData = new byte[512];
                             status = GetMFTFile(currentOffsetInPartition, iter, ref byteDataBuffer, out f_objMFTFileEntry, PartitionStartOffset);
                             index = 0;
                             if (f_objMFTFileEntry != null)
@@ -728,7 +726,6 @@ namespace PrinoVex.VHDStorage
             p_longEndOffset = 0;
             int p_intStartIndex = 0;
             p_intStartIndex = p_intStartIndex + 450;
-            long myOffset = p_longStartOffset;
             while (p_intStartIndex < 512)
             {
                 if (p_byteBootSector[p_intStartIndex] == 0)
@@ -1015,11 +1012,9 @@ namespace PrinoVex.VHDStorage
             bool isFileNameAttribute = false;
             bool isStandardInformationAttribute = false;
             bool isDataAttributePresent = false;
-            bool isDirectory = false;
             int localStartIndex = startIndex;
             int currentMFTIndex = 0;
             int dataAttributeCounter = 0;
-            long localCurrentMFTRecordDiskOffset = BufferStartOffset;
             mftNode = null;
             List<long> parentRecordNumbersToCurrentMFTRecord = null;
             try
@@ -1169,7 +1164,6 @@ namespace PrinoVex.VHDStorage
         {
             bool status = true;
             bool exist = false;
-            bool isOrphan = false;
             int progressCount = 0;
             int TotalCount = 0;
             int percentageValue = 0;
@@ -1195,7 +1189,6 @@ namespace PrinoVex.VHDStorage
                     _storageReaderInstance.RaisePercentageEvent(percentageValue);
                 }
                 exist = false;
-                isOrphan = false;
                 if (currentFolder == null)
                 {
                     long LastKey = _allPendingFolders.Keys.ElementAt(_allPendingFolders.Keys.Count - 1);
@@ -1233,7 +1226,6 @@ namespace PrinoVex.VHDStorage
                                     _csvWriter[7].AddRow(currentFolder);
                                 }
                                 currentFolder.ParentFolderID = -1;
-                                isOrphan = true;
                             }
                             else
                                 exist = true;
@@ -1660,7 +1652,6 @@ namespace PrinoVex.VHDStorage
                 isResidentData = true;
             else
                 isResidentData = false;
-            short namelength = BitConverter.ToInt16(dataBuffer, attributeStartIndex + 14);
 
             if (dataAttributeCounter != ConfigurationSettings.ConsiderNTFSDataAttributeIndex)
                 return true;
@@ -1675,7 +1666,6 @@ namespace PrinoVex.VHDStorage
                 long actualSize = BitConverter.ToInt64(dataBuffer, startIndex);
                 startIndex += 8;
 
-                ulong vcnSize = BitConverter.ToUInt64(dataBuffer, startIndex);
 
                 startIndex = attributeStartIndex + 4;
                 int nLengthOfAttribute = BitConverter.ToInt16(dataBuffer, startIndex);
@@ -2070,7 +2060,6 @@ namespace PrinoVex.VHDStorage
         private bool Logging(object sysObject)
         {
             bool status = false;
-            bool done = false;
             if (IsDetailedLoggingEnabled)
             {
                 if (sysObject is SysFolder)
@@ -2342,8 +2331,6 @@ namespace PrinoVex.VHDStorage
         private void RaiseFileFoundEvent(SysFile file)
         {
             bool exist = false;
-            bool isPendingForOrphan = false;
-            bool isDuplicate = false;
             if (file != null)
             {
                 if (_allFiles == null)
@@ -2368,7 +2355,6 @@ namespace PrinoVex.VHDStorage
                 {
                     if (_allPendingFiles == null)
                         _allPendingFiles = new Dictionary<long, SysFile>();
-                    isPendingForOrphan = true;
                     if (!_allPendingFiles.ContainsKey(file.FileID.FileNodeNumber))
                     {
                         _allPendingFiles.Add(file.FileID.FileNodeNumber, file);
@@ -2378,7 +2364,6 @@ namespace PrinoVex.VHDStorage
                         if (_allDuplicateFiles == null)
                             _allDuplicateFiles = new Dictionary<long, SysFile>();
                         _allDuplicateFiles.Add(file.FileID.FileNodeNumber, file);
-                        isDuplicate = true;
                     }
                 }
                 if (ConfigurationSettings.IsCSVReportGeneratedForNTFS)
@@ -2395,8 +2380,6 @@ namespace PrinoVex.VHDStorage
         private void RaiseFolderFoundEvent(SysFolder folder)
         {
             bool exist = false;
-            bool isPendingForOrphan = false;
-            bool isDuplicate = false;
             try
             {
                 if (folder != null)
@@ -2423,19 +2406,15 @@ namespace PrinoVex.VHDStorage
                     {
                         if (_allPendingFolders == null)
                             _allPendingFolders = new Dictionary<long, SysFolder>();
-                        isPendingForOrphan = true;
                         if (!_allPendingFolders.ContainsKey(folder.FolderID.FolderNodeNumber))
                         {
                             _allPendingFolders.Add(folder.FolderID.FolderNodeNumber, folder);
                         }
-                        else
-                            isPendingForOrphan = true;
                         if (_allFolders.ContainsKey(folder.FolderID.FolderNodeNumber))
                         {
                             if (_allDuplicateFolders == null)
                                 _allDuplicateFolders = new Dictionary<long, SysFolder>();
                             _allDuplicateFolders.Add(folder.FolderID.FolderNodeNumber, folder);
-                            isDuplicate = true;
                         }
                     }
                     if (ConfigurationSettings.IsCSVReportGeneratedForNTFS)

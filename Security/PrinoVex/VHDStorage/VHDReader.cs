@@ -390,7 +390,6 @@ namespace PrinoVex.VHDStorage
             if (string.IsNullOrEmpty(_tempStoragePath))
             {
                 string executablePath = Assembly.GetExecutingAssembly().Location;
-                string path = executablePath.Remove(executablePath.LastIndexOf("\\"));
 
                 string temporarystoragePath = executablePath.Remove(executablePath.LastIndexOf("\\")) + "\\Temp";
                 return temporarystoragePath;
@@ -448,7 +447,6 @@ namespace PrinoVex.VHDStorage
 
         private void ReadDeletedPartitions(SysReader sysReaderInstance, ref List<PartitionInfo> partitionTable)
         {
-            bool returnValue = false;
 
             List<long> offsetInSector = new List<long>(2);
             offsetInSector.Add(0x80);
@@ -788,7 +786,6 @@ namespace PrinoVex.VHDStorage
             if(_partitionOffsets == null)
                 _partitionOffsets = new HashSet<long>();
 
-            long extendedPartitionSize = partitionInfo.TotalSpace;
             bool returnValue = true;
             index += 450;
             partitionTable = null;
@@ -1300,12 +1297,9 @@ namespace PrinoVex.VHDStorage
         public bool GetDataBufferFromDiskOffset(long diskOffset, out byte[] p_byteDataBuffer, int size)
         {
             bool returnValue = false;
-            long batOffsetInSectors = -1;
-            long batOffset = -1;
             long currDiskBlockSize = 0;
             byte[] diskBuffer = new byte[size];
             byte[] tempDiskBuffer = new byte[_blockSize];
-            long tempBufferSize = size;
             int tempDiskBufOffset = 0;
             int blockSize = size;
             p_byteDataBuffer = null;
@@ -2873,7 +2867,6 @@ namespace PrinoVex.VHDStorage
                 if (objSysFileIOMonitor.CurrentSysFile.IsDataResident)
                 {
                     long length = objSysFileIOMonitor.CurrentSysFile.ActualSize;
-                    long nodeNumber = objSysFileIOMonitor.CurrentSysFile.FileID.FileNodeNumber;
                     long diskOffset = (long)objSysFileIOMonitor.CurrentSysFile.ReaderStream;
 
                     returnValue = GetDataBufferFromDiskOffset(diskOffset, out p_btBuffer, 1024);
