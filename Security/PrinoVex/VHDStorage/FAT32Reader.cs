@@ -12,7 +12,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text;
-using d = PrinoVex.VHDStorage.Core.FAT32Structure;
+using FAT32Structure = PrinoVex.VHDStorage.Core.FAT32Structure;
 using Log = log4net;
 
 #endregion
@@ -55,7 +55,7 @@ namespace PrinoVex.VHDStorage
         protected PartitionInfo _currentPartitionInfo = null;
         SysReader _sysStorageReaderInstance = null;
 
-        protected d.BootSectorOrVBR? _bootSector = null;
+        protected FAT32Structure.BootSectorOrVBR? _bootSector = null;
 
         HashSet<long> _allFiles = null;
         HashSet<long> _allProcessedDiskOffsets = null;
@@ -204,11 +204,11 @@ namespace PrinoVex.VHDStorage
             bool boolReturn = false;
             long rootDirectoryDiskOffset = -1;
 
-            byte[] lngBuffer = currentPartitionInfo.BootSector;
-            boolReturn = ReadBootSector(ref lngBuffer, out _bootSector);
+            byte[] buffer = currentPartitionInfo.BootSector;
+            boolReturn = ReadBootSector(ref buffer, out _bootSector);
             if (boolReturn)
             {
-                String serialNo = BitConverter.ToUInt32(lngBuffer, 0x43).ToString("X");
+                String serialNo = BitConverter.ToUInt32(buffer, 0x43).ToString("X");
                 if (serialNo.Length != 8)
                 {
                     int iCount = 8 - serialNo.Length;
@@ -227,14 +227,14 @@ namespace PrinoVex.VHDStorage
                 uint NumberOfCopiesOfFAT32 = _bootSector.Value.NumberOfCopiesOfFileAllocationTables;
 
                 GetRootDirectoryDiskOffset(out rootDirectoryDiskOffset);
-                boolReturn = _storageReaderInstance.GetDataBufferFromDiskOffset(rootDirectoryDiskOffset, out lngBuffer, 512);
+                boolReturn = _storageReaderInstance.GetDataBufferFromDiskOffset(rootDirectoryDiskOffset, out buffer, 512);
                 currentPartitionInfo.PartitionLabel = String.Empty;
 
-                byte tempValue = lngBuffer[11];
+                byte tempValue = buffer[11];
                 tempValue &= 0x08;
                 if (tempValue == 8)
                 {
-                    currentPartitionInfo.PartitionLabel = Encoding.ASCII.GetString(lngBuffer, 0x00, 11);
+                    currentPartitionInfo.PartitionLabel = Encoding.ASCII.GetString(buffer, 0x00, 11);
                     currentPartitionInfo.PartitionLabel = currentPartitionInfo.PartitionLabel.Trim();
                 }
             }
@@ -249,11 +249,11 @@ namespace PrinoVex.VHDStorage
             String serialNo = String.Empty;
             long rootDirectoryDiskOffset = -1;
 
-            byte[] lngBuffer = currentPartitionInfo.BootSector;
-            boolReturn = ReadBootSector(ref lngBuffer, out _bootSector);
+            byte[] buffer = currentPartitionInfo.BootSector;
+            boolReturn = ReadBootSector(ref buffer, out _bootSector);
             if (boolReturn)
             {
-                serialNo = BitConverter.ToUInt32(lngBuffer, 0x43).ToString("X");
+                serialNo = BitConverter.ToUInt32(buffer, 0x43).ToString("X");
                 if (serialNo.Length != 8)
                 {
                     int iCount = 8 - serialNo.Length;
@@ -272,14 +272,14 @@ namespace PrinoVex.VHDStorage
                 uint NumberOfCopiesOfFAT32 = _bootSector.Value.NumberOfCopiesOfFileAllocationTables;
 
                 GetRootDirectoryDiskOffset(out rootDirectoryDiskOffset);
-                boolReturn = _storageReaderInstance.GetDataBufferFromDiskOffset(rootDirectoryDiskOffset, out lngBuffer, 512);
+                boolReturn = _storageReaderInstance.GetDataBufferFromDiskOffset(rootDirectoryDiskOffset, out buffer, 512);
                 currentPartitionInfo.PartitionLabel = String.Empty;
 
-                byte tempValue = lngBuffer[11];
+                byte tempValue = buffer[11];
                 tempValue &= 0x08;
                 if (tempValue == 8)
                 {
-                    currentPartitionInfo.PartitionLabel = Encoding.ASCII.GetString(lngBuffer, 0x00, 11);
+                    currentPartitionInfo.PartitionLabel = Encoding.ASCII.GetString(buffer, 0x00, 11);
                     currentPartitionInfo.PartitionLabel = currentPartitionInfo.PartitionLabel.Trim();
                 }
             }
@@ -684,7 +684,7 @@ namespace PrinoVex.VHDStorage
             bool boolReturn = true;
             SysFolder currentFolder = null;
             long currentParentNodeNumber = -1;
-            uint currentCluserNumber = 0;
+            uint currentClusterNumber = 0;
 
             int iValue = 1;
             int iPendingFolder = 1;
@@ -718,11 +718,11 @@ namespace PrinoVex.VHDStorage
 
                 if (pendingFoldersCluster != null && pendingFoldersCluster.Count > 0 && pendingFoldersCluster.ContainsKey(currentParentNodeNumber))
                 {
-                    currentCluserNumber = pendingFoldersCluster[currentParentNodeNumber];
+                    currentClusterNumber = pendingFoldersCluster[currentParentNodeNumber];
                     boolReturn = pendingFoldersCluster.Remove(currentParentNodeNumber);
                 }
 
-                if (!IsClusterChainEnd(currentCluserNumber))
+                if (!IsClusterChainEnd(currentClusterNumber))
                 {
                     if (_allProcessedFolderNumbers == null)
                         _allProcessedFolderNumbers = new List<long>();
@@ -731,14 +731,14 @@ namespace PrinoVex.VHDStorage
                     {
                         long diskOffset = -1;
                         _allProcessedFolderNumbers.Add(currentParentNodeNumber);
-                        boolReturn = GetDiskOffsetFrom(currentCluserNumber, out diskOffset);
+                        boolReturn = GetDiskOffsetFrom(currentClusterNumber, out diskOffset);
                         if (boolReturn)
                         {
                             byte[] buffer = null;
                             boolReturn = _storageReaderInstance.GetDataBufferFromDiskOffset(diskOffset, out buffer, (int)_currentPartitionInfo.BytesPerCluster);
                             if (boolReturn)
                             {
-                                boolReturn = ReadAllEntries(ref buffer, currentParentNodeNumber, currentCluserNumber, currentFolder.Deleted, false, false);
+                                boolReturn = ReadAllEntries(ref buffer, currentParentNodeNumber, currentClusterNumber, currentFolder.Deleted, false, false);
                             }
                         }
                     }
@@ -821,9 +821,9 @@ namespace PrinoVex.VHDStorage
                             stringBuilder.Append(Encoding.Unicode.GetString(tempBuffer));
                             tempBuffer = null;
 
-                            String name1 = stringBuilder.ToString();
-                            name1 = name1.Replace("\0", string.Empty);
-                            name = name1 + name;
+                            String longNamePart = stringBuilder.ToString();
+                            longNamePart = longNamePart.Replace("\0", string.Empty);
+                            name = longNamePart + name;
                             _partialName = name;
                             index = index + 32;
                             isLongName = true;
@@ -1462,7 +1462,7 @@ namespace PrinoVex.VHDStorage
         {
             bool boolReturn = true;
             long currentParentNodeNumber = -1;
-            uint currentCluserNumber = 0;
+            uint currentClusterNumber = 0;
             int iValue = 1;
             int iPendingFolder = 1;
             if (pendingFolders != null && pendingFolders.Count > 0)
@@ -1484,11 +1484,11 @@ namespace PrinoVex.VHDStorage
 
                 if (pendingFoldersCluster != null && pendingFoldersCluster.Count > 0 && pendingFoldersCluster.ContainsKey(currentParentNodeNumber))
                 {
-                    currentCluserNumber = pendingFoldersCluster[currentParentNodeNumber];
+                    currentClusterNumber = pendingFoldersCluster[currentParentNodeNumber];
                     boolReturn = pendingFoldersCluster.Remove(currentParentNodeNumber);
                 }
 
-                if (!IsClusterChainEnd(currentCluserNumber))
+                if (!IsClusterChainEnd(currentClusterNumber))
                 {
                     if (_allProcessedFolderNumbers == null)
                         _allProcessedFolderNumbers = new List<long>();
@@ -1497,7 +1497,7 @@ namespace PrinoVex.VHDStorage
                     {
                         long diskOffset = -1;
                         _allProcessedFolderNumbers.Add(currentParentNodeNumber);
-                        boolReturn = GetDiskOffsetFrom(currentCluserNumber, out diskOffset);
+                        boolReturn = GetDiskOffsetFrom(currentClusterNumber, out diskOffset);
                         if (boolReturn)
                         {
                             byte[] buffer = null;
@@ -1508,7 +1508,7 @@ namespace PrinoVex.VHDStorage
                                 _allProcessedDiskOffsets.Add(diskOffset);
                             if (boolReturn)
                             {
-                                boolReturn = ReadAllEntriesFormattedScan(ref buffer, currentParentNodeNumber, currentCluserNumber, _currentPendingFolder.Deleted, false, false);
+                                boolReturn = ReadAllEntriesFormattedScan(ref buffer, currentParentNodeNumber, currentClusterNumber, _currentPendingFolder.Deleted, false, false);
                             }
                         }
                     }
@@ -1591,9 +1591,9 @@ namespace PrinoVex.VHDStorage
                             stringBuilder.Append(Encoding.Unicode.GetString(tempBuffer));
                             tempBuffer = null;
 
-                            String name1 = stringBuilder.ToString();
-                            name1 = name1.Replace("\0", string.Empty);
-                            name = name1 + name;
+                            String longNamePart = stringBuilder.ToString();
+                            longNamePart = longNamePart.Replace("\0", string.Empty);
+                            name = longNamePart + name;
                             _partialName = name;
                             index = index + 32;
                             isLongName = true;
@@ -2037,17 +2037,17 @@ namespace PrinoVex.VHDStorage
         protected virtual byte[] GetFileAllocationTable()
         {
             bool boolBytesRead = true;
-            byte[] boolData = null;
+            byte[] fileAllocationTable = null;
             if (_fileAllocationTable != null)
-                boolData = _fileAllocationTable;
+                fileAllocationTable = _fileAllocationTable;
             else
             {
                 long fatTableOffset = _currentPartitionInfo.Offset + (_bootSector.Value.CountOfReservedLogicalSectors * _currentPartitionInfo.BytesPerSectors);
                 boolBytesRead = _storageReaderInstance.GetDataBufferFromDiskOffset(fatTableOffset, out _fileAllocationTable, (int)((_bootSector.Value.NumberOfSectorsPerFAT * _bootSector.Value.BytesPerLogicalSector)));
                 if (boolBytesRead)
-                    boolData = _fileAllocationTable;
+                    fileAllocationTable = _fileAllocationTable;
             }
-            return boolData;
+            return fileAllocationTable;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -2077,7 +2077,7 @@ namespace PrinoVex.VHDStorage
         #region Helper Methods
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private bool ReadBootSector(ref byte[] buffer, out d.BootSectorOrVBR? bootSector)
+        private bool ReadBootSector(ref byte[] buffer, out FAT32Structure.BootSectorOrVBR? bootSector)
         {
             bool boolReturn = false;
             bootSector = null;
@@ -2085,8 +2085,8 @@ namespace PrinoVex.VHDStorage
             {
                 int index = 0;
 
-                d.BootSectorOrVBR tempBootSector;
-                tempBootSector = new d.BootSectorOrVBR();
+                FAT32Structure.BootSectorOrVBR tempBootSector;
+                tempBootSector = new FAT32Structure.BootSectorOrVBR();
 
                 tempBootSector.JumpInstruction = BitConverter.ToUInt32(buffer, index);
                 index = index + 3;

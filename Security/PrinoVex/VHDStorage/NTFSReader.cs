@@ -201,20 +201,20 @@ namespace PrinoVex.VHDStorage
             {
                 CreateCSVReports();
             }
-            bool p_btSuccess = false;
+            bool success = false;
             Reset();
-            p_btSuccess = CreateRootFolder();
-            if (p_btSuccess)
+            success = CreateRootFolder();
+            if (success)
             {
-                p_btSuccess = CreateOrphanFolder();
-                if (p_btSuccess)
+                success = CreateOrphanFolder();
+                if (success)
                 {
-                    p_btSuccess = ReadMasterFileTable();
-                    p_btSuccess = ProcessPendingMFTFolderEntries(null);
-                    p_btSuccess = ProcessPendingMFTFileEntries(null);
+                    success = ReadMasterFileTable();
+                    success = ProcessPendingMFTFolderEntries(null);
+                    success = ProcessPendingMFTFileEntries(null);
                 }
             }
-            return p_btSuccess;
+            return success;
         }
 
         #region - Create Folders -
@@ -224,39 +224,39 @@ namespace PrinoVex.VHDStorage
         [MethodImpl(MethodImplOptions.NoInlining)]
         private bool CreateRootFolder()
         {
-            bool p_btSuccess = true;
-            SysFolder f_objRecordNo = new SysFolder();
-            f_objRecordNo.Name = "Partition";
-            f_objRecordNo.FolderPath = @"\" + _currentPartitionInfo.PartitionLabel + @"\" + f_objRecordNo.Name + "(NTFS)";
-            f_objRecordNo.FolderType = SysFolderType.NA;
+            bool success = true;
+            SysFolder rootFolder = new SysFolder();
+            rootFolder.Name = "Partition";
+            rootFolder.FolderPath = @"\" + _currentPartitionInfo.PartitionLabel + @"\" + rootFolder.Name + "(NTFS)";
+            rootFolder.FolderType = SysFolderType.NA;
             FolderID f_objFolderID = new FolderID(ReaderID, _currentPartitionInfo.PartitionID.PartitionIdOrOffset.ToString(), RootFolderNodeNumberInNTFS.ToString());
-            f_objRecordNo.FolderID = f_objFolderID;
+            rootFolder.FolderID = f_objFolderID;
             f_objFolderID.FolderNodeNumber = RootFolderNodeNumberInNTFS;
-            f_objRecordNo.ParentFolderID = RootFolderNodeNumberInNTFS;
-            RaiseFolderFoundEvent(f_objRecordNo);
-            return p_btSuccess;
+            rootFolder.ParentFolderID = RootFolderNodeNumberInNTFS;
+            RaiseFolderFoundEvent(rootFolder);
+            return success;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private bool CreateOrphanFolder()
         {
-            bool p_btSuccess = true;
-            SysFolder f_objRecordNo = new SysFolder();
-            f_objRecordNo.Name = "Orphan-Folder";
-            f_objRecordNo.FolderPath = @"\" + _currentPartitionInfo.PartitionLabel + @"\" + f_objRecordNo.Name;
-            f_objRecordNo.FolderType = SysFolderType.NA;
+            bool success = true;
+            SysFolder orphanFolder = new SysFolder();
+            orphanFolder.Name = "Orphan-Folder";
+            orphanFolder.FolderPath = @"\" + _currentPartitionInfo.PartitionLabel + @"\" + orphanFolder.Name;
+            orphanFolder.FolderType = SysFolderType.NA;
             FolderID f_objFolderID = new FolderID(ReaderID, _currentPartitionInfo.PartitionID.PartitionIdOrOffset.ToString(), "-1");
             f_objFolderID.FolderNodeNumber = -1;
-            f_objRecordNo.FolderID = f_objFolderID;
-            f_objRecordNo.ParentFolderID = RootFolderNodeNumberInNTFS;
-            RaiseFolderFoundEvent(f_objRecordNo);
-            return p_btSuccess;
+            orphanFolder.FolderID = f_objFolderID;
+            orphanFolder.ParentFolderID = RootFolderNodeNumberInNTFS;
+            RaiseFolderFoundEvent(orphanFolder);
+            return success;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private bool CreateRawFilesDirectory()
         {
-            bool p_btSuccess = true;
+            bool success = true;
             SysFolder f_objSysFolderRawData = new SysFolder();
 
             f_objSysFolderRawData.Deleted = true;
@@ -272,13 +272,13 @@ namespace PrinoVex.VHDStorage
             RaiseFolderFoundEvent(f_objSysFolderRawData);
 
             m_boolIsRawFilesNodeCreated = true;
-            return p_btSuccess;
+            return success;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private bool CreateExtensionFolder(int f_intFileTypeID, string p_strFileName)
         {
-            bool p_btSuccess = false;
+            bool success = false;
             try
             {
                 SysFolder f_objSysFolderRawData = new SysFolder();
@@ -291,13 +291,13 @@ namespace PrinoVex.VHDStorage
                 f_objSysFolderRawData.FolderID = f_objFolderID;
                 f_objSysFolderRawData.ParentFolderID = LostPartitionNodeNumberInNTFS;
                 RaiseFolderFoundEvent(f_objSysFolderRawData);
-                p_btSuccess = true;
+                success = true;
             }
             catch (Exception Ex)
             {
                 LoggerInstance.Error(Ex);
             }
-            return p_btSuccess;
+            return success;
         }
         #endregion
 
@@ -308,12 +308,12 @@ namespace PrinoVex.VHDStorage
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void AssignParentFolderToFile(int f_intFileTypeID, SysFile f_objFileFromRaw)
         {
-            long p_intMFTRecordNumber = -1;
-            p_intMFTRecordNumber = RawDataReader.InverseID(f_intFileTypeID);
+            long mftRecordNumber = -1;
+            mftRecordNumber = RawDataReader.InverseID(f_intFileTypeID);
             f_objFileFromRaw.Deleted = true;
             f_objFileFromRaw.FileID = new FileID();
             f_objFileFromRaw.FileID.FileNodeNumber = _nodeIterator;
-            f_objFileFromRaw.FileID.ParentFolderID = new FolderID(ReaderID, _currentPartitionInfo.PartitionID.PartitionIdOrOffset.ToString(), p_intMFTRecordNumber.ToString());
+            f_objFileFromRaw.FileID.ParentFolderID = new FolderID(ReaderID, _currentPartitionInfo.PartitionID.PartitionIdOrOffset.ToString(), mftRecordNumber.ToString());
             _nodeIterator++;
             if (IsMFTEntryShown(f_objFileFromRaw))
                 RaiseFileFoundEvent(f_objFileFromRaw);
@@ -410,14 +410,14 @@ namespace PrinoVex.VHDStorage
         private bool ReadMasterFileTable()
         {
             bool status = false;
-            byte[] p_byteDataBuffer = null;
-            status = _storageReaderInstance.GetDataBufferFromDiskOffset(MFTStartOffset, out p_byteDataBuffer, 1024);
-            _currentBytesRead = _currentBytesRead + p_byteDataBuffer.Length;
+            byte[] dataBuffer = null;
+            status = _storageReaderInstance.GetDataBufferFromDiskOffset(MFTStartOffset, out dataBuffer, 1024);
+            _currentBytesRead = _currentBytesRead + dataBuffer.Length;
             _storageReaderInstance.RaisePercentageEvent(0);
             if (status)
             {
                 object node = null;
-                status = GetMFTFile(MFTStartOffset, 0, ref p_byteDataBuffer, out node, MFTStartOffset);
+                status = GetMFTFile(MFTStartOffset, 0, ref dataBuffer, out node, MFTStartOffset);
 
                 #region - MFT File -
                 if (status)
@@ -442,14 +442,14 @@ namespace PrinoVex.VHDStorage
                                 break;
                             }
                             currentOffsetToRead = dataRun.VCNOffset;
-                            status = _storageReaderInstance.GetDataBufferFromDiskOffset(currentOffsetToRead, out p_byteDataBuffer, (int)dataRun.ClusterLength);
+                            status = _storageReaderInstance.GetDataBufferFromDiskOffset(currentOffsetToRead, out dataBuffer, (int)dataRun.ClusterLength);
                             if (currentOffsetToRead == MFTStartOffset)
                                 localTotalBytesRead = currentOffsetToRead + 1024;
                             else
                                 localTotalBytesRead = currentOffsetToRead;
-                            if (status && p_byteDataBuffer != null && p_byteDataBuffer.Length > 0)
+                            if (status && dataBuffer != null && dataBuffer.Length > 0)
                             {
-                                while (index < p_byteDataBuffer.Length)
+                                while (index < dataBuffer.Length)
                                 {
                                     if (_isStopScan)
                                     {
@@ -461,7 +461,7 @@ namespace PrinoVex.VHDStorage
                                     if (percent > 0 && percent <= 100)
                                         _storageReaderInstance.RaisePercentageEvent(percent / 2);
 
-                                    status = GetMFTFile(currentOffsetToRead, index, ref p_byteDataBuffer, out node, currentOffsetToRead);
+                                    status = GetMFTFile(currentOffsetToRead, index, ref dataBuffer, out node, currentOffsetToRead);
 
                                     if (node is ArrayList)
                                     {
@@ -500,23 +500,23 @@ namespace PrinoVex.VHDStorage
         {
             _isStopScan = false;
             CreateCSVReports();
-            bool p_btSuccess = false;
+            bool success = false;
             Reset();
-            p_btSuccess = CreateRootFolder();
-            if (p_btSuccess)
+            success = CreateRootFolder();
+            if (success)
             {
-                p_btSuccess = CreateOrphanFolder();
-                if (p_btSuccess)
+                success = CreateOrphanFolder();
+                if (success)
                 {
-                    p_btSuccess = ReadFormattedData();
-                    p_btSuccess = ProcessRawFiles();
-                    p_btSuccess = ProcessPendingMFTFolderEntries(null);
-                    p_btSuccess = ProcessPendingMFTFileEntries(null);
+                    success = ReadFormattedData();
+                    success = ProcessRawFiles();
+                    success = ProcessPendingMFTFolderEntries(null);
+                    success = ProcessPendingMFTFileEntries(null);
                     OffsetsToIgnore_VHD = null;
                 }
                 RawDataReader.m_IsFirstSweepThroughVolumeComplete = true;
             }
-            return p_btSuccess;
+            return success;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -596,9 +596,9 @@ namespace PrinoVex.VHDStorage
                             continue;
                         }
                     }
-                    catch (Exception Exx)
+                    catch (Exception ex)
                     {
-                        LoggerInstance.Error("Error in reading Dynamic Offset : " + Exx.StackTrace);
+                        LoggerInstance.Error("Error in reading Dynamic Offset : " + ex.StackTrace);
                         PartitionStartOffset += 33554432L;
                         continue;
                     }
@@ -640,10 +640,10 @@ namespace PrinoVex.VHDStorage
                             }
                             else
                             {
-                                byte[] p_byteData = new byte[1024];
-                                Array.Copy(byteDataBuffer, iter, p_byteData, 0, 1024);
+                                byte[] recordData = new byte[1024];
+                                Array.Copy(byteDataBuffer, iter, recordData, 0, 1024);
 
-                                if (FileTypeSignatures.IsRawDataFound(ref p_byteData, out index))
+                                if (FileTypeSignatures.IsRawDataFound(ref recordData, out index))
                                 {
                                     if (RawDataReader.CheckDuplication(PartitionStartOffset + iter))
                                     {
@@ -682,9 +682,9 @@ namespace PrinoVex.VHDStorage
                     }
                 }
             }
-            catch (Exception Esc)
+            catch (Exception ex)
             {
-                LoggerInstance.Error(Esc.StackTrace);
+                LoggerInstance.Error(ex.StackTrace);
             }
             return status;
         }
@@ -693,48 +693,48 @@ namespace PrinoVex.VHDStorage
         #region - FAT32Reader specific -
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private long ObtainTotalSizeFromRecord(ref byte[] p_byteDataBuffer, FileSystemType p_objSystemType)
+        private long ObtainTotalSizeFromRecord(ref byte[] dataBuffer, FileSystemType p_objSystemType)
         {
-            long p_lngTotalSize = 0;
+            long totalSize = 0;
             int iter = 0;
-            if (p_byteDataBuffer != null)
+            if (dataBuffer != null)
             {
                 if (p_objSystemType == FileSystemType.NTFS)
                 {
                     iter = 40;
-                    p_lngTotalSize = BitConverter.ToInt64(p_byteDataBuffer, iter);
+                    totalSize = BitConverter.ToInt64(dataBuffer, iter);
                 }
                 else if (p_objSystemType == FileSystemType.EXT3)
                 {
                     iter = 32;
-                    p_lngTotalSize = BitConverter.ToInt32(p_byteDataBuffer, iter);
+                    totalSize = BitConverter.ToInt32(dataBuffer, iter);
                 }
                 else if (p_objSystemType == FileSystemType.FAT32)
                 {
                     iter = 32;
-                    p_lngTotalSize = BitConverter.ToInt32(p_byteDataBuffer, iter);
+                    totalSize = BitConverter.ToInt32(dataBuffer, iter);
                 }
-                p_lngTotalSize = p_lngTotalSize * 512;
+                totalSize = totalSize * 512;
             }
-            return p_lngTotalSize;
+            return totalSize;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private bool CheckForBootSectors(ref byte[] p_byteBootSector, long p_longStartOffset, out long p_longEndOffset, ref Dictionary<long, long> PartitionBounds)
         {
-            bool p_btSuccess = false;
+            bool success = false;
             p_longEndOffset = 0;
-            int p_intStartIndex = 0;
-            p_intStartIndex = p_intStartIndex + 450;
-            while (p_intStartIndex < 512)
+            int startIndex = 0;
+            startIndex = startIndex + 450;
+            while (startIndex < 512)
             {
-                if (p_byteBootSector[p_intStartIndex] == 0)
+                if (p_byteBootSector[startIndex] == 0)
                 {
                     break;
                 }
-                if (p_byteBootSector[p_intStartIndex] == 7 && p_byteBootSector[511] == 0xAA && p_byteBootSector[510] == 0x55)
+                if (p_byteBootSector[startIndex] == 7 && p_byteBootSector[511] == 0xAA && p_byteBootSector[510] == 0x55)
                 {
-                    int index = p_intStartIndex;
+                    int index = startIndex;
                     index = index + 4;
                     long sectorStartCount = BitConverter.ToInt32(p_byteBootSector, index);
                     p_longStartOffset = p_longStartOffset + sectorStartCount * 512;
@@ -745,61 +745,61 @@ namespace PrinoVex.VHDStorage
                         PartitionBounds = new Dictionary<long, long>();
                     if (!PartitionBounds.ContainsKey(p_longStartOffset) || !PartitionBounds.ContainsValue(p_longEndOffset))
                         PartitionBounds.Add(p_longStartOffset, p_longEndOffset);
-                    p_btSuccess = true;
+                    success = true;
                     p_longStartOffset = 0;
                     p_longEndOffset = 0;
                 }
-                p_intStartIndex += 16;
+                startIndex += 16;
             }
-            return p_btSuccess;
+            return success;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private bool IsNTFSSignatureFound(ref byte[] dataBuffer)
         {
-            bool p_btSuccess = false;
+            bool success = false;
             if (dataBuffer[3] == 78 && dataBuffer[4] == 84 && dataBuffer[5] == 70 && dataBuffer[6] == 83 && dataBuffer[510] == 85 && dataBuffer[511] == 170)
-                p_btSuccess = true;
-            return p_btSuccess;
+                success = true;
+            return success;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private bool IsexFATSignatureFound(ref byte[] dataBuffer)
         {
-            bool p_btSuccess = false;
+            bool success = false;
             if (dataBuffer[3] == 69 && dataBuffer[4] == 88 && dataBuffer[5] == 70 && dataBuffer[6] == 65 && dataBuffer[7] == 84)
-                p_btSuccess = true;
-            return p_btSuccess;
+                success = true;
+            return success;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private bool IsFAT32SignatureFound(ref byte[] dataBuffer)
         {
-            bool p_btSuccess = false;
+            bool success = false;
             if (dataBuffer[82] == 70 && dataBuffer[83] == 65 && dataBuffer[84] == 84 && dataBuffer[85] == 51 && dataBuffer[86] == 50)
-                p_btSuccess = true;
-            return p_btSuccess;
+                success = true;
+            return success;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private bool IsFAT16SignatureFound(ref byte[] dataBuffer)
         {
-            bool p_btSuccess = false;
+            bool success = false;
             if (dataBuffer[54] == 70 && dataBuffer[55] == 65 && dataBuffer[56] == 84 && dataBuffer[57] == 49 && dataBuffer[58] == 54)
-                p_btSuccess = true;
-            return p_btSuccess;
+                success = true;
+            return success;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool IsBootSignatureFound(ref byte[] dataBuffer)
         {
-            bool p_btSuccess = false;
+            bool success = false;
             if (dataBuffer != null && dataBuffer.Length >= 512)
             {
                 if (dataBuffer[511] == 0xAA && dataBuffer[510] == 0x55)
-                    p_btSuccess = true;
+                    success = true;
             }
-            return p_btSuccess;
+            return success;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -835,15 +835,15 @@ namespace PrinoVex.VHDStorage
         {
             bool status = false;
             fileNode = null;
-            byte[] p_byteDataBuffer = null;
+            byte[] dataBuffer = null;
             try
             {
-                status = _storageReaderInstance.GetDataBufferFromDiskOffset(p_longFileOffset, out p_byteDataBuffer, 1024);
+                status = _storageReaderInstance.GetDataBufferFromDiskOffset(p_longFileOffset, out dataBuffer, 1024);
                 if (status)
                 {
-                    status = IsNtfsFile(ref p_byteDataBuffer);
+                    status = IsNtfsFile(ref dataBuffer);
                     if (status)
-                        GetMFTFile(p_longFileOffset, 0, ref p_byteDataBuffer, out fileNode, 0);
+                        GetMFTFile(p_longFileOffset, 0, ref dataBuffer, out fileNode, 0);
                     status = true;
                 }
             }
@@ -886,13 +886,13 @@ namespace PrinoVex.VHDStorage
         [MethodImpl(MethodImplOptions.NoInlining)]
         private bool IsNtfsFile(ref byte[] p_byteBuffer)
         {
-            bool p_btSuccess = false;
+            bool success = false;
             int index = 0;
             if (p_byteBuffer[index] == 0x46 && p_byteBuffer[index + 1] == 0x49 && p_byteBuffer[index + 2] == 0x4c && p_byteBuffer[index + 3] == 0x45 && p_byteBuffer[index + 4] == 0x30)
             {
-                p_btSuccess = true;
+                success = true;
             }
-            return p_btSuccess;
+            return success;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -1207,8 +1207,8 @@ namespace PrinoVex.VHDStorage
                         {
                             walkedFolders.Add(currentFolder.FolderID.FolderNodeNumber);
                             _allPendingFolders.Add(currentFolder.FolderID.FolderNodeNumber, currentFolder);
-                            long PrentFolderId = currentFolder.ParentFolderID;
-                            currentFolder = _allPendingFolders[PrentFolderId];
+                            long parentFolderId = currentFolder.ParentFolderID;
+                            currentFolder = _allPendingFolders[parentFolderId];
                             status = _allPendingFolders.Remove(currentFolder.FolderID.FolderNodeNumber);
                             continue;
                         }
@@ -1671,8 +1671,8 @@ namespace PrinoVex.VHDStorage
                 int nLengthOfAttribute = BitConverter.ToInt16(dataBuffer, startIndex);
 
                 startIndex = attributeStartIndex + 32;
-                short nDOr = BitConverter.ToInt16(dataBuffer, startIndex);
-                int dataRunLength = attributeStartIndex + nDOr;
+                short dataRunsOffset = BitConverter.ToInt16(dataBuffer, startIndex);
+                int dataRunLength = attributeStartIndex + dataRunsOffset;
                 List<DataRunAttribute> dataRuns;
                 if (ReadDataRun(dataBuffer, attributeStartIndex + nLengthOfAttribute, dataRunLength, out dataRuns))
                 {

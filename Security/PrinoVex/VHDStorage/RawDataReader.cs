@@ -22,7 +22,7 @@ namespace PrinoVex.VHDStorage
         /// Running number added to every generated file name. OOXML names and OLE names take from
         /// the same counter, so no two recovered files get the same number.
         /// </summary>
-        private static long S_intRawFilesIterator = 0;
+        private static long S_longRawFilesIterator = 0;
         /// <summary>
         /// Set from outside to cancel a scan. Every cluster loop checks it and stops early, keeping
         /// whatever result it had reached.
@@ -137,7 +137,7 @@ namespace PrinoVex.VHDStorage
                     // The extension is the enum member name in lower case. For a member named Ext
                     // with counter 7 the name is "Ext7.ext".
                     ext = ((FileTypeIDEnum.FileType)p_intFileTypeID).ToString(); 
-                    p_objFileFromRaw.Name = ext + S_intRawFilesIterator++ + "." + ext.ToLower();
+                    p_objFileFromRaw.Name = ext + S_longRawFilesIterator++ + "." + ext.ToLower();
                     p_objFileFromRaw.Modified = p_objFileFromRaw.Created = p_objFileFromRaw.LastAccess = DateTime.Today;
                     // Only successful carves are recorded, so a failed offset can be tried again
                     // later.
@@ -192,7 +192,7 @@ namespace PrinoVex.VHDStorage
         }
         
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static bool SaveOOXmlAsZip(VHDReader p_objSysStorageReader, long p_longOffset, long p_longClusteSize, long p_longEndOffset)
+        internal static bool SaveOOXmlAsZip(VHDReader p_objSysStorageReader, long p_longOffset, long p_longClusterSize, long p_longEndOffset)
         {
             bool result = false;
             byte[] buffer = null;
@@ -251,22 +251,22 @@ namespace PrinoVex.VHDStorage
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static string GetTemporaryArchivePath()
         {
-            string folderPath1 = Environment.CurrentDirectory + "\\" + "Temp";
+            string tempFolderPath = Environment.CurrentDirectory + "\\" + "Temp";
             string subFolderName = "Temp.zip";
-            string currentDirectoryAbsolutePath = folderPath1 + "\\" + subFolderName;
-            if (!Directory.Exists(folderPath1))
+            string currentDirectoryAbsolutePath = tempFolderPath + "\\" + subFolderName;
+            if (!Directory.Exists(tempFolderPath))
             {
-                Directory.CreateDirectory(folderPath1);
+                Directory.CreateDirectory(tempFolderPath);
             }
-            return folderPath1 + @"\" + subFolderName; 
+            return tempFolderPath + @"\" + subFolderName; 
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static string GetExtractFolderPath()
         {
-            string folderPath1 = Environment.CurrentDirectory + "\\" + "Temp";
+            string tempFolderPath = Environment.CurrentDirectory + "\\" + "Temp";
             string subFolderName = "Temp";
-            string currentDirectoryAbsolutePath = folderPath1 + "\\" + subFolderName;        
-            return folderPath1 + @"\" + subFolderName;
+            string currentDirectoryAbsolutePath = tempFolderPath + "\\" + subFolderName;        
+            return tempFolderPath + @"\" + subFolderName;
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static void EmptyTemporaryDirectory()
@@ -556,12 +556,12 @@ namespace PrinoVex.VHDStorage
                 p_intFileTypeID = (int)FileTypeIDEnum.FileType.XLS;
 
             string fileExtension = ((FileTypeIDEnum.FileType)p_intFileTypeID).ToString();
-            p_objFileFromRaw.Name = fileAuthor + S_intRawFilesIterator++ + "." + fileExtension.ToLower();
+            p_objFileFromRaw.Name = fileAuthor + S_longRawFilesIterator++ + "." + fileExtension.ToLower();
             return result;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static bool ReadRawOffice97_2003Files(VHDReader p_sysStorageReaderInstance, long p_intOffset, long p_longClusterSize, out long p_longRawDataEndOffset, out string p_strFileAuthor, out string p_strOfficeApp)
+        private static bool ReadRawOffice97_2003Files(VHDReader p_sysStorageReaderInstance, long p_longOffset, long p_longClusterSize, out long p_longRawDataEndOffset, out string p_strFileAuthor, out string p_strOfficeApp)
         {
             p_longRawDataEndOffset = 0;
             p_strFileAuthor = string.Empty;
@@ -577,7 +577,7 @@ namespace PrinoVex.VHDStorage
 
             try
             {
-                result = p_sysStorageReaderInstance.GetDataBufferFromDiskOffset(p_intOffset, out buffer, (int)p_longClusterSize);
+                result = p_sysStorageReaderInstance.GetDataBufferFromDiskOffset(p_longOffset, out buffer, (int)p_longClusterSize);
                 if (result)
                 {
                     intCompoundFileDirectoryFirstSecID = 48;
@@ -587,7 +587,7 @@ namespace PrinoVex.VHDStorage
                     // Sector 3 starts 2048 bytes after the file start. Only 512-byte sectors are
                     // handled, and only the first directory sector is read.
                     long rootDirectorystreamOffset = (fileRoot + 1) * 512;
-                    rootDirectorystreamOffset += p_intOffset;
+                    rootDirectorystreamOffset += p_longOffset;
 
                     //Compound File Directory Entry
                     ParseCompoundFileDirectoryEntry(p_sysStorageReaderInstance, rootDirectorystreamOffset, (int)p_longClusterSize, out intPropertySetOffset, out longCompoundFileDirectoryOffset);
@@ -596,9 +596,9 @@ namespace PrinoVex.VHDStorage
                     // the mini-stream cutoff would sit in the mini stream instead, which this
                     // formula does not handle.
                     long propertySetOffset = (intPropertySetOffset + 1) * 512;
-                    propertySetOffset += p_intOffset;
+                    propertySetOffset += p_longOffset;
                     ParsePropertySetStream(p_sysStorageReaderInstance, propertySetOffset, longCompoundFileDirectoryOffset, out p_strFileAuthor, out p_strOfficeApp);
-                    p_longRawDataEndOffset = p_intOffset + ObtainCompoundFileSize(p_sysStorageReaderInstance, p_intOffset, buffer);
+                    p_longRawDataEndOffset = p_longOffset + ObtainCompoundFileSize(p_sysStorageReaderInstance, p_longOffset, buffer);
                     result = true;
                 }
             }
@@ -633,7 +633,7 @@ namespace PrinoVex.VHDStorage
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static bool ParseCompoundFileDirectoryEntry(VHDReader p_sysStorageReaderInstance, long Offset, int p_longClusterSize, out int p_PropertyStreamOffset, out long p_PropertyStreamLenght)
+        private static bool ParseCompoundFileDirectoryEntry(VHDReader p_sysStorageReaderInstance, long Offset, int p_intClusterSize, out int p_PropertyStreamOffset, out long p_PropertyStreamLenght)
         {
             p_PropertyStreamLenght = 0;
             p_PropertyStreamOffset = 0;
@@ -644,8 +644,8 @@ namespace PrinoVex.VHDStorage
             string propertyStreamName = "SummaryInformation";
             try
             {
-                result = p_sysStorageReaderInstance.GetDataBufferFromDiskOffset(Offset, out buffer, p_longClusterSize);
-                while ((ClusterOffset + 128) <= p_longClusterSize)
+                result = p_sysStorageReaderInstance.GetDataBufferFromDiskOffset(Offset, out buffer, p_intClusterSize);
+                while ((ClusterOffset + 128) <= p_intClusterSize)
                 {
                     {
                         if (m_boolIsStopScan)
@@ -779,7 +779,7 @@ namespace PrinoVex.VHDStorage
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static bool ValidateFileBounds(VHDReader p_sysStorageReaderInstance, long p_intOffset, long p_intClusterSize, int p_intFileTypeID, out long p_RawDataEndOffset, ref HashSet<long> p_hashAllProcessedDiskOffsets)
+        internal static bool ValidateFileBounds(VHDReader p_sysStorageReaderInstance, long p_longOffset, long p_longClusterSize, int p_intFileTypeID, out long p_RawDataEndOffset, ref HashSet<long> p_hashAllProcessedDiskOffsets)
         {
             p_RawDataEndOffset = -1;
 
@@ -791,13 +791,13 @@ namespace PrinoVex.VHDStorage
 
             byte[] buffer = null;
             int trailerOffsetInCluster = 0;
-            long actualstartOffset = p_intOffset;
+            long actualstartOffset = p_longOffset;
 
             try
             {
                 // Stops once the bytes scanned reach MaxSizeForCarving. With 4096-byte clusters
                 // and a 1 MiB limit, that is at most 256 clusters.
-                while ((itrCountForEOFClusterSearch * p_intClusterSize) < ConfigurationSettings.MaxSizeForCarving)
+                while ((itrCountForEOFClusterSearch * p_longClusterSize) < ConfigurationSettings.MaxSizeForCarving)
                 {
                     if (m_boolIsStopScan)
                     {
@@ -806,13 +806,13 @@ namespace PrinoVex.VHDStorage
                     if (p_hashAllProcessedDiskOffsets == null)
                         p_hashAllProcessedDiskOffsets = new HashSet<long>();
 
-                    if (!p_hashAllProcessedDiskOffsets.Contains(p_intOffset))
+                    if (!p_hashAllProcessedDiskOffsets.Contains(p_longOffset))
                     {
-                        p_hashAllProcessedDiskOffsets.Add(p_intOffset);
+                        p_hashAllProcessedDiskOffsets.Add(p_longOffset);
                     }
 
                     // 21 bytes more, so that a trailer (22 bytes at most) that begins in this cluster is found whole.
-                    result = p_sysStorageReaderInstance.GetDataBufferFromDiskOffset(p_intOffset, out buffer, (int)p_intClusterSize + 21);
+                    result = p_sysStorageReaderInstance.GetDataBufferFromDiskOffset(p_longOffset, out buffer, (int)p_longClusterSize + 21);
                     // A cluster that fails to read is stepped over, not treated as the end.
                     if (result)
                     {
@@ -823,12 +823,12 @@ namespace PrinoVex.VHDStorage
                             // clusters: start + 8192 + 100. Whether the trailer bytes themselves
                             // are included depends on the offset that CheckTrailerSignature
                             // reports.
-                            p_RawDataEndOffset = actualstartOffset + ((itrCountForEOFClusterSearch * p_intClusterSize) + trailerOffsetInCluster);
+                            p_RawDataEndOffset = actualstartOffset + ((itrCountForEOFClusterSearch * p_longClusterSize) + trailerOffsetInCluster);
                             break;
                         }   
                     }
                     itrCountForEOFClusterSearch++;
-                    p_intOffset += p_intClusterSize;
+                    p_longOffset += p_longClusterSize;
                 }
             }
             catch (Exception exc)

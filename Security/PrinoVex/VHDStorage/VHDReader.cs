@@ -32,7 +32,7 @@ namespace PrinoVex.VHDStorage
         int _chunkRatio = -1;
         long _currentReadBytes = 0;
         StorageParams _objStorageParams = null;
-        PartitionInfo[] _patitionTable = null;
+        PartitionInfo[] _partitionTable = null;
         string _tempStoragePath = null;
         Dictionary<string, TORTEZA.FileSystemReader.IFileSystemReader> _fileSystemReaders = null;
 
@@ -88,7 +88,7 @@ namespace PrinoVex.VHDStorage
                     }
                 }
 
-                ReadPartitions(SysReaderInstance, out _patitionTable);
+                ReadPartitions(SysReaderInstance, out _partitionTable);
             }
         }
         public SysReader SysReaderInstance
@@ -1367,7 +1367,7 @@ namespace PrinoVex.VHDStorage
 
         public PartitionInfo[] GetPartitions()
         {
-            return _patitionTable;
+            return _partitionTable;
         }
 
         public SysFile[] GetFiles(FileID[] p_objFileIDs)
@@ -1569,7 +1569,7 @@ namespace PrinoVex.VHDStorage
 
             StopScan();
 
-            bool returnValue = _patitionTable != null;
+            bool returnValue = _partitionTable != null;
 
             //Scanning process in progress...
             _scanningModeOn = true;
@@ -1606,7 +1606,7 @@ namespace PrinoVex.VHDStorage
 
 
 
-            foreach (PartitionInfo currentPartitionInfo in _patitionTable ?? new PartitionInfo[0])
+            foreach (PartitionInfo currentPartitionInfo in _partitionTable ?? new PartitionInfo[0])
             {
                 if (_isStopGetFolderObjects)
                 {
@@ -1775,7 +1775,6 @@ namespace PrinoVex.VHDStorage
             finally { _lstAllFolderContainsItem.Clear(); }
         }
 
-        private PartitionInfo[] _partitionTable = null;
         private Dictionary<long, SysFolder> _allRecycleBinFolders = null;
         private Dictionary<long, SysFolder> _allRecycleBinPendingFolders = null;
         private Dictionary<long, SysFile> _allRecycleBinFiles = null;       
@@ -2461,7 +2460,7 @@ namespace PrinoVex.VHDStorage
 
             CreateTemporaryStoragePath(GetTemporaryStoragePath());
 
-            RaisePartitionFoundEvents(_patitionTable);
+            RaisePartitionFoundEvents(_partitionTable);
             if (_fileSystemReaders != null && _fileSystemReaders.Count > 0)
             {
                 foreach (TORTEZA.FileSystemReader.IFileSystemReader currentFileSystemReader in _fileSystemReaders.Values)
