@@ -222,10 +222,6 @@ namespace PrinoVex.VHDStorage
                 currentPartitionInfo.SectorsPerCluster = _bootSector.Value.LogicalSectorsPerCluster;
                 currentPartitionInfo.BytesPerCluster = currentPartitionInfo.BytesPerSectors * currentPartitionInfo.SectorsPerCluster;
 
-                ushort CountOfReservedLogicalSectors = _bootSector.Value.CountOfReservedLogicalSectors;
-                uint NumberOfSectorsPerFAT = _bootSector.Value.NumberOfSectorsPerFAT;
-                uint NumberOfCopiesOfFAT32 = _bootSector.Value.NumberOfCopiesOfFileAllocationTables;
-
                 GetRootDirectoryDiskOffset(out rootDirectoryDiskOffset);
                 boolReturn = _storageReaderInstance.GetDataBufferFromDiskOffset(rootDirectoryDiskOffset, out buffer, 512);
                 currentPartitionInfo.PartitionLabel = String.Empty;
@@ -266,10 +262,6 @@ namespace PrinoVex.VHDStorage
                 currentPartitionInfo.BytesPerSectors = _bootSector.Value.BytesPerLogicalSector;
                 currentPartitionInfo.SectorsPerCluster = _bootSector.Value.LogicalSectorsPerCluster;
                 currentPartitionInfo.BytesPerCluster = currentPartitionInfo.BytesPerSectors * currentPartitionInfo.SectorsPerCluster;
-
-                ushort CountOfReservedLogicalSectors = _bootSector.Value.CountOfReservedLogicalSectors;
-                uint NumberOfSectorsPerFAT = _bootSector.Value.NumberOfSectorsPerFAT;
-                uint NumberOfCopiesOfFAT32 = _bootSector.Value.NumberOfCopiesOfFileAllocationTables;
 
                 GetRootDirectoryDiskOffset(out rootDirectoryDiskOffset);
                 boolReturn = _storageReaderInstance.GetDataBufferFromDiskOffset(rootDirectoryDiskOffset, out buffer, 512);
@@ -1464,9 +1456,6 @@ namespace PrinoVex.VHDStorage
             long currentParentNodeNumber = -1;
             uint currentClusterNumber = 0;
             int iValue = 1;
-            int iPendingFolder = 1;
-            if (pendingFolders != null && pendingFolders.Count > 0)
-                iPendingFolder = pendingFolders.Count + 1;
             SysFolder _currentPendingFolder = null;
             while (pendingFolders != null && pendingFolders.Count > 0)
             {

@@ -434,7 +434,6 @@ namespace PrinoVex.VHDStorage
                         long currentOffsetToRead = 0;
                         totalBytesRead = 1024;
                         int percent = 0;
-                        long localTotalBytesRead = 1024;
                         foreach (DataRunAttribute dataRun in dataRuns)
                         {
                             if (_isStopScan)
@@ -443,10 +442,6 @@ namespace PrinoVex.VHDStorage
                             }
                             currentOffsetToRead = dataRun.VCNOffset;
                             status = _storageReaderInstance.GetDataBufferFromDiskOffset(currentOffsetToRead, out dataBuffer, (int)dataRun.ClusterLength);
-                            if (currentOffsetToRead == MFTStartOffset)
-                                localTotalBytesRead = currentOffsetToRead + 1024;
-                            else
-                                localTotalBytesRead = currentOffsetToRead;
                             if (status && dataBuffer != null && dataBuffer.Length > 0)
                             {
                                 while (index < dataBuffer.Length)
@@ -480,7 +475,6 @@ namespace PrinoVex.VHDStorage
                                     //jump to next entry
                                     index += 1024;
                                     totalBytesRead += 1024;
-                                    localTotalBytesRead += 1024;
                                 }
                                 index = 0;
                             }
@@ -1461,7 +1455,6 @@ namespace PrinoVex.VHDStorage
         [MethodImpl(MethodImplOptions.NoInlining)]
         private string GetNTFSPartitionLabel(byte[] dataBuffer, ref PartitionInfo currentPartitionInfo)
         {
-            bool status = false;
             string partitionLabel = string.Empty;
             int index = 0;
             index += 48;
@@ -1472,7 +1465,7 @@ namespace PrinoVex.VHDStorage
                 MFTStartOffset = mftOffset + currentPartitionInfo.Offset;
                 //The volume information is held in MFT record 3
                 mftOffset += currentPartitionInfo.Offset + 3072;
-                status = _storageReaderInstance.GetDataBufferFromDiskOffset(mftOffset, out dataBuffer, recordSize);
+                _storageReaderInstance.GetDataBufferFromDiskOffset(mftOffset, out dataBuffer, recordSize);
                 return GetPartitionLabelFromMFTRecord(dataBuffer);
             }
             else
@@ -1645,7 +1638,6 @@ namespace PrinoVex.VHDStorage
         private bool ReadAttributeData(long currentMFTRecordDiskOffset, int currentMFTIndex, int startIndex, ref byte[] dataBuffer, int attributeStartIndex, bool isDirectory, ref object mftNode, int dataAttributeCounter, int mftIndex)
         {
             bool status = true;
-            long localStartIndex = startIndex;
 
             bool isResidentData = false;
             if (dataBuffer[startIndex] == 0)

@@ -253,7 +253,6 @@ namespace PrinoVex.VHDStorage
         {
             string tempFolderPath = Environment.CurrentDirectory + "\\" + "Temp";
             string subFolderName = "Temp.zip";
-            string currentDirectoryAbsolutePath = tempFolderPath + "\\" + subFolderName;
             if (!Directory.Exists(tempFolderPath))
             {
                 Directory.CreateDirectory(tempFolderPath);
@@ -265,7 +264,6 @@ namespace PrinoVex.VHDStorage
         {
             string tempFolderPath = Environment.CurrentDirectory + "\\" + "Temp";
             string subFolderName = "Temp";
-            string currentDirectoryAbsolutePath = tempFolderPath + "\\" + subFolderName;        
             return tempFolderPath + @"\" + subFolderName;
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -842,7 +840,6 @@ namespace PrinoVex.VHDStorage
         internal static bool ConvertRawDataClusterToDataRuns(SysFile p_objFileFromRaw, long p_longOffset, long p_longRawDataEnd, long p_longDiskClusterSize, ref HashSet<long> p_hashAllProcessedDiskOffsets)
         {
             bool result = false;
-            long requiredClusters = p_longRawDataEnd - p_longOffset;
 
             try
             {
@@ -870,18 +867,15 @@ namespace PrinoVex.VHDStorage
         {
             bool result = false;
             long durationOfCluster = 0; 
-            long actualSize = 0;
             switch (p_intFileTypeID)
             {
                 case (int)FileTypeIDEnum.FileType.Music:
                     durationOfCluster = p_longRawDataEnd;
-                    actualSize = p_longRawDataEnd;
                     break;              
                 case (int)FileTypeIDEnum.FileType.AVI:
                 case (int)FileTypeIDEnum.FileType.WAV:
                 case (int)FileTypeIDEnum.FileType.BMP:
                     durationOfCluster = p_longRawDataEnd;
-                    actualSize = p_longRawDataEnd;
                     break;
                 case (int)FileTypeIDEnum.FileType.WMA:
                     break;
