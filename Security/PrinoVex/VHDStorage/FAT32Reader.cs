@@ -223,7 +223,7 @@ namespace PrinoVex.VHDStorage
                 currentPartitionInfo.BytesPerCluster = currentPartitionInfo.BytesPerSectors * currentPartitionInfo.SectorsPerCluster;
 
                 GetRootDirectoryDiskOffset(out rootDirectoryDiskOffset);
-                boolReturn = _storageReaderInstance.GetDataBufferFromDiskOffset(rootDirectoryDiskOffset, out buffer, 512);
+                boolReturn = _storageReaderInstance.GetDataBufferFromDiskOffset(rootDirectoryDiskOffset, out buffer, SectorSizeConstants.Sector);
                 currentPartitionInfo.PartitionLabel = String.Empty;
 
                 byte tempValue = buffer[11];
@@ -264,7 +264,7 @@ namespace PrinoVex.VHDStorage
                 currentPartitionInfo.BytesPerCluster = currentPartitionInfo.BytesPerSectors * currentPartitionInfo.SectorsPerCluster;
 
                 GetRootDirectoryDiskOffset(out rootDirectoryDiskOffset);
-                boolReturn = _storageReaderInstance.GetDataBufferFromDiskOffset(rootDirectoryDiskOffset, out buffer, 512);
+                boolReturn = _storageReaderInstance.GetDataBufferFromDiskOffset(rootDirectoryDiskOffset, out buffer, SectorSizeConstants.Sector);
                 currentPartitionInfo.PartitionLabel = String.Empty;
 
                 byte tempValue = buffer[11];
@@ -332,7 +332,7 @@ namespace PrinoVex.VHDStorage
         {
             bool boolReturn = true;
             SysFolder rootFolder = new SysFolder();
-            rootFolder.Name = "Partition";
+            rootFolder.Name = Common.RootFolderName;
             rootFolder.FolderPath = @"\" + _currentPartitionInfo.PartitionLabel + @"\" + PartitionFolderName;
             rootFolder.FolderType = 0;
             FolderID rootID = new FolderID(ReaderID, _currentPartitionInfo.PartitionID.PartitionIdOrOffset.ToString(), RootFolderNodeNumberInFAT32.ToString());
@@ -348,7 +348,7 @@ namespace PrinoVex.VHDStorage
         {
             bool boolReturn = true;
             SysFolder orphanFolder = new SysFolder();
-            orphanFolder.Name = "Orphan-Folder";
+            orphanFolder.Name = Common.OrphanFolderName;
             orphanFolder.FolderPath = @"\" + _currentPartitionInfo.PartitionLabel + @"\" + orphanFolder.Name;
             orphanFolder.FolderType = 0;
             FolderID orphanID = new FolderID(ReaderID, _currentPartitionInfo.PartitionID.PartitionIdOrOffset.ToString(), OrphanFolderNodeNumber.ToString());
@@ -954,7 +954,7 @@ namespace PrinoVex.VHDStorage
 
             if (!string.IsNullOrEmpty(folder.Name) && string.Equals(folder.Name, "$RECYCLEBIN", StringComparison.InvariantCultureIgnoreCase))
             {
-                folder.Name = "$RECYCLE.BIN";
+                folder.Name = Common.RecycleBinName;
             }
             if (IsShown(folder))
             {
@@ -994,7 +994,7 @@ namespace PrinoVex.VHDStorage
         {
             bool boolReturn = true;
             SysFolder rootFolder = new SysFolder();
-            rootFolder.Name = "Partition";
+            rootFolder.Name = Common.RootFolderName;
             rootFolder.FolderPath = @"\" + _currentPartitionInfo.PartitionLabel + @"\" + PartitionFolderName;
             rootFolder.FolderType = 0;
             FolderID rootID = new FolderID(ReaderID, _currentPartitionInfo.PartitionID.PartitionIdOrOffset.ToString(), folderNodeNumber.ToString());
@@ -1011,7 +1011,7 @@ namespace PrinoVex.VHDStorage
         {
             bool boolReturn = true;
             SysFolder orphanFolder = new SysFolder();
-            orphanFolder.Name = "Orphan-Folder";
+            orphanFolder.Name = Common.OrphanFolderName;
             orphanFolder.FolderPath = @"\" + _currentPartitionInfo.PartitionLabel + @"\" + orphanFolder.Name;
             orphanFolder.FolderType = 0;
             FolderID orphanID = new FolderID(ReaderID, _currentPartitionInfo.PartitionID.PartitionIdOrOffset.ToString(), OrphanFolderNodeNumber.ToString());
@@ -1029,7 +1029,7 @@ namespace PrinoVex.VHDStorage
             f_longDirectroyNodeNumber = 0;
             SysFolder genericFolder = new SysFolder();
             genericFolder.Deleted = true;
-            genericFolder.Name = "DIR" + (GenericDirectoryIterator % 10000);
+            genericFolder.Name = Common.GenericParentFolderName + (GenericDirectoryIterator % 10000);
             genericFolder.FolderPath = @"\" + _currentPartitionInfo.PartitionLabel + @"\" + genericFolder.Name;
             genericFolder.FolderType = 0;
             FolderID tempID = new FolderID(ReaderID, _currentPartitionInfo.PartitionID.PartitionIdOrOffset.ToString(), GenericDirectoryIterator.ToString());
@@ -1048,7 +1048,7 @@ namespace PrinoVex.VHDStorage
             bool boolReturn = true;
             SysFolder rawFilesFolder = new SysFolder();
             rawFilesFolder.Deleted = true;
-            rawFilesFolder.Name = "Raw Files";
+            rawFilesFolder.Name = Common.RawFilesParentFolderName;
             rawFilesFolder.FolderPath = @"\" + _currentPartitionInfo.PartitionLabel + @"\" + rawFilesFolder.Name;
             rawFilesFolder.FolderType = 0;
             FolderID tempID = new FolderID(ReaderID, _currentPartitionInfo.PartitionID.PartitionIdOrOffset.ToString(), (-2L).ToString());
@@ -1768,7 +1768,7 @@ namespace PrinoVex.VHDStorage
             folder.FolderID.FolderNodeNumber = diskOffset;
             if (!string.IsNullOrEmpty(folder.Name) && string.Equals(folder.Name, "$RECYCLEBIN", StringComparison.InvariantCultureIgnoreCase))
             {
-                folder.Name = "$RECYCLE.BIN";
+                folder.Name = Common.RecycleBinName;
             }
             if (IsShown(folder))
             {
@@ -1802,17 +1802,17 @@ namespace PrinoVex.VHDStorage
                 byte[] buffer = null;
                 try
                 {
-                    boolReturn = _storageReaderInstance.GetDataBufferFromDiskOffset(currentOffset, out buffer, (int)Math.Min(0x02000000, TotalPartitionSpace - currentOffset));
+                    boolReturn = _storageReaderInstance.GetDataBufferFromDiskOffset(currentOffset, out buffer, (int)Math.Min(Common.DefaultBufferSize, TotalPartitionSpace - currentOffset));
                     if (buffer == null)
                     {
-                        currentOffset += 0x02000000;
+                        currentOffset += Common.DefaultBufferSize;
                         continue;
                     }
                     blockByteLength = 0;
                 }
                 catch (Exception)
                 {
-                    currentOffset += 0x02000000;
+                    currentOffset += Common.DefaultBufferSize;
                     continue;
                 }
 

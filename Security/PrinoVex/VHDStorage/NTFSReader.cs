@@ -226,7 +226,7 @@ namespace PrinoVex.VHDStorage
         {
             bool success = true;
             SysFolder rootFolder = new SysFolder();
-            rootFolder.Name = "Partition";
+            rootFolder.Name = Common.RootFolderName;
             rootFolder.FolderPath = @"\" + _currentPartitionInfo.PartitionLabel + @"\" + rootFolder.Name + "(NTFS)";
             rootFolder.FolderType = SysFolderType.NA;
             FolderID f_objFolderID = new FolderID(ReaderID, _currentPartitionInfo.PartitionID.PartitionIdOrOffset.ToString(), RootFolderNodeNumberInNTFS.ToString());
@@ -242,7 +242,7 @@ namespace PrinoVex.VHDStorage
         {
             bool success = true;
             SysFolder orphanFolder = new SysFolder();
-            orphanFolder.Name = "Orphan-Folder";
+            orphanFolder.Name = Common.OrphanFolderName;
             orphanFolder.FolderPath = @"\" + _currentPartitionInfo.PartitionLabel + @"\" + orphanFolder.Name;
             orphanFolder.FolderType = SysFolderType.NA;
             FolderID f_objFolderID = new FolderID(ReaderID, _currentPartitionInfo.PartitionID.PartitionIdOrOffset.ToString(), "-1");
@@ -260,7 +260,7 @@ namespace PrinoVex.VHDStorage
             SysFolder f_objSysFolderRawData = new SysFolder();
 
             f_objSysFolderRawData.Deleted = true;
-            f_objSysFolderRawData.Name = "Raw Files";
+            f_objSysFolderRawData.Name = Common.RawFilesParentFolderName;
             f_objSysFolderRawData.FolderPath = @"\" + _currentPartitionInfo.PartitionLabel + @"\" + f_objSysFolderRawData.Name;
             f_objSysFolderRawData.FolderType = SysFolderType.NA;
 
@@ -411,7 +411,7 @@ namespace PrinoVex.VHDStorage
         {
             bool status = false;
             byte[] dataBuffer = null;
-            status = _storageReaderInstance.GetDataBufferFromDiskOffset(MFTStartOffset, out dataBuffer, 1024);
+            status = _storageReaderInstance.GetDataBufferFromDiskOffset(MFTStartOffset, out dataBuffer, Common.MFTRecordSize);
             _currentBytesRead = _currentBytesRead + dataBuffer.Length;
             _storageReaderInstance.RaisePercentageEvent(0);
             if (status)
@@ -425,14 +425,14 @@ namespace PrinoVex.VHDStorage
                     SysFile MFTFile = node as SysFile;
                     if (IsMFTEntryShown(node))
                         RaiseFileFoundEvent(node as SysFile);
-                    int index = 1024;
+                    int index = Common.MFTRecordSize;
                     long totalBytesRead = 0;
                     if (MFTFile.IsDataResident == false)
                     {
                         List<DataRunAttribute> dataRuns = MFTFile.VMReaderStream as List<DataRunAttribute>;
-                        index = 1024;
+                        index = Common.MFTRecordSize;
                         long currentOffsetToRead = 0;
-                        totalBytesRead = 1024;
+                        totalBytesRead = Common.MFTRecordSize;
                         int percent = 0;
                         foreach (DataRunAttribute dataRun in dataRuns)
                         {
@@ -473,8 +473,8 @@ namespace PrinoVex.VHDStorage
                                         RaiseMFTEntry(status, node);
 
                                     //jump to next entry
-                                    index += 1024;
-                                    totalBytesRead += 1024;
+                                    index += Common.MFTRecordSize;
+                                    totalBytesRead += Common.MFTRecordSize;
                                 }
                                 index = 0;
                             }
@@ -561,7 +561,7 @@ namespace PrinoVex.VHDStorage
         private bool ReadFormattedData()
         {
             bool status = false;
-            long partitionEndOffset = _currentPartitionInfo.Offset + _currentPartitionInfo.TotalSpace - 512;
+            long partitionEndOffset = _currentPartitionInfo.Offset + _currentPartitionInfo.TotalSpace - SectorSizeConstants.Sector;
             long PartitionStartOffset = _currentPartitionInfo.Offset;
             long currentOffsetInPartition = -1;
             int percentage = 0;
@@ -583,23 +583,23 @@ namespace PrinoVex.VHDStorage
                     byteDataBuffer = null;
                     try
                     {
-                        status = _storageReaderInstance.GetDataBufferFromDiskOffset(PartitionStartOffset, out byteDataBuffer, (int)Math.Min(33554432L, partitionEndOffset - PartitionStartOffset));
+                        status = _storageReaderInstance.GetDataBufferFromDiskOffset(PartitionStartOffset, out byteDataBuffer, (int)Math.Min(Common.DefaultBufferSize, partitionEndOffset - PartitionStartOffset));
                         if (byteDataBuffer == null)
                         {
-                            PartitionStartOffset += 33554432L;
+                            PartitionStartOffset += Common.DefaultBufferSize;
                             continue;
                         }
                     }
                     catch (Exception ex)
                     {
                         LoggerInstance.Error("Error in reading Dynamic Offset : " + ex.StackTrace);
-                        PartitionStartOffset += 33554432L;
+                        PartitionStartOffset += Common.DefaultBufferSize;
                         continue;
                     }
                     currentOffsetInPartition = PartitionStartOffset;
                     if (status)
                     {
-                        for (int iter = 0; iter + 1024 <= byteDataBuffer.Length; iter += 1024)
+                        for (int iter = 0; iter + Common.MFTRecordSize <= byteDataBuffer.Length; iter += Common.MFTRecordSize)
                         {
                             currentIndex = iter;
                             if (m_VHDInternalData != null && m_VHDInternalData.Count > 0)
@@ -634,8 +634,8 @@ namespace PrinoVex.VHDStorage
                             }
                             else
                             {
-                                byte[] recordData = new byte[1024];
-                                Array.Copy(byteDataBuffer, iter, recordData, 0, 1024);
+                                byte[] recordData = new byte[Common.MFTRecordSize];
+                                Array.Copy(byteDataBuffer, iter, recordData, 0, Common.MFTRecordSize);
 
                                 if (FileTypeSignatures.IsRawDataFound(ref recordData, out index))
                                 {
@@ -708,7 +708,7 @@ namespace PrinoVex.VHDStorage
                     iter = 32;
                     totalSize = BitConverter.ToInt32(dataBuffer, iter);
                 }
-                totalSize = totalSize * 512;
+                totalSize = totalSize * SectorSizeConstants.Sector;
             }
             return totalSize;
         }
@@ -720,21 +720,21 @@ namespace PrinoVex.VHDStorage
             p_longEndOffset = 0;
             int startIndex = 0;
             startIndex = startIndex + 450;
-            while (startIndex < 512)
+            while (startIndex < SectorSizeConstants.Sector)
             {
                 if (p_byteBootSector[startIndex] == 0)
                 {
                     break;
                 }
-                if (p_byteBootSector[startIndex] == 7 && p_byteBootSector[511] == 0xAA && p_byteBootSector[510] == 0x55)
+                if (p_byteBootSector[startIndex] == 7 && p_byteBootSector[SectorSizeConstants.BootSignature2] == 0xAA && p_byteBootSector[SectorSizeConstants.BootSignature1] == 0x55)
                 {
                     int index = startIndex;
                     index = index + 4;
                     long sectorStartCount = BitConverter.ToInt32(p_byteBootSector, index);
-                    p_longStartOffset = p_longStartOffset + sectorStartCount * 512;
+                    p_longStartOffset = p_longStartOffset + sectorStartCount * SectorSizeConstants.Sector;
                     index = index + 4;
                     long sectorEndCount = BitConverter.ToInt32(p_byteBootSector, index);
-                    p_longEndOffset = p_longStartOffset + sectorEndCount * 512;
+                    p_longEndOffset = p_longStartOffset + sectorEndCount * SectorSizeConstants.Sector;
                     if (PartitionBounds == null)
                         PartitionBounds = new Dictionary<long, long>();
                     if (!PartitionBounds.ContainsKey(p_longStartOffset) || !PartitionBounds.ContainsValue(p_longEndOffset))
@@ -752,7 +752,7 @@ namespace PrinoVex.VHDStorage
         private bool IsNTFSSignatureFound(ref byte[] dataBuffer)
         {
             bool success = false;
-            if (dataBuffer[3] == 78 && dataBuffer[4] == 84 && dataBuffer[5] == 70 && dataBuffer[6] == 83 && dataBuffer[510] == 85 && dataBuffer[511] == 170)
+            if (dataBuffer[3] == 78 && dataBuffer[4] == 84 && dataBuffer[5] == 70 && dataBuffer[6] == 83 && dataBuffer[SectorSizeConstants.BootSignature1] == 85 && dataBuffer[SectorSizeConstants.BootSignature2] == 170)
                 success = true;
             return success;
         }
@@ -788,9 +788,9 @@ namespace PrinoVex.VHDStorage
         public bool IsBootSignatureFound(ref byte[] dataBuffer)
         {
             bool success = false;
-            if (dataBuffer != null && dataBuffer.Length >= 512)
+            if (dataBuffer != null && dataBuffer.Length >= SectorSizeConstants.Sector)
             {
-                if (dataBuffer[511] == 0xAA && dataBuffer[510] == 0x55)
+                if (dataBuffer[SectorSizeConstants.BootSignature2] == 0xAA && dataBuffer[SectorSizeConstants.BootSignature1] == 0x55)
                     success = true;
             }
             return success;
@@ -803,7 +803,7 @@ namespace PrinoVex.VHDStorage
                 OffsetsToIgnore_VHD = new List<KeyValuePair<long, long>>();
             foreach (KeyValuePair<long, long> item in PartitionBounds)
             {
-                OffsetsToIgnore_VHD.Add(new KeyValuePair<long, long>(item.Key - 1024 * 1024, item.Value + 1024 * 1024));
+                OffsetsToIgnore_VHD.Add(new KeyValuePair<long, long>(item.Key - IOUnits.MegaByte, item.Value + IOUnits.MegaByte));
             }
         }
         
@@ -832,7 +832,7 @@ namespace PrinoVex.VHDStorage
             byte[] dataBuffer = null;
             try
             {
-                status = _storageReaderInstance.GetDataBufferFromDiskOffset(p_longFileOffset, out dataBuffer, 1024);
+                status = _storageReaderInstance.GetDataBufferFromDiskOffset(p_longFileOffset, out dataBuffer, Common.MFTRecordSize);
                 if (status)
                 {
                     status = IsNtfsFile(ref dataBuffer);
@@ -855,7 +855,7 @@ namespace PrinoVex.VHDStorage
             try
             {
                 if (mftEntry is SysFile)
-                    if ((mftEntry as SysFile).Name == "$MFT")
+                    if ((mftEntry as SysFile).Name == Common.MFTFileName)
                     {
                         status = true;
                     }
@@ -1036,7 +1036,7 @@ namespace PrinoVex.VHDStorage
                     long totalLength = -1;
 
                     #region - Read all MFT attributes -
-                    while (status && (startIndex) <= localStartIndex + 1024 && !_isStopScan)
+                    while (status && (startIndex) <= localStartIndex + Common.MFTRecordSize && !_isStopScan)
                     {
                         attributeStartIndex = startIndex;
 
@@ -1044,7 +1044,7 @@ namespace PrinoVex.VHDStorage
                         startIndex += 4;
                         attributeLength = BitConverter.ToUInt32(dataBuffer, startIndex);
                         startIndex += 4;
-                        if (attributeLength == 0 || attributeStartIndex + attributeLength > (long)localStartIndex + 1024)
+                        if (attributeLength == 0 || attributeStartIndex + attributeLength > (long)localStartIndex + Common.MFTRecordSize)
                         {
                             break;
                         }
@@ -1460,7 +1460,7 @@ namespace PrinoVex.VHDStorage
             index += 48;
             if (index + 8 < dataBuffer.Length)
             {
-                int recordSize = 1024;
+                int recordSize = Common.MFTRecordSize;
                 long mftOffset = BitConverter.ToInt64(dataBuffer, index) * currentPartitionInfo.BytesPerCluster;
                 MFTStartOffset = mftOffset + currentPartitionInfo.Offset;
                 //The volume information is held in MFT record 3
@@ -1698,7 +1698,7 @@ namespace PrinoVex.VHDStorage
                 {
                     (mftNode as SysFile).IsDataResident = isResidentData;
                     (mftNode as SysFile).ActualSize = BitConverter.ToUInt32(dataBuffer, attributeStartIndex + 16);
-                    (mftNode as SysFile).SizeOnDisk = 1024;
+                    (mftNode as SysFile).SizeOnDisk = Common.MFTRecordSize;
                     (mftNode as SysFile).ReaderStream = currentMFTRecordDiskOffset + mftIndex;
                     (mftNode as SysFile).VMReaderStream = currentMFTIndex + 24;
                 }
@@ -2205,11 +2205,11 @@ namespace PrinoVex.VHDStorage
                     {
                         if (folder.FolderID.FolderNodeNumber == RootFolderNodeNumberInNTFS)
                         {
-                            folder.FolderPath = @"\" + _currentPartitionInfo.PartitionLabel + @"\" + "Partition" + "(" + "NTFS" + ")";
+                            folder.FolderPath = @"\" + _currentPartitionInfo.PartitionLabel + @"\" + Common.RootFolderName + "(" + Common.NTFS_Label + ")";
                         }
                         else
                         {
-                            folder.FolderPath = @"\" + _currentPartitionInfo.PartitionLabel + @"\" + "Partition" + "(" + "NTFS" + ")" + @"\" + folder.Name;
+                            folder.FolderPath = @"\" + _currentPartitionInfo.PartitionLabel + @"\" + Common.RootFolderName + "(" + Common.NTFS_Label + ")" + @"\" + folder.Name;
                         }
                         folder.PathSequence.Add(folder.FolderID.FolderNodeNumber, folder.Name);
                         if (_allFolders.ContainsKey(folder.ParentFolderID))
@@ -2233,7 +2233,7 @@ namespace PrinoVex.VHDStorage
                             }
                             if (rootFolder.FolderID.FolderNodeNumber == RootFolderNodeNumberInNTFS)
                             {
-                                folder.FolderPath = @"\" + _currentPartitionInfo.PartitionLabel + @"\" + "Partition" + "(" + "NTFS" + ")" + @tempPath + @"\" + folder.Name;
+                                folder.FolderPath = @"\" + _currentPartitionInfo.PartitionLabel + @"\" + Common.RootFolderName + "(" + Common.NTFS_Label + ")" + @tempPath + @"\" + folder.Name;
                                 folder.PathSequence.Add(rootFolder.FolderID.FolderNodeNumber, rootFolder.Name);
                                 break;
                             }
@@ -2267,11 +2267,11 @@ namespace PrinoVex.VHDStorage
                     {
                         if (parentFolder.FolderID.FolderNodeNumber == RootFolderNodeNumberInNTFS)
                         {
-                            file.FolderPath = @"\" + _currentPartitionInfo.PartitionLabel + @"\" + "Partition" + "(" + "NTFS" + ")" + @"\" + file.Name;
+                            file.FolderPath = @"\" + _currentPartitionInfo.PartitionLabel + @"\" + Common.RootFolderName + "(" + Common.NTFS_Label + ")" + @"\" + file.Name;
                         }
                         else
                         {
-                            file.FolderPath = @"\" + _currentPartitionInfo.PartitionLabel + @"\" + "Partition" + "(" + "NTFS" + ")" + @"\" + parentFolder.Name + @"\" + file.Name;
+                            file.FolderPath = @"\" + _currentPartitionInfo.PartitionLabel + @"\" + Common.RootFolderName + "(" + Common.NTFS_Label + ")" + @"\" + parentFolder.Name + @"\" + file.Name;
                         }
                     }
                     else
@@ -2289,7 +2289,7 @@ namespace PrinoVex.VHDStorage
                             }
                             if (rootFolder.FolderID.FolderNodeNumber == RootFolderNodeNumberInNTFS)
                             {
-                                file.FolderPath = @"\" + _currentPartitionInfo.PartitionLabel + @"\" + "Partition" + "(" + "NTFS" + ")" + @tempPath + @"\" + parentFolder.Name + @"\" + file.Name;
+                                file.FolderPath = @"\" + _currentPartitionInfo.PartitionLabel + @"\" + Common.RootFolderName + "(" + Common.NTFS_Label + ")" + @tempPath + @"\" + parentFolder.Name + @"\" + file.Name;
                                 break;
                             }
                             else

@@ -251,7 +251,7 @@ namespace PrinoVex.VHDStorage
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static string GetTemporaryArchivePath()
         {
-            string tempFolderPath = Environment.CurrentDirectory + "\\" + "Temp";
+            string tempFolderPath = Environment.CurrentDirectory + "\\" + Common.TempStorageFolderName;
             string subFolderName = "Temp.zip";
             if (!Directory.Exists(tempFolderPath))
             {
@@ -262,7 +262,7 @@ namespace PrinoVex.VHDStorage
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static string GetExtractFolderPath()
         {
-            string tempFolderPath = Environment.CurrentDirectory + "\\" + "Temp";
+            string tempFolderPath = Environment.CurrentDirectory + "\\" + Common.TempStorageFolderName;
             string subFolderName = "Temp";
             return tempFolderPath + @"\" + subFolderName;
         }

@@ -471,7 +471,7 @@ namespace PrinoVex.VHDStorage
             long locationExtended = 0;
             bool isFound = false;
 
-            nextProbablePartitionOffsetInBytes = (nextProbablePartitionOffsetInSector) * 512;
+            nextProbablePartitionOffsetInBytes = (nextProbablePartitionOffsetInSector) * SectorSizeConstants.Sector;
 
             PartitionInfo objPartitionInfo = new PartitionInfo();
 
@@ -491,7 +491,7 @@ namespace PrinoVex.VHDStorage
                     }
 
                     objPartitionInfo.BootSector = volumeRecord;
-                    objPartitionInfo.OffsetInSectors = nextProbablePartitionOffsetInBytes / 512;
+                    objPartitionInfo.OffsetInSectors = nextProbablePartitionOffsetInBytes / SectorSizeConstants.Sector;
                     objPartitionInfo.Offset = nextProbablePartitionOffsetInBytes;
                     objPartitionInfo.TotalSpace = ObtainTotalSizeFromRecord(objPartitionInfo.BootSector, objPartitionInfo.FileSystemType);
 
@@ -509,7 +509,7 @@ namespace PrinoVex.VHDStorage
                         partitionTable.Add(objPartitionInfo);
                     }
 
-                    nextProbablePartitionOffsetInSector = objPartitionInfo.OffsetInSectors + objPartitionInfo.TotalSpace / 512;
+                    nextProbablePartitionOffsetInSector = objPartitionInfo.OffsetInSectors + objPartitionInfo.TotalSpace / SectorSizeConstants.Sector;
                     isFound = true;
                     break;
                 }
@@ -652,7 +652,7 @@ namespace PrinoVex.VHDStorage
 
             if (IsBootSignatureFound(ref dataBuffer))
             {
-                while (index < dataBuffer.Length && dataBuffer[index] != 0 && index < 512)
+                while (index < dataBuffer.Length && dataBuffer[index] != 0 && index < SectorSizeConstants.Sector)
                 {
                     if (dataBuffer[index] != 0)
                     {
@@ -669,10 +669,10 @@ namespace PrinoVex.VHDStorage
                         currentIndex += 4;
 
                         startOffsetSectors += partitionInfo == null ? 0 : partitionInfo.OffsetInSectors;
-                        startOffset = startOffsetSectors * 512;
+                        startOffset = startOffsetSectors * SectorSizeConstants.Sector;
 
                         totalSectorsInPartition = System.BitConverter.ToUInt32(dataBuffer, currentIndex);
-                        partition.TotalSpace = totalSectorsInPartition * 512;
+                        partition.TotalSpace = totalSectorsInPartition * SectorSizeConstants.Sector;
                         currentIndex += 4;
 
                         if (partitionTable == null)
@@ -758,7 +758,7 @@ namespace PrinoVex.VHDStorage
                     _partitionExtendedOffsets.Add(partitionTable[index].Offset);
 
                     buffer = null;
-                    returnValue = GetDataBufferFromDiskOffset(partitionTable[index].Offset, out buffer, 512);
+                    returnValue = GetDataBufferFromDiskOffset(partitionTable[index].Offset, out buffer, SectorSizeConstants.Sector);
                     if (returnValue == true && IsBootSignatureFound(ref buffer))
                     {
                         returnValue = ReadPartitionsFromExtended(0, ref buffer, out tempPartitionTable, partitionTable[index], partitionTable[index].Offset + partitionTable[index].TotalSpace);
@@ -793,7 +793,7 @@ namespace PrinoVex.VHDStorage
             long nextPartitionStartOffset = 0;
             if (IsBootSignatureFound(ref dataBuffer))
             {
-                while (index < dataBuffer.Length && dataBuffer[index] != 0 && index < 512)
+                while (index < dataBuffer.Length && dataBuffer[index] != 0 && index < SectorSizeConstants.Sector)
                 {
                     if (dataBuffer[index] != 0)
                     {
@@ -813,10 +813,10 @@ namespace PrinoVex.VHDStorage
                             startOffsetSectors += Extended13HBlock_OffsetInSector;
                         else
                             startOffsetSectors += partitionInfo == null ? 0 : partitionInfo.OffsetInSectors;
-                        startOffset = startOffsetSectors * 512;
+                        startOffset = startOffsetSectors * SectorSizeConstants.Sector;
 
                         totalSectorsInPartition = System.BitConverter.ToUInt32(dataBuffer, currentIndex);
-                        partition.TotalSpace = totalSectorsInPartition * 512;
+                        partition.TotalSpace = totalSectorsInPartition * SectorSizeConstants.Sector;
                         currentIndex += 4;
 
                         if (partitionTable == null)
@@ -836,7 +836,7 @@ namespace PrinoVex.VHDStorage
                                 if (IsValidPartitionOffset(startOffset, partition))
                                 {
                                     partition.Offset = nextPartitionDiskOffsetFromExtended;
-                                    partition.OffsetInSectors = nextPartitionDiskOffsetFromExtended / 512;
+                                    partition.OffsetInSectors = nextPartitionDiskOffsetFromExtended / SectorSizeConstants.Sector;
                                 }
                                 else
                                 {
@@ -844,7 +844,7 @@ namespace PrinoVex.VHDStorage
                                     if (nextPartitionStartOffset > 0 && IsValidPartitionOffset(startOffset, partition))
                                     {
                                         partition.Offset = startOffset;
-                                        partition.OffsetInSectors = startOffset / 512;
+                                        partition.OffsetInSectors = startOffset / SectorSizeConstants.Sector;
                                     }
                                 }
                             }
@@ -901,11 +901,11 @@ namespace PrinoVex.VHDStorage
                         PartitionInfo partitionInfo = new PartitionInfo();
                         partitionInfo.OffsetInSectors = BitConverter.ToInt64(dataBuffer, startIndex);
                         startIndex += 8;
-                        partitionInfo.Offset = partitionInfo.OffsetInSectors * 512;
+                        partitionInfo.Offset = partitionInfo.OffsetInSectors * SectorSizeConstants.Sector;
 
                         partitionInfo.PartitionID = new PartitionId();
                         partitionInfo.PartitionID.PartitionIdOrOffset = partitionInfo.Offset;
-                        partitionInfo.TotalSpace = ((BitConverter.ToInt64(dataBuffer, startIndex) + 1) * 512) - partitionInfo.Offset;
+                        partitionInfo.TotalSpace = ((BitConverter.ToInt64(dataBuffer, startIndex) + 1) * SectorSizeConstants.Sector) - partitionInfo.Offset;
                         startIndex += 8;
                         startIndex += 8;
 
@@ -953,7 +953,7 @@ namespace PrinoVex.VHDStorage
             if (startOffset >= 0)
             {
                 byte[] dataBuffer = null;
-                isValidBootSector = GetDataBufferFromDiskOffset(startOffset, out dataBuffer, 512);
+                isValidBootSector = GetDataBufferFromDiskOffset(startOffset, out dataBuffer, SectorSizeConstants.Sector);
                 isValidBootSector = IsBootSignatureFound(ref dataBuffer);
                 currentPartitionInfo.BootSector = dataBuffer;
             }
@@ -964,8 +964,8 @@ namespace PrinoVex.VHDStorage
             bool returnValue = false;
             long startOffset = partitionInfo.Offset;
             byte[] dataBuffer = null;
-            returnValue = GetDataBufferFromDiskOffset(startOffset, out dataBuffer, 512);
-            if (returnValue == true && dataBuffer != null && dataBuffer.Length == 512)
+            returnValue = GetDataBufferFromDiskOffset(startOffset, out dataBuffer, SectorSizeConstants.Sector);
+            if (returnValue == true && dataBuffer != null && dataBuffer.Length == SectorSizeConstants.Sector)
             {
                 partitionInfo.BytesPerSectors = System.BitConverter.ToUInt16(dataBuffer, 11);
                 partitionInfo.SectorsPerCluster = dataBuffer[13];
@@ -1133,8 +1133,8 @@ namespace PrinoVex.VHDStorage
                             index += 3;
                             partitionTable[counter].OffsetInSectors = System.BitConverter.ToUInt32(dataBuffer, index);
                             index += 4;
-                            partitionTable[counter].Offset = partitionTable[counter].OffsetInSectors * 512;
-                            partitionTable[counter].TotalSpace = System.BitConverter.ToUInt32(dataBuffer, index) * 512;
+                            partitionTable[counter].Offset = partitionTable[counter].OffsetInSectors * SectorSizeConstants.Sector;
+                            partitionTable[counter].TotalSpace = System.BitConverter.ToUInt32(dataBuffer, index) * SectorSizeConstants.Sector;
                             index += 4;
                             counter++;
                         }
@@ -1216,7 +1216,7 @@ namespace PrinoVex.VHDStorage
         private short GetPartitionCount(ref byte[] buffer)
         {
             short partitionCount = 0;
-            if (buffer != null && buffer.Length >= 512)
+            if (buffer != null && buffer.Length >= SectorSizeConstants.Sector)
             {
                 if (buffer[0x1c2] != 0)
                     partitionCount++;
@@ -1234,7 +1234,7 @@ namespace PrinoVex.VHDStorage
         {
             bool returnValue = false;
 
-            if (dataBuffer != null && dataBuffer.Length >= 512)
+            if (dataBuffer != null && dataBuffer.Length >= SectorSizeConstants.Sector)
             {
                 if (dataBuffer[0x1C2] == 0xee)
                     returnValue = true;
@@ -1275,9 +1275,9 @@ namespace PrinoVex.VHDStorage
         public bool IsBootSignatureFound(ref byte[] dataBuffer)
         {
             bool returnValue = false;
-            if (dataBuffer != null && dataBuffer.Length >= 512)
+            if (dataBuffer != null && dataBuffer.Length >= SectorSizeConstants.Sector)
             {
-                if ((dataBuffer[0x1FF] == 0xAA) && (dataBuffer[0x1FE] == 0x55))
+                if ((dataBuffer[SectorSizeConstants.BootSignature2] == 0xAA) && (dataBuffer[SectorSizeConstants.BootSignature1] == 0x55))
                     returnValue = true;
             }
 
@@ -1331,7 +1331,7 @@ namespace PrinoVex.VHDStorage
                         {
                             int offsetInBlock = (int)(diskOffset % _blockSize);
 
-                            long offsetInSectors = (long)_blockAllocationTable[GetBATIndex(diskOffset)] * 512 + _vhdFooter.Value.DataOffset + offsetInBlock;
+                            long offsetInSectors = (long)_blockAllocationTable[GetBATIndex(diskOffset)] * SectorSizeConstants.Sector + _vhdFooter.Value.DataOffset + offsetInBlock;
                             returnValue = SysReaderInstance.Read(out tempDiskBuffer, offsetInSectors, blockSize);
                             Array.Copy(tempDiskBuffer, 0, diskBuffer, tempDiskBufOffset, tempDiskBuffer.Length);
                             tempDiskBufOffset += tempDiskBuffer.Length;

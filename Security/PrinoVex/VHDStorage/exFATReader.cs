@@ -252,7 +252,7 @@ namespace PrinoVex.VHDStorage
                 ExamineClusterForNTFSFiles(ref clusterBuffer, diskOffset);
                 if (IsEntrySetFound(clusterBuffer, 0))
                 {
-                    SysFolder genericFolder = CreateFolder("DIR" + (GenericDirectoryIterator % 10000), GenericDirectoryIterator++, (SysFolder)_allFolders[RootFolderNodeNumberInexFAT][RootFolderNodeNumberInexFAT], true);
+                    SysFolder genericFolder = CreateFolder(Common.GenericParentFolderName + (GenericDirectoryIterator % 10000), GenericDirectoryIterator++, (SysFolder)_allFolders[RootFolderNodeNumberInexFAT][RootFolderNodeNumberInexFAT], true);
                     ReadDirectory(clusterNumber, _currentPartitionInfo.BytesPerCluster, true, genericFolder, true);
                 }
                 else if (FileTypeSignatures.IsRawDataFound(ref clusterBuffer, out fileTypeID) && RawDataReader.CheckDuplication(diskOffset))
@@ -346,7 +346,7 @@ namespace PrinoVex.VHDStorage
                 return false;
 
             SysFolder rootFolder = new SysFolder();
-            rootFolder.Name = "Partition";
+            rootFolder.Name = Common.RootFolderName;
             rootFolder.FolderPath = @"\" + _currentPartitionInfo.PartitionLabel + @"\Partition(exFAT)";
             rootFolder.FolderID = new FolderID(ReaderID, _currentPartitionInfo.PartitionID.PartitionIdOrOffset.ToString(), RootFolderNodeNumberInexFAT.ToString());
             rootFolder.ParentFolderID = RootFolderNodeNumberInexFAT;
@@ -355,7 +355,7 @@ namespace PrinoVex.VHDStorage
                 eFolderFoundEvent(rootFolder);
 
             SysFolder orphanFolder = new SysFolder();
-            orphanFolder.Name = "Orphan-Folder";
+            orphanFolder.Name = Common.OrphanFolderName;
             orphanFolder.FolderPath = rootFolder.FolderPath + @"\" + orphanFolder.Name;
             orphanFolder.FolderID = new FolderID(ReaderID, _currentPartitionInfo.PartitionID.PartitionIdOrOffset.ToString(), OrphanFolderNodeNumber.ToString());
             orphanFolder.ParentFolderID = RootFolderNodeNumberInexFAT;
