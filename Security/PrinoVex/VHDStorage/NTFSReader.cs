@@ -2467,7 +2467,6 @@ namespace PrinoVex.VHDStorage
         #endregion
         #endregion
         #endregion
-        #region - W.I.P -
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void ProcessPendingEntries()
@@ -2477,7 +2476,5 @@ namespace PrinoVex.VHDStorage
                 ProcessPendingMFTFileEntries(null);
             }
         }
-        
-        #endregion
     }
 }
